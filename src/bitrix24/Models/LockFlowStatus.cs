@@ -1,0 +1,11 @@
+namespace PriteNix.bitrix24.Models
+{
+  public enum LockFlowStatus
+  {
+    Acquired,
+    Locked,
+    Released,
+    Unauthorized,
+    Error
+  }
+}
