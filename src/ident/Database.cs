@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using Microsoft.Data.SqlClient;
-using static PriteNix.ident.Logger;
+using static PriteNix.Logger;
 
 namespace PriteNix.ident
 {

@@ -381,8 +381,8 @@ namespace PriteNix.amocrm.Services
             var email = patient.Email ?? string.Empty;
             // Shares the e-mail rules with the Bitrix24 models. Only a value that passes IsValid
             // after sanitising is sent.
-            var sanitizedEmail = bitrix24.Models.ContactEmailRules.Sanitize(email);
-            if (bitrix24.Models.ContactEmailRules.IsValid(sanitizedEmail))
+            var sanitizedEmail = bitrix24.Services.ContactEmailRules.Sanitize(email);
+            if (bitrix24.Services.ContactEmailRules.IsValid(sanitizedEmail))
             {
                 fields.Add(new
                 {

@@ -177,7 +177,7 @@ namespace PriteNix.amocrm.Services
 
         /// <summary>
         /// Both 2xx and 409 bodies are read as a lock response. A status of "locked" maps to
-        /// Locked, and any other value, a missing field or a JSON null body maps to AlreadyLocked.
+        /// Locked, and any other value, a missing field or a JSON null body maps to Acquired.
         /// Malformed JSON is caught and becomes Error.
         /// </summary>
         public async Task<LockOperationResult> AcquireLockSafeAsync()
@@ -197,7 +197,7 @@ namespace PriteNix.amocrm.Services
                     var lockResponse = JsonConvert.DeserializeObject<LockAcquireResponse>(content);
                     return new LockOperationResult
                     {
-                        Status = lockResponse?.status == "locked" ? LockFlowStatus.Locked : LockFlowStatus.AlreadyLocked,
+                        Status = lockResponse?.status == "locked" ? LockFlowStatus.Locked : LockFlowStatus.Acquired,
                         InstanceId = lockResponse?.instance_id,
                         Timestamp = lockResponse?.timestamp,
                         Extended = lockResponse?.extended ?? false
@@ -256,7 +256,7 @@ namespace PriteNix.amocrm.Services
 
         /// <summary>
         /// Release reads 2xx and 409 bodies the same way. "locked" maps to Locked, and anything
-        /// else, including a missing status, maps to NotLocked.
+        /// else, including a missing status, maps to Released.
         /// </summary>
         public async Task<LockOperationResult> ReleaseLockSafeAsync()
         {
@@ -273,7 +273,7 @@ namespace PriteNix.amocrm.Services
                     var releaseResponse = JsonConvert.DeserializeObject<LockReleaseResponse>(content);
                     return new LockOperationResult
                     {
-                        Status = releaseResponse?.status == "locked" ? LockFlowStatus.Locked : LockFlowStatus.NotLocked,
+                        Status = releaseResponse?.status == "locked" ? LockFlowStatus.Locked : LockFlowStatus.Released,
                         InstanceId = releaseResponse?.instance_id,
                         Timestamp = releaseResponse?.timestamp
                     };

@@ -10,6 +10,7 @@ namespace PriteNix.Components.Pages;
 
 /// <summary>Компонент аутентификации на странице</summary>
 [AllowAnonymous]
+[ExcludeFromInteractiveRouting]
 [Route("/login")]
 [Layout(typeof(EmptyLayout))]
 public class Login : ComponentBase

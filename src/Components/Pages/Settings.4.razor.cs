@@ -231,10 +231,10 @@ public partial class Settings : ComponentBase
     private void OnPrimaryReceptionModeChanged(ChangeEventArgs e)
     {
         // Only a boolean true selects LeadAndDeal. False, null or any non-bool value gives
-        // DealOnlyNoLeads.
+        // DealOnly.
         primaryReceptionMode = e.Value is true
             ? PrimaryReceptionMode.LeadAndDeal
-            : PrimaryReceptionMode.DealOnlyNoLeads;
+            : PrimaryReceptionMode.DealOnly;
     }
 
     private void OnLeadStageMappingChanged(int status, ChangeEventArgs e)

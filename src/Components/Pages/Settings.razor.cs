@@ -11,9 +11,9 @@ namespace PriteNix.Components.Pages
     public partial class Settings : ComponentBase
     {
         /// <summary>
-        /// A new page instance always opens on the tour tab.
+        /// A new page instance always opens on the connection tab.
         /// </summary>
-        private SettingsTab activeTab = SettingsTab.Tour;
+        private SettingsTab activeTab = SettingsTab.Connection;
 
         // Состояние Битрикс
         private bool isBitrixValid;
@@ -68,7 +68,7 @@ namespace PriteNix.Components.Pages
         private bool leadFieldsHaveErrors;
 
         // Тип сущности для первичной записи
-        private PrimaryReceptionMode primaryReceptionMode = PrimaryReceptionMode.Opportunity;
+        private PrimaryReceptionMode primaryReceptionMode = PrimaryReceptionMode.DealOnly;
 
         // Поля лидов для записей врачей
         private bool isCreatingReceptionLeadFields;

@@ -1,6 +1,7 @@
 namespace PriteNix.bitrix24.Models;
 
 using System.Collections.Generic;
+using PriteNix.bitrix24.Services;
 
 /// <summary>
 /// Описание пользовательских полей сделок Битрикс24 для записей на приём.

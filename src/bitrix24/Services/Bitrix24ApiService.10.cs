@@ -3,8 +3,6 @@ using Newtonsoft.Json.Linq;
 using PriteNix.amocrm.Models;
 using PriteNix.amocrm.Services;
 using PriteNix.bitrix24.Models;
-using PriteNix.Core;
-using PriteNix.Data.Repositories;
 
 namespace PriteNix.bitrix24.Services
 {

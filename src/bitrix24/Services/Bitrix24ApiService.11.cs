@@ -1,10 +1,8 @@
 using PriteNix.bitrix24.Models;
-using Logger = PriteNix.bitrix24.Services.Logger;
-using PriteNix.bitrix24.Extensions;
+using Logger = PriteNix.Logger;
 using PriteNix.amocrm.Models;
 using PriteNix.amocrm.Services;
 using PriteNix.ident;
-using PriteNix.ident.Infrastructure;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Xml.Linq;

@@ -6,7 +6,6 @@ using Newtonsoft.Json.Linq;
 using PriteNix.amocrm.Services;
 using PriteNix.bitrix24.Models;
 using PriteNix.ident;
-using PriteNix.Netw.Models;
 
 namespace PriteNix.bitrix24.Services
 {

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PriteNix.amocrm.Models;
 using PriteNix.amocrm.Services;
-using PriteNix.appsettings.ParserSettings;
 using PriteNix.Models;
 using System.Net.Http;
 using System.Net.Http.Json;

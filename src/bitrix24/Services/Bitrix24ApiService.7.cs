@@ -271,6 +271,9 @@ namespace PriteNix.bitrix24.Services
             return id;
         }
 
+        /// <summary>Итог перезаписи служебной записи приёма.</summary>
+        public enum ActivityUpdateResult { Updated, NotFound, Failed }
+
         /// <summary>
         /// Перезаписывает уже созданную служебную запись через crm.activity.configurable.update.
         /// NotFound возвращаем лишь тогда, когда записи больше нет, чтобы вызывающий код создал её заново;

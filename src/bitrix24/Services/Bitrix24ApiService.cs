@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using PriteNix.ident;
 using PriteNix.ident.Models;
-using PriteNix.oigwcommon;
 using System.Dynamic;
 using System.Net.Http;
 using System.Net.Http.Json;

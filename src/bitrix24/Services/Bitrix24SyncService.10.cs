@@ -1,7 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Hosting;
 using PriteNix.bitrix24.Models;
-using PriteNix.bitrix24.Models.DTO;
 using PriteNix.ident;
 using PriteNix.ident.Models;
 using System.Collections.Concurrent;
@@ -11,7 +10,6 @@ namespace PriteNix.bitrix24.Services
 {
     public partial class Bitrix24SyncService : BackgroundService
     {
-        private readonly Logger _logger;
 
         // Пакетная выгрузка подготовленных лидов приёмов: новые лиды - одним пакетом создания,
         // уже существующие - одним пакетом обновления

@@ -23,15 +23,6 @@ namespace PriteNix.bitrix24.Services
     /// </summary>
     public partial class Bitrix24SyncService : BackgroundService
     {
-        /// <summary>
-        /// Приём не обработан по стадии (статус приёма не сопоставлен со стадией) - обычная ситуация.
-        /// </summary>
-        private const string SkipStageNotMapped = "skipped_stage";
-
-        /// <summary>
-        /// У пациента нет контакта в Bitrix24 - обычная ситуация.
-        /// </summary>
-        private const string SkipNoContact = "skipped_no_contact";
 
         /// <summary>
         /// Создаёт или обновляет сделку приёма. Возвращает статус для итоговых счётчиков:

@@ -6,7 +6,6 @@ namespace PriteNix.bitrix24.Services
     using OrderServiceRecord = PriteNix.ident.Models.OrderServiceRecord;
     using OrderPayments = PriteNix.ident.OrderPayments;
     using TextNormalize = PriteNix.ident.TextNormalize;
-    using ReceptionServiceLine = PriteNix.bitrix24.Models.ReceptionServiceLine;
     using DealFieldCatalog = PriteNix.bitrix24.Models.DealFieldCatalog;
 
     using System;
@@ -22,8 +21,6 @@ namespace PriteNix.bitrix24.Services
     /// <summary>Фоновый сервис синхронизации с Bitrix24.</summary>
     public partial class Bitrix24SyncService : BackgroundService
     {
-        private readonly IServiceProvider _serviceProvider;
-        private readonly Logger _logger;
 
         /// <summary>
         /// Теги сделки приёма: при отмене записи/переносе тег при необходимости добавляется
@@ -686,6 +683,5 @@ namespace PriteNix.bitrix24.Services
             base.Dispose();
         }
 
-        private static readonly int[] LockRetryBackoffSec = { 2, 5, 15, 30, 60 };
     }
 }

@@ -12,7 +12,6 @@ namespace PriteNix.bitrix24.Services;
 /// </summary>
 public partial class Bitrix24SyncService : BackgroundService
 {
-    private readonly Logger _logger;
 
     /// <summary>
     /// Коды полей сделки и заполняемые значения.

@@ -1,11 +1,6 @@
 using System.Net.Http.Json;
 using Newtonsoft.Json;
-using PriteNix.bitrix24.Database;
 using PriteNix.bitrix24.Models;
-using PriteNix.elclinik_integration.Database;
-using PriteNix.Interfaces;
-using PriteNix.logger.Database;
-using PriteNix.logger.Database.Models;
 
 namespace PriteNix.bitrix24.Services;
 

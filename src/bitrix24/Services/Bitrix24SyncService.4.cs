@@ -1,12 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PriteNix.amocrm;
-using PriteNix.amocrm.Mapping;
 using PriteNix.amocrm.Services;
-using PriteNix.bitrix24.Handler;
 using PriteNix.bitrix24.Models;
-using PriteNix.GlassesCollector.Models;
-using PriteNix.ident.Services;
 using PriteNix.Services;
 using System.Data;
 using System.Net.Http.Headers;
@@ -22,10 +18,8 @@ namespace PriteNix.bitrix24.Services
     /// </summary>
     public partial class Bitrix24SyncService : BackgroundService
     {
-        private readonly Logger _logger;
 
 
-        private const int DefaultHeartbeatRetryDelaySec = 20;
 
         /// <summary>
         /// Renews the shared sync lock every 60 s until runCts is cancelled. It cancels runCts

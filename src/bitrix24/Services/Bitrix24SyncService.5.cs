@@ -12,10 +12,8 @@ namespace PriteNix.bitrix24.Services
 {
     public partial class Bitrix24SyncService : BackgroundService
     {
-        private readonly IServiceProvider _serviceProvider;
 
 
-        private const int MaxSkippedInLog = 10;
 
         private async Task SyncContacts(Bitrix24Integration integration, CancellationToken cancellationToken = default, SyncRunPause? pause = null)
         {

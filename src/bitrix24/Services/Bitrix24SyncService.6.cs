@@ -6,7 +6,6 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using PriteNix.amocrm.Services;
 using PriteNix.bitrix24.Models;
-using PriteNix.Infrastructure.Messaging;
 using PriteNix.Models;
 using System;
 using System.Collections.Generic;
@@ -19,16 +18,7 @@ namespace PriteNix.bitrix24.Services
 {
     public partial class Bitrix24SyncService : BackgroundService
     {
-        private readonly IServiceProvider _serviceProvider;
-        private readonly Logger _logger;
-        private SyncRunPause? _currentRunPause;
-        private bool _isSyncBusy; // идёт полный прогон синхронизации
 
-        // причины пропуска автовыгрузки - дальше по коду отличим
-        // «стадия не сопоставлена» от «контакт не найден» без парсинга текста
-        private const string SkipStageNotMapped = "skipped_stage";
-        private const string SkipNoContact = "skipped_no_contact";
-        private const string SkipLeadDisabled = "lead_disabled";
 
         /// <summary>
         /// Получение Bitrix24-токена для ручных (admin) вызовов.

@@ -1,13 +1,10 @@
 using PriteNix.bitrix24.Models;
 using PriteNix.ident;
 using PriteNix.ident.Models;
-using Logger = PriteNix.ident.Logger;
-using DbLogType = PriteNix.Core.LogModelInfo.LogDb.LogType;
+using Logger = PriteNix.Logger;
 namespace PriteNix.bitrix24.Services;
 public partial class Bitrix24SyncService : BackgroundService
 {
-    private readonly Logger _logger;
-    private const int MaxSkippedInLog = 10;
 
     private async Task<int> TryAdoptLeadForTicketAsync(
         string accessToken,

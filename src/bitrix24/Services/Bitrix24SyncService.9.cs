@@ -9,20 +9,6 @@ namespace PriteNix.bitrix24.Services
 {
     public partial class Bitrix24SyncService : BackgroundService
     {
-        private const int DefaultHeartbeatRetryDelaySec = 20;
-
-        // Сигнал пайплайна: статус приёма не сопоставлен со стадией
-        // (в маппинге явный шаг «не выгружать» или пустое значение) -
-        // такой приём нельзя записать в аудит успешной выгрузкой.
-        private const string SkipStageNotMapped = "skipped_stage";
-
-        // Предпосылка не выполнена: пациента невозможно связать с контактом Bitrix24 -
-        // приём нельзя записать в аудит успешной выгрузкой.
-        private const string SkipNoContact = "skipped_no_contact";
-
-        // Для статуса приёма в маппинге лидов стоит «не выгружать»:
-        // отдельный лид по такому приёму не нужен.
-        private const string SkipLeadDisabled = "lead_disabled";
 
         // Резолв стадии приёма с учётом раздельных маппингов воронок:
         // первичный и повторный пациент идут своими колонками в Bitrix24.
@@ -41,7 +27,7 @@ namespace PriteNix.bitrix24.Services
                   ? integration.ReceptionStatusMappingPrimary
                   : integration.ReceptionStatusMappingRepeat;
             }
-            return PriteNix.bitrix24.Models.ReceptionStageRules.Resolve(
+            return PriteNix.bitrix24.Services.ReceptionStageRules.Resolve(
               mapping,
               integration.ReceptionStatusMapping,
               statusId);

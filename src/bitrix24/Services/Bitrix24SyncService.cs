@@ -1,11 +1,8 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
-using PriteNix.bitrix24.Handlers;
-using PriteNix.bitrix24.Data;
 using PriteNix.Services;
 using PriteNix.Models;
-using PriteNix.Helpers;
 using System;
 using System.Security.Cryptography;
 
@@ -15,8 +12,11 @@ namespace PriteNix.bitrix24.Services
     {
         private readonly IServiceProvider _serviceProvider;
         private readonly Logger _logger;
+        /// <summary>
+        /// This is non-null only during a first full sync, and it is cleared in the outer finally.
+        /// </summary>
         private SyncRunPause? _currentRunPause;
-        private bool _isSyncBusy;
+        private bool _isSyncBusy; // идёт полный прогон синхронизации
         /// <summary>
         /// Defaults for heartbeat failure tolerance, the heartbeat retry delay in seconds, and lock
         /// acquisition attempts.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PriteNix.bitrix24.Models;
 
 namespace PriteNix.bitrix24.Services;
 

@@ -15,13 +15,6 @@ namespace PriteNix.bitrix24.Services
 {
     public partial class Bitrix24SyncService : BackgroundService
     {
-        private readonly IServiceProvider _serviceProvider;
-        private readonly Logger _logger;
-        /// <summary>
-        /// This is non-null only during a first full sync, and it is cleared in the outer finally.
-        /// </summary>
-        private SyncRunPause? _currentRunPause;
-        private bool _isSyncBusy;
         private readonly HashSet<string> _warnedChairMisses = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _warnedDealKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<int> _syncedDealIdsInCurrentRun = new HashSet<int>();

@@ -1,0 +1,56 @@
+using Microsoft.AspNetCore.Authentication.Cookies;
+using PriteNix;
+using PriteNix.Components;
+using PriteNix.Services;
+using PriteNix.Services.Licensing;
+using PriteNix.bitrix24.Services;
+using PriteNix.amocrm.Services;
+using PriteNix.ident;
+
+var builder = WebApplication.CreateBuilder(args);
+GlobalConfig.configuration = builder.Configuration;
+
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+// [ValidateAntiForgeryToken] у AuthController работает только с фильтрами представлений.
+builder.Services.AddControllersWithViews();
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
+    .AddCookie(o => o.LoginPath = "/login");
+builder.Services.AddAuthorization();
+builder.Services.AddCascadingAuthenticationState();
+
+builder.Services.AddSingleton(new Logger());
+builder.Services.AddSingleton<EncryptionService>();
+builder.Services.AddSingleton<AdministrationService>();
+builder.Services.AddSingleton<LogFileService>();
+builder.Services.AddSingleton<AmoCrmMappingService>();
+builder.Services.AddSingleton<Bitrix24MappingService>();
+builder.Services.AddSingleton<SyncConflictStore>();
+
+// Сервер лицензий: один общий экземпляр, адрес - из настройки Licensing:ServerUrl.
+builder.Services.AddHttpClient(nameof(TokenService), c =>
+{
+    string? url = builder.Configuration["Licensing:ServerUrl"];
+    if (!string.IsNullOrWhiteSpace(url)) c.BaseAddress = new Uri(url.TrimEnd('/') + "/");
+});
+builder.Services.AddSingleton(sp => new TokenService(
+    sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(TokenService)),
+    sp.GetRequiredService<Logger>()));
+
+// База IDENT: строка подключения из сохранённых настроек, на каждую область своя.
+builder.Services.AddScoped(sp => new Database(
+    sp.GetRequiredService<AdministrationService>().GetSqlConnectionStringAsync().GetAwaiter().GetResult(),
+    sp.GetRequiredService<Logger>()));
+
+var app = builder.Build();
+
+app.UseStaticFiles();
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseAntiforgery();
+
+app.MapControllers();
+app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+
+app.Run();
+
+public partial class Program { }
