@@ -34,6 +34,9 @@ public class IdentReaderTests : IClassFixture<IdentReaderTests.Clinic>
                 INSERT INTO Payments (ID, ID_Orders, Sum, DateTime) VALUES (1, 1, 700, '2026-02-02'), (2, 2, 300, '2025-01-01');
                 INSERT INTO PaymentsIn (ID, ID_Orders, Payment, ID_Patients, DateTimePayment) VALUES
                     (1, 1, 2000, 10, '2026-02-02'), (2, 2, 3500, 10, '2026-03-02');
+                INSERT INTO ServiceFolders (ID, Name, Archive, "order") VALUES (5, 'Терапия', false, 2), (7, 'Пломбы', false, 1), (8, 'Гигиена', true, NULL), (9, 'Корень', false, 0);
+                INSERT INTO ServiceFolderContents (ID, ID_ServiceFolders, ID_ServiceFoldersParent, LevelCache, DateTimeTo) VALUES
+                    (1, 7, 5, 1, NULL), (2, 8, 0, 0, '2024-01-01'), (3, 5, 9, 1, '2024-01-01');
                 INSERT INTO TreatmentPlans (ID, Name, DateTimeCreated, ID_Patients, ID_Staffs, DateTimeChanged) VALUES
                     (1, 'План по прайсу', '2026-01-10', 10, 1, '2026-01-10'),
                     (2, 'План из XML', '2026-01-11', 10, 1, '2026-01-11');
@@ -83,6 +86,18 @@ public class IdentReaderTests : IClassFixture<IdentReaderTests.Clinic>
         var (changed, changedServices) = new ServicesService(_db.Database, _db.Logger).GetServices(new DateTime(2026, 3, 1));
         Assert.Equal(1, changed);
         Assert.Equal(2, Assert.Single(changedServices).ID);
+    }
+
+    [Fact]
+    public void Service_folders_are_the_placed_ones_the_unplaced_ones_holding_services_and_their_parents()
+    {
+        var folders = new ServicesService(_db.Database, _db.Logger).GetServiceFolders().OrderBy(f => f.ID).ToList();
+
+        Assert.Equal(new[] { 5, 7, 8, 9 }, folders.Select(f => f.ID));
+        var fillings = folders.Single(f => f.ID == 7);
+        Assert.Equal((5, 1, 1, false), (fillings.ParentId, fillings.Level, fillings.Order, fillings.Archive));
+        Assert.True(folders.Single(f => f.ID == 8).Archive);
+        Assert.Equal(9, folders.Single(f => f.ID == 5).ParentId);
     }
 
     [Fact]
