@@ -3,6 +3,14 @@
 -- compares case-insensitively, as under SQL Server's default collation.
 CREATE COLLATION IF NOT EXISTS ci (provider = icu, locale = 'und-u-ks-level2', deterministic = false);
 
+-- bit columns compare with 0 and 1, as in T-SQL.
+CREATE OR REPLACE FUNCTION bit_eq(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 = ($2 <> 0)';
+CREATE OR REPLACE FUNCTION bit_ne(boolean, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 <> ($2 <> 0)';
+DO $$ BEGIN
+    CREATE OPERATOR = (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = bit_eq, NEGATOR = <>);
+    CREATE OPERATOR <> (LEFTARG = boolean, RIGHTARG = integer, FUNCTION = bit_ne, NEGATOR = =);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+
 CREATE SCHEMA IF NOT EXISTS ident_meta;
 CREATE OR REPLACE VIEW ident_meta.tables AS
     SELECT table_name::text COLLATE ci AS table_name FROM information_schema.tables WHERE table_schema = 'public';
@@ -12,9 +20,23 @@ CREATE OR REPLACE VIEW ident_meta.columns AS
 
 CREATE TABLE IF NOT EXISTS Persons (
     ID int PRIMARY KEY, Surname text COLLATE ci, Name text COLLATE ci, Patronymic text COLLATE ci,
-    Email text COLLATE ci, PhoneInt text COLLATE ci, MobilePhone text COLLATE ci, Sex smallint, Birthday timestamp);
+    Email text COLLATE ci, PhoneInt text COLLATE ci, Phone text COLLATE ci, MobilePhone text COLLATE ci, Sex smallint,
+    Birthday timestamp);
 CREATE TABLE IF NOT EXISTS Staffs (ID int PRIMARY KEY, ID_Persons int NOT NULL);
-CREATE TABLE IF NOT EXISTS Patients (ID_Persons int PRIMARY KEY, FirstTreat timestamp, InitialBalance numeric(19,4));
+CREATE TABLE IF NOT EXISTS AdChannels (ID int PRIMARY KEY, Name text COLLATE ci);
+CREATE TABLE IF NOT EXISTS Patients (
+    ID_Persons int PRIMARY KEY, FirstTreat timestamp, InitialBalance numeric(19,4), CardNumber text COLLATE ci,
+    Comment text COLLATE ci, AdditionalComment text COLLATE ci, SMSRejection boolean NOT NULL DEFAULT false,
+    ID_AdChannels int, FirstConsultation timestamp, DateTimeAdded timestamp, DateTimeChanged timestamp, ID_Agent int,
+    ID_StaffSupervisor int, ID_OwnCompanies int, Status int, ArchiveReason text COLLATE ci, Passport text COLLATE ci,
+    PassportDateOfIssue timestamp, PassportWhoGiveOut text COLLATE ci, OtherIdentityCard text COLLATE ci,
+    Snils text COLLATE ci, Inn text COLLATE ci, Profession text COLLATE ci, JobPlace text COLLATE ci);
+CREATE TABLE IF NOT EXISTS CommunicationTopics (ID int PRIMARY KEY, Name text COLLATE ci);
+CREATE TABLE IF NOT EXISTS CommunicationContactGroups (ID int PRIMARY KEY, Name text COLLATE ci);
+CREATE TABLE IF NOT EXISTS ManualTickets (
+    ID int PRIMARY KEY, ID_AdChannels int, DateTimeTicket timestamp, ID_Staffs int, ID_OwnCompanies int,
+    ID_CommunicationPatients int, Phone text COLLATE ci, ID_CommunicationTopics int, ID_CommunicationContactGroups int,
+    Comment text COLLATE ci, NeedCall boolean NOT NULL DEFAULT false, DateTimeAdded timestamp);
 CREATE TABLE IF NOT EXISTS OwnCompanies (ID int PRIMARY KEY, BranchName text COLLATE ci, Name text COLLATE ci);
 CREATE TABLE IF NOT EXISTS Armchairs (
     ID int PRIMARY KEY, ID_OwnCompanies int NOT NULL, Name text COLLATE ci, NameArmchair text COLLATE ci,
