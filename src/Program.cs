@@ -36,12 +36,20 @@ builder.Services.AddSingleton(sp => new TokenService(
     sp.GetRequiredService<IHttpClientFactory>().CreateClient(nameof(TokenService)),
     sp.GetRequiredService<Logger>()));
 
+// AmoCRM: настройки - один экземпляр (каждое создание запускает проверку лицензии).
+builder.Services.AddSingleton<AmoCrmSettingsService>();
+builder.Services.AddHttpClient<AmoCrmApiService>();
+builder.Services.AddHostedService<LicenseTokenRenewalService>();
+
 // База IDENT: строка подключения из сохранённых настроек, на каждую область своя.
 builder.Services.AddScoped(sp => new Database(
     sp.GetRequiredService<AdministrationService>().GetSqlConnectionStringAsync().GetAwaiter().GetResult(),
     sp.GetRequiredService<Logger>()));
 
 var app = builder.Build();
+
+// Кэш настроек загружается сразу: страницы читают из него без ожидания (ключ лицензии и т.п.).
+await app.Services.GetRequiredService<AmoCrmSettingsService>().GetFullSettingsAsync();
 
 app.UseStaticFiles();
 app.UseAuthentication();

@@ -202,12 +202,11 @@ namespace PriteNix.amocrm.Services
             await SaveSettingsAsync(s);
         }
 
-        public async Task<(decimal MinimalPrice, int SelectedPipelineId, List<int> SelectedStatusIds, string Tag, bool ExportTreatmentPlans, bool ExportReceptions, DateTime treatementStartSync, (DateTime receptionStartSync, string Username, string Password) cred)> GetUserSettingsAsync()
+        public async Task<(decimal MinimalPrice, int SelectedPipelineId, List<int> SelectedStatusIds, string Tag, bool ExportTreatmentPlans, bool ExportReceptions, DateTime treatementStartSync, DateTime receptionStartSync, string Username, string Password)> GetUserSettingsAsync()
         {
             var amo = (await LoadSettingsAsync()).Amo;
-            // A null status list or tag comes back empty. The inner tuple carries
-            // receptionStartSync and the credentials.
-            return (amo.MinimalPrice, amo.SelectedPipelineId, amo.SelectedStatusIds ?? new List<int>(), amo.Tag ?? "", amo.ExportTreatmentPlans, amo.ExportReceptions, amo.treatementStartSync, (amo.receptionStartSync, amo.Username, amo.Password));
+            // A null status list or tag comes back empty.
+            return (amo.MinimalPrice, amo.SelectedPipelineId, amo.SelectedStatusIds ?? new List<int>(), amo.Tag ?? "", amo.ExportTreatmentPlans, amo.ExportReceptions, amo.treatementStartSync, amo.receptionStartSync, amo.Username, amo.Password);
         }
         public async Task SaveLastSyncTimeAsync(DateTime syncTime)
         {

@@ -1,0 +1,44 @@
+extern alias cloud;
+using System.Net;
+using System.Net.Http.Json;
+using cloud::Cloud;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using PriteNix.amocrm.Services;
+
+namespace PriteNix.Tests;
+
+public class AmoCrmConnectTests : IClassFixture<StandIns>
+{
+    private readonly StandIns _standIns;
+
+    public AmoCrmConnectTests(StandIns standIns) => _standIns = standIns;
+
+    [Fact]
+    public async Task Webhook_credentials_and_the_authorization_code_give_saved_tokens()
+    {
+        var client = _standIns.App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var webhook = await client.PostAsync("/amocrm/webhook", new StringContent("{&quot;client_id&quot;:&quot;cid-1&quot;,&quot;client_secret&quot;:&quot;secret-1&quot;,&quot;state&quot;:&quot;s&quot;}"));
+        Assert.Equal(HttpStatusCode.OK, webhook.StatusCode);
+        Assert.Contains("success", await webhook.Content.ReadAsStringAsync());
+
+        // The user installs the integration in the account: the account answers a one-time code.
+        var cloud = new HttpClient { BaseAddress = new Uri(_standIns.CloudUrl) };
+        var install = await cloud.PostAsJsonAsync("/amocrm/clinic/oauth2/authorize",
+            new { client_id = "cid-1", client_secret = "secret-1", redirect_uri = "http://localhost/amocrm/auth" });
+        string code = (await install.Content.ReadFromJsonAsync<Dictionary<string, object>>())!["code"].ToString()!;
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/amocrm/auth?referer=clinic.amocrm.ru&client_id=cid-1")).StatusCode);
+        var auth = await client.GetAsync($"/amocrm/auth?code={code}&referer=clinic.amocrm.ru&client_id=cid-1");
+        Assert.Equal(HttpStatusCode.OK, auth.StatusCode);
+
+        var settings = _standIns.App.Services.GetRequiredService<AmoCrmSettingsService>();
+        var integration = await settings.GetIntegrationAsync();
+        Assert.Equal(("clinic", "cid-1", "secret-1"), (integration.AccountId, integration.ClientId, integration.ClientSecret));
+        var account = _standIns.CloudServices.GetRequiredService<AmoCrmStore>().Account("clinic");
+        lock (account.Lock) Assert.Contains(integration.AccessToken, account.AccessTokens);
+
+        // The same code can't be exchanged twice.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"/amocrm/auth?code={code}&referer=clinic.amocrm.ru&client_id=cid-1")).StatusCode);
+    }
+}
