@@ -41,6 +41,24 @@ builder.Services.AddSingleton<AmoCrmSettingsService>();
 builder.Services.AddHttpClient<AmoCrmApiService>();
 builder.Services.AddHostedService<LicenseTokenRenewalService>();
 
+// Bitrix24: прокси с ключом подключения из настроек, REST-клиент и служба синхронизации -
+// один экземпляр, он же фоновая служба (страница конфликтов вызывает его напрямую).
+builder.Services.AddSingleton<Bitrix24SettingsService>();
+builder.Services.AddTransient(sp => new Bitrix24ProxyService(new HttpClient(),
+    builder.Configuration["Bitrix24Proxy:ProxyUrl"] ?? string.Empty,
+    sp.GetRequiredService<Bitrix24SettingsService>().GetIntegrationAsync().GetAwaiter().GetResult()?.ConnectionToken ?? string.Empty));
+builder.Services.AddHttpClient<Bitrix24ApiService>();
+builder.Services.AddScoped<StaffUserMapService>();
+builder.Services.AddScoped<B24PlacementService>();
+builder.Services.AddScoped<B24PatientCardService>();
+builder.Services.AddSingleton<B24WidgetAuthService>();
+builder.Services.AddSingleton<B24CardTicketStore>();
+builder.Services.AddSingleton<Bitrix24SyncService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<Bitrix24SyncService>());
+
+builder.Services.AddScoped<SyncStatusService>();
+builder.Services.AddHostedService<AmoCrmSyncService>();
+
 // База IDENT: строка подключения из сохранённых настроек, на каждую область своя.
 builder.Services.AddScoped(sp => new Database(
     sp.GetRequiredService<AdministrationService>().GetSqlConnectionStringAsync().GetAwaiter().GetResult(),

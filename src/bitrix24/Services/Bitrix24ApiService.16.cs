@@ -4,9 +4,9 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
-using PriteNix.dentalink.Models;
 using PriteNix.amocrm.Services;
 using PriteNix.bitrix24.Models;
+using PriteNix.ident.Models;
 
 
 namespace PriteNix.bitrix24.Services
@@ -17,7 +17,7 @@ namespace PriteNix.bitrix24.Services
         /// Returns the contact id the patient ends up on: the matched existing one, or the newly
         /// created one.
         /// </summary>
-        public async Task<int> SyncPatientAsync(string accessToken, PatientWithContact patientRecord, Bitrix24Config integration, int representativeContactId, SyncStats stats)
+        public async Task<int> UpsertPatientContactAsync(string accessToken, PatientRecord patientRecord, int representativeContactId, Bitrix24Integration integration, PatientContactStats? stats)
         {
             string originId = integration.Prefix + "-" + patientRecord.Id;
 

@@ -538,7 +538,7 @@ public partial class Bitrix24ApiService : ICrmService
     /// <summary>
     /// Возвращает список каталогов Bitrix24 (crm.catalog.list).
     /// </summary>
-    public async Task<List<object>> GetCatalogsAsync(string accessToken)
+    public async Task<List<JObject>> GetCatalogsAsync(string accessToken)
     {
         var baseUrl = await GetWebhookUrlAsync();
         return await ExecuteWithTokenRefreshAsync(async token =>
@@ -546,7 +546,7 @@ public partial class Bitrix24ApiService : ICrmService
             var resp = await _httpClient.PostAsJsonAsync(baseUrl + "crm.catalog.list?auth=" + token, new { });
             var json = ParseResponse(await resp.Content.ReadAsStringAsync(), "crm.catalog.list");
             // A result that is not an array gives an empty list.
-            return json["result"] as JArray is { } items ? items.ToObject<List<object>>() : [];
+            return json["result"] as JArray is { } items ? items.ToObject<List<JObject>>() : [];
         });
     }
 }

@@ -18,10 +18,10 @@ public partial class Bitrix24ApiService : ICrmService
     #region Каталог
 
     /// <summary>Список разделов каталога.</summary>
-    public async Task<List<object>> GetCatalogSectionsAsync(string accessToken, int iblockId)
+    public async Task<List<JObject>> GetCatalogSectionsAsync(string accessToken, int iblockId)
     {
         string baseUrl = await GetWebhookUrlAsync();
-        var all = new List<object>();
+        var all = new List<JObject>();
         int start = 0;
         while (true)
         {
@@ -44,7 +44,7 @@ public partial class Bitrix24ApiService : ICrmService
                 // A missing total becomes 0. In that case only a short or empty page ends the
                 // loop.
                 int total = j["total"] is JToken t ? t.Value<int>() : 0;
-                return (arr?.ToObject<List<object>>() ?? new List<object>(), total);
+                return (arr?.ToObject<List<JObject>>() ?? new List<JObject>(), total);
             });
             if (batch.Count == 0) break;
             all.AddRange(batch);

@@ -41,7 +41,7 @@ public partial class Bitrix24ApiService : ICrmService
     /// Выполняет команды каталога одним batch-запросом; возвращает ошибки и ID
     /// созданных услуг по индексу команды.
     /// </summary>
-    public async Task<(List<string> errors, Dictionary<int, int> createdIds)> ExecuteBatchProductsAsync(
+    public async Task<(List<string> Errors, Dictionary<int, int> CreatedIds)> ExecuteBatchProductsAsync(
         string accessToken,
         List<(string Command, int? ItemId, Dictionary<string, object> Fields)> commands)
     {
@@ -177,7 +177,7 @@ public partial class Bitrix24ApiService : ICrmService
     /// <summary>
     /// Выполняет произвольные команды пачками по 50 и возвращает сырые результаты.
     /// </summary>
-    public async Task<(List<string> errors, Dictionary<int, JToken> results)> ExecuteBatchRawAsync(
+    public async Task<(List<string> Errors, Dictionary<int, JToken> CreatedIds)> ExecuteBatchRawAsync(
         string accessToken, List<string> commands)
     {
         string baseUrl = await GetWebhookUrlAsync();

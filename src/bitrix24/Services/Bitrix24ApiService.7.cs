@@ -142,9 +142,9 @@ namespace PriteNix.bitrix24.Services
         }
 
         /// <summary>
-        /// Категория сделки и уровень её стадии по ID сделки.
+        /// ID и категория сделки по её ID.
         /// </summary>
-        public async Task<(int CategoryId, int StageLevel)?> GetDealInfoAsync(string accessToken, int dealId)
+        public async Task<(int DealId, int CategoryId)?> GetDealInfoAsync(string accessToken, int dealId)
         {
             var baseUrl = await GetWebhookUrlAsync();
 
@@ -154,7 +154,7 @@ namespace PriteNix.bitrix24.Services
                     new
                     {
                         filter = new { ID = dealId },
-                        select = new[] { "ID", "CATEGORY_ID", SuccessStageFilter.StageLevelField },
+                        select = new[] { "ID", "CATEGORY_ID" },
                         start = 0
                     });
                 var content = await response.Content.ReadAsStringAsync();
@@ -165,14 +165,9 @@ namespace PriteNix.bitrix24.Services
                 // Category 0 or a missing deal both return null, so a deal in category 0 gets no
                 // info.
                 if (category <= 0)
-                    return ((int CategoryId, int StageLevel)?)null;
+                    return ((int DealId, int CategoryId)?)null;
 
-                // If the stage-level field is absent, the level defaults to
-                // SuccessStagePolicy.LevelInWorkToday.
-                return ((int CategoryId, int StageLevel)?)(
-                    category,
-                    first?[SuccessStageFilter.StageLevelField]?.ToObject<int>()
-                        ?? SuccessStagePolicy.LevelInWorkToday);
+                return ((int DealId, int CategoryId)?)(first!["ID"]!.ToObject<int>(), category);
             });
         }
 

@@ -165,17 +165,28 @@ namespace PriteNix.bitrix24.Services
                     if (currentToken.StartsWith("eyJ"))
                     {
                         // JWT токен
-                        response = await _httpClient.PostAsJsonAsync($"{baseUrl}/rest/batch.json", request);
+                        response = await _httpClient.PostAsJsonAsync($"{baseUrl}batch.json?auth={currentToken}", request);
                     }
                     else
                     {
                         // Webhook UID - /rest/UID/batch
-                        response = await _httpClient.PostAsJsonAsync($"{baseUrl}/rest/{currentToken}/batch", request);
+                        response = await _httpClient.PostAsJsonAsync($"{baseUrl}{currentToken}/batch", request);
                     }
 
                     // A non-success status throws and stops the loop. Chunks already sent stay
                     // applied and the remaining chunks are not sent.
                     response.EnsureSuccessStatusCode();
+
+                    // Результат команды - по её индексу во входном списке; команды с ошибкой
+                    // результата не получают.
+                    var json = ParseResponse(await response.Content.ReadAsStringAsync(), "batch");
+                    foreach (var (index, _) in chunk)
+                    {
+                        if (json["result"]?["result"] is JObject done && done[$"{cmd}_{index}"] is JToken value && value.Type != JTokenType.Null)
+                            results[index] = value;
+                        else if (json["result"]?["result_error"] is JObject failed && failed[$"{cmd}_{index}"] is JToken error)
+                            _logger.DoLog($"Bitrix24 batch {cmd}, элемент {index}: {error["error"]}: {error["error_description"]}", Logger.Types.WARNING);
+                    }
                     return true;
                 });
             }

@@ -268,6 +268,23 @@ namespace PriteNix.bitrix24.Services
             return fields;
         }
 
+        // Код поля лида по ключу; несопоставленные и служебные коды дают null - поле не пишется.
+        private static string? Code(Dictionary<string, string> codes, string key) =>
+            codes.TryGetValue(key, out var code) && ReceptionLeadFieldCatalog.IsWritableCode(code) ? code : null;
+
+        private static void AddText(Dictionary<string, object> fields, Dictionary<string, string> codes, string key, object? value)
+        {
+            if (value == null) return;
+            var code = Code(codes, key);
+            if (code != null) fields[code] = value;
+        }
+
+        private static void AddList(Dictionary<string, object> fields, Dictionary<string, string> codes, string key, string? value)
+        {
+            if (string.IsNullOrWhiteSpace(value)) return;
+            AddText(fields, codes, key, value);
+        }
+
         /// <summary>
         /// Returns the ID of a list item matched first by Value, then by XmlId, using
         /// TextNormalize.SameName. Otherwise it returns an empty string, never null. The list is

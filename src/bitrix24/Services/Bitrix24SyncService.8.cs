@@ -109,7 +109,7 @@ namespace PriteNix.bitrix24.Services
                 // Both marks must be set before preparation, because the loop branches on
                 // IsPrimaryReception.
                 MarkPrimaryReceptions(batch, reception, logger);
-                MarkFutureReceptionsAsRepeat(batch, reception, integration, logger);
+                MarkFutureReceptionsAsRepeat(batch, reception, integration, logger, appendMissing: true);
 
                 int created = 0, updated = 0, skipped = 0, failed = 0, skippedNoContact = 0;
                 int leadsCreated = 0, leadsUpdated = 0;

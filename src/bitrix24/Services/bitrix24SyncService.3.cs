@@ -176,7 +176,7 @@ namespace PriteNix.bitrix24.Services
                                 // Планы лечения - после контактов, под тем же Lock.
                                 if (fullSettings.ExportTreatmentPlans)
                                 {
-                                    await SyncTreatmentPlans(fullSettings!);
+                                    await SyncTreatmentPlansAsync(fullSettings!);
                                 }
                                 // Каталог услуг
                                 await SyncCatalogAsync(fullSettings!);
