@@ -1,5 +1,6 @@
 // Stand-ins for the cloud services the program calls (see README): the licence server
-// (Licence.cs) and an AmoCRM account (AmoCrm.cs), all in memory. Usage:
+// (Licence.cs), AmoCRM accounts (AmoCrm.cs), the Bitrix24 relay (Relay.cs) and Bitrix24 portals
+// (Bitrix24*.cs), all in memory. Usage:
 //   dotnet run --project stubs/Cloud -- --urls http://127.0.0.1:5090
 using Cloud;
 
@@ -15,9 +16,13 @@ namespace Cloud
         {
             var builder = WebApplication.CreateSlimBuilder(args);
             builder.Services.AddSingleton<AmoCrmStore>();
+            builder.Services.AddSingleton<RelayStore>();
+            builder.Services.AddSingleton<Bitrix24Store>();
             var app = builder.Build();
             Licence.Map(app);
             AmoCrm.Map(app);
+            Relay.Map(app);
+            Bitrix24.Map(app);
             return app;
         }
     }

@@ -35,6 +35,7 @@ public sealed class StandIns : IAsyncLifetime
     {
         ["AmoCrm:BaseUrl"] = cloudUrl + "/amocrm/{0}",
         ["Licensing:ServerUrl"] = cloudUrl,
+        ["Bitrix24Proxy:ProxyUrl"] = cloudUrl,
     };
 
     public async Task DisposeAsync()

@@ -1,0 +1,120 @@
+extern alias cloud;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using cloud::Cloud;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using PriteNix.bitrix24.Services;
+using PriteNix.Services;
+
+namespace PriteNix.Tests;
+
+/// <summary>
+/// Connecting to Bitrix24 through the relay, and the contact sync, begun behind the licence check
+/// (the licence stand-in refuses every key): the pass's own steps on the running program's
+/// Bitrix24SyncService, lock included.
+/// </summary>
+public class Bitrix24ContactTests : IClassFixture<StandIns>, IDisposable
+{
+    private readonly StandIns _standIns;
+    private readonly IdentDb _db = new();
+
+    public Bitrix24ContactTests(StandIns standIns) => _standIns = standIns;
+
+    public void Dispose() => _db.Dispose();
+
+    private IServiceProvider App => _standIns.App.Services;
+    private Bitrix24SettingsService Settings => App.GetRequiredService<Bitrix24SettingsService>();
+    private Bitrix24SyncService Sync => App.GetRequiredService<Bitrix24SyncService>();
+    private B24Portal Portal(string name) => _standIns.CloudServices.GetRequiredService<Bitrix24Store>().Portal(name);
+
+    /// <summary>Connects the program to the stand-in portal the way the settings page does.</summary>
+    private async Task ConnectAsync(string portal)
+    {
+        var relay = _standIns.CloudServices.GetRequiredService<RelayStore>();
+        lock (relay.Lock) relay.ConnectionTokens["CT-" + portal] = portal;
+        var (ok, message) = await Settings.ValidateCloudTokenAsync("CT-" + portal);
+        Assert.True(ok, message);
+        await App.GetRequiredService<AdministrationService>().SaveSqlConnectionStringAsync(_db.ConnectionString);
+        var integration = await Settings.GetIntegrationAsync();
+        integration.Prefix = "IDENT";
+        await Settings.SaveUserSettingsAsync(integration);
+        await Settings.ResetSyncAsync();
+    }
+
+    private static async Task<T> Step<T>(object target, string name, params object?[] args)
+    {
+        var method = target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var task = (Task)method.Invoke(target, args)!;
+        await task;
+        return (T)task.GetType().GetProperty("Result")!.GetValue(task)!;
+    }
+
+    [Fact]
+    public async Task A_connection_token_is_checked_with_the_relay_and_the_portal_address_saved()
+    {
+        await ConnectAsync("connect");
+
+        var integration = await Settings.GetIntegrationAsync();
+        Assert.Equal(_standIns.CloudUrl + "/b24/connect", integration.PortalDomain);
+        Assert.Equal(_standIns.CloudUrl + "/b24/connect/rest/", integration.WebhookUrl);
+        Assert.True(integration.AccessTokenExpiresAt > DateTime.Now);
+        Assert.Equal(1, _standIns.CloudServices.GetRequiredService<Bitrix24Store>().Authorize("connect", integration.AccessToken));
+
+        var (ok, message) = await Settings.ValidateCloudTokenAsync("CT-unknown");
+        Assert.False(ok);
+        Assert.Contains("Invalid or revoked connection token", message);
+    }
+
+    [Fact]
+    public async Task Patients_become_contacts_with_origin_and_user_fields_a_second_run_updates_and_a_phone_match_is_adopted()
+    {
+        _db.Exec("""
+            INSERT INTO Persons (ID, Surname, Name, Patronymic, MobilePhone, Birthday) VALUES
+                (10, 'Иванова', 'Мария', 'Петровна', '+7 999 123-45-67', '1990-05-06'),
+                (11, 'Петров', 'Пётр', NULL, NULL, NULL),
+                (12, 'Сидоров', 'Иван', NULL, '8 (916) 000-11-22', NULL);
+            INSERT INTO Patients (ID_Persons, CardNumber, DateTimeChanged) VALUES (10, 'К-10', '2026-01-01'), (11, 'К-11', '2026-01-01'), (12, 'К-12', '2026-01-01');
+            """);
+        var portal = Portal("contacts");
+        lock (portal.Lock)
+            portal.Table("CONTACT")[999] = new JsonObject { ["ID"] = "999", ["NAME"] = "Иван", ["LAST_NAME"] = "Сидоров",
+                ["PHONE"] = new JsonArray(new JsonObject { ["ID"] = "1", ["VALUE"] = "+79160001122", ["VALUE_TYPE"] = "MOBILE" }) };
+        await ConnectAsync("contacts");
+
+        var integration = await Settings.GetIntegrationAsync();
+        var configuration = App.GetRequiredService<IConfiguration>();
+        var (locked, proxy, instance) = await Step<(bool, PriteNix.amocrm.Services.Bitrix24ProxyService?, string?)>(Sync, "TryAcquireSyncLockAsync", Settings, configuration, integration);
+        Assert.True(locked);
+        var relay = _standIns.CloudServices.GetRequiredService<RelayStore>();
+        lock (relay.Lock) Assert.Equal(instance, relay.Locks["contacts"].InstanceId);
+
+        using (var scope = App.CreateScope())
+            Assert.True(await Step<bool>(Sync, "EnsureFieldsBeforeSyncAsync", Settings, scope.ServiceProvider.GetRequiredService<Bitrix24ApiService>()));
+        integration = await Settings.GetIntegrationAsync();
+        string cardField = integration.UserFieldCodes["CARD"];
+        lock (portal.Lock) Assert.Contains(portal.UserFields["CONTACT"], f => (string?)f["FIELD_NAME"] == cardField);
+
+        await Step<object?>(Sync, "SyncContacts", integration, CancellationToken.None, null);
+
+        JsonObject ContactOf(int patient) => portal.Table("CONTACT").Values.Single(c => ((string?)c["ORIGIN_ID"] ?? "").Contains($"|IDENT-{patient}|"));
+        lock (portal.Lock)
+        {
+            Assert.Equal(3, portal.Table("CONTACT").Count);
+            var maria = ContactOf(10);
+            Assert.Equal(("Мария", "Иванова", "10"), ((string?)maria["NAME"], (string?)maria["LAST_NAME"], (string?)maria[cardField]));
+            Assert.Equal("999", (string?)ContactOf(12)["ID"]);
+        }
+
+        _db.Exec("UPDATE Persons SET Surname = 'Смирнова' WHERE ID = 10");
+        await Step<object?>(Sync, "SyncContacts", await Settings.GetIntegrationAsync(), CancellationToken.None, null);
+        lock (portal.Lock)
+        {
+            Assert.Equal(3, portal.Table("CONTACT").Count);
+            Assert.Equal("Смирнова", (string?)ContactOf(10)["LAST_NAME"]);
+        }
+
+        await Step<object?>(Sync, "ReleaseSyncLockSafeAsync", proxy, instance);
+        lock (relay.Lock) Assert.False(relay.Locks.ContainsKey("contacts"));
+    }
+}
