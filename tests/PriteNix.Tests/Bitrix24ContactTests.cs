@@ -1,5 +1,6 @@
 extern alias cloud;
 using System.Reflection;
+using Bunit;
 using System.Text.Json.Nodes;
 using cloud::Cloud;
 using Microsoft.Extensions.Configuration;
@@ -116,5 +117,31 @@ public class Bitrix24ContactTests : IClassFixture<StandIns>, IDisposable
 
         await Step<object?>(Sync, "ReleaseSyncLockSafeAsync", proxy, instance);
         lock (relay.Lock) Assert.False(relay.Locks.ContainsKey("contacts"));
+    }
+
+    [Fact]
+    public async Task A_failed_contact_is_sent_again_from_the_conflicts_page_and_its_conflict_resolved()
+    {
+        await ConnectAsync("retry");
+        var store = App.GetRequiredService<SyncConflictStore>();
+
+        // The first attempt fails: the patient isn't in IDENT yet, and the failure is queued.
+        Assert.NotNull(await Sync.RetryContactAsync(20));
+        _db.Exec("""
+            INSERT INTO Persons (ID, Surname, Name) VALUES (20, 'Новикова', 'Ольга');
+            INSERT INTO Patients (ID_Persons, DateTimeChanged) VALUES (20, '2026-01-01');
+            """);
+
+        using var ctx = new BunitContext();
+        ctx.Services.AddSingleton(Sync);
+        ctx.Services.AddSingleton(store);
+        var page = ctx.Render<PriteNix.Components.Pages.SyncConflicts>();
+        var row = page.FindAll("tr").Single(r => r.QuerySelectorAll("td").Skip(1).FirstOrDefault()?.TextContent == "20");
+        row.QuerySelectorAll("button").First(b => b.TextContent.Contains("Повторить")).Click();
+
+        page.WaitForAssertion(() => Assert.Contains("отправлено в Bitrix24 успешно", page.Markup), TimeSpan.FromSeconds(10));
+        var portal = Portal("retry");
+        lock (portal.Lock) Assert.Contains(portal.Table("CONTACT").Values, c => (string?)c["LAST_NAME"] == "Новикова" && ((string?)c["ORIGIN_ID"])!.Contains("|IDENT-20|"));
+        Assert.DoesNotContain(await store.GetPageAsync("open", 100, 0), c => c.IsContact && c.EntityId == 20);
     }
 }
