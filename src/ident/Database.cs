@@ -103,8 +103,10 @@ namespace PriteNix.ident
         {
             if (originalParams == null) return Array.Empty<SqlParameter>();
 
+            // The copy keeps the parameter's type; dates go as datetime2, which also holds dates
+            // before 1753 (DateTime.MinValue means "from the beginning").
             return originalParams
-                .Select(p => new SqlParameter(p.ParameterName, p.Value))
+                .Select(p => new SqlParameter(p.ParameterName, p.Value is DateTime ? SqlDbType.DateTime2 : p.SqlDbType) { Value = p.Value })
                 .ToArray();
         }
     }

@@ -152,6 +152,8 @@ public static partial class Bitrix24
                 if (body.TrimStart().StartsWith('{') && JsonNode.Parse(body) is JsonObject json)
                     foreach (var (key, value) in json.ToList()) args[key] = value?.DeepClone();
             }
+            // /rest/api/… is the newer REST version: its lists answer under "items".
+            if (path.StartsWith("api/", StringComparison.OrdinalIgnoreCase)) { path = path[4..]; args["__v3"] = true; }
             var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
             string method = segments[^1];
             method = method.EndsWith(".json", StringComparison.OrdinalIgnoreCase) ? method[..^5] : method;
@@ -169,6 +171,10 @@ public static partial class Bitrix24
             catch (B24Error e)
             {
                 return Results.Json(new { error = e.Code, error_description = e.Message }, statusCode: e.Status);
+            }
+            catch (Exception e) when (e is InvalidOperationException or FormatException or KeyNotFoundException or NullReferenceException)
+            {
+                return Results.Json(new { error = "INTERNAL_SERVER_ERROR", error_description = e.Message }, statusCode: 500);
             }
         });
     }

@@ -15,22 +15,23 @@ namespace PriteNix.Tests;
 /// (the licence stand-in refuses every key): the pass's own steps on the running program's
 /// Bitrix24SyncService, lock included.
 /// </summary>
-public class Bitrix24ContactTests : IClassFixture<StandIns>, IDisposable
+/// <summary>The program running against the IDENT, relay and Bitrix24 stand-ins, connected the way the settings page connects it.</summary>
+public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
 {
-    private readonly StandIns _standIns;
-    private readonly IdentDb _db = new();
+    protected readonly StandIns _standIns;
+    protected readonly IdentDb _db = new();
 
-    public Bitrix24ContactTests(StandIns standIns) => _standIns = standIns;
+    protected Bitrix24TestBase(StandIns standIns) => _standIns = standIns;
 
     public void Dispose() => _db.Dispose();
 
-    private IServiceProvider App => _standIns.App.Services;
-    private Bitrix24SettingsService Settings => App.GetRequiredService<Bitrix24SettingsService>();
-    private Bitrix24SyncService Sync => App.GetRequiredService<Bitrix24SyncService>();
-    private B24Portal Portal(string name) => _standIns.CloudServices.GetRequiredService<Bitrix24Store>().Portal(name);
+    protected IServiceProvider App => _standIns.App.Services;
+    protected Bitrix24SettingsService Settings => App.GetRequiredService<Bitrix24SettingsService>();
+    protected Bitrix24SyncService Sync => App.GetRequiredService<Bitrix24SyncService>();
+    protected B24Portal Portal(string name) => _standIns.CloudServices.GetRequiredService<Bitrix24Store>().Portal(name);
 
     /// <summary>Connects the program to the stand-in portal the way the settings page does.</summary>
-    private async Task ConnectAsync(string portal)
+    protected async Task ConnectAsync(string portal)
     {
         var relay = _standIns.CloudServices.GetRequiredService<RelayStore>();
         lock (relay.Lock) relay.ConnectionTokens["CT-" + portal] = portal;
@@ -43,13 +44,27 @@ public class Bitrix24ContactTests : IClassFixture<StandIns>, IDisposable
         await Settings.ResetSyncAsync();
     }
 
-    private static async Task<T> Step<T>(object target, string name, params object?[] args)
+    /// <summary>Calls one of the sync pass's own (private) steps.</summary>
+    protected static async Task<T> Step<T>(object target, string name, params object?[] args)
     {
         var method = target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
         var task = (Task)method.Invoke(target, args)!;
         await task;
         return (T)task.GetType().GetProperty("Result")!.GetValue(task)!;
     }
+
+    /// <summary>The pass's field check and contact step, as the pass runs them.</summary>
+    protected async Task SyncContactsAsync()
+    {
+        using (var scope = App.CreateScope())
+            Assert.True(await Step<bool>(Sync, "EnsureFieldsBeforeSyncAsync", Settings, scope.ServiceProvider.GetRequiredService<Bitrix24ApiService>()));
+        await Step<object?>(Sync, "SyncContacts", await Settings.GetIntegrationAsync(), CancellationToken.None, null);
+    }
+}
+
+public class Bitrix24ContactTests : Bitrix24TestBase
+{
+    public Bitrix24ContactTests(StandIns standIns) : base(standIns) { }
 
     [Fact]
     public async Task A_connection_token_is_checked_with_the_relay_and_the_portal_address_saved()
