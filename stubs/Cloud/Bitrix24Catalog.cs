@@ -41,14 +41,14 @@ public static partial class Bitrix24
                 case "update":
                 {
                     int id = Int(args["id"]);
-                    if (!table.TryGetValue(id, out var item)) throw new B24Error("ERROR_NOT_FOUND", $"Entity with id {id} is not exists");
+                    if (!table.TryGetValue(id, out var item)) throw new B24Error("ERROR_NOT_FOUND", $"Entity with id {id} does not exist");
                     foreach (var (key, value) in Obj(args["fields"])) item[key] = value?.DeepClone();
                     return (new JsonObject { [k.One] = item.DeepClone() }, null, null);
                 }
                 case "get":
                 {
                     int id = Int(args["id"]);
-                    if (!table.TryGetValue(id, out var item)) throw new B24Error("ERROR_NOT_FOUND", $"Entity with id {id} is not exists");
+                    if (!table.TryGetValue(id, out var item)) throw new B24Error("ERROR_NOT_FOUND", $"Entity with id {id} does not exist");
                     return (new JsonObject { [k.One] = item.DeepClone() }, null, null);
                 }
                 case "delete":

@@ -42,6 +42,8 @@ public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
         integration.Prefix = "IDENT";
         await Settings.SaveUserSettingsAsync(integration);
         await Settings.ResetSyncAsync();
+        // A new portal has no catalog from us yet: the first catalog run exports everything.
+        await Settings.SaveCatalogStructureVersionAsync(0);
     }
 
     /// <summary>Calls one of the sync pass's own (private) steps.</summary>

@@ -84,4 +84,80 @@ public class Bitrix24DealTests : Bitrix24TestBase
             Assert.Equal($"C{category}:WON", (string?)Deal()["STAGE_ID"]);
         }
     }
+
+    [Fact]
+    public async Task Deals_carry_product_rows_and_the_paid_amount_and_a_later_payment_updates_it()
+    {
+        _db.Exec("INSERT INTO PaymentsIn (ID, ID_Orders, Payment, ID_Patients, DateTimePayment, DateTimeChanged) VALUES (1, 1, 1800, 10, '2026-03-02 11:00', '2026-03-02 11:00')");
+        await PrepareAsync("paid");
+        var portal = Portal("paid");
+        await Settings.SaveCatalogSettingsAsync(true, Bitrix24.CatalogIblockId, 0, "");
+        await Sync.SyncCatalogAsync(await Settings.GetIntegrationAsync());
+        string paidField = (await Settings.GetIntegrationAsync()).DealUserFieldCodes!["PAID"];
+        await Settings.SaveLastPaidAmountSyncAsync(DateTime.Now);
+
+        await SyncReceptionsAsync();
+        await Step<object?>(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None);
+        JsonObject Deal() => portal.Table("DEAL").Values.Single();
+        lock (portal.Lock)
+        {
+            var product = portal.Table("catalog.service").Values.Single();
+            var row = Assert.Single(Deal()["PRODUCT_ROWS"]!.AsArray());
+            Assert.Equal((product["id"]!.ToString(), "1", "3000"), (row!["PRODUCT_ID"]!.ToString(), row["QUANTITY"]!.ToString(), row["PRICE"]!.ToString()));
+            Assert.Equal("1800", Deal()[paidField]!.ToString());
+        }
+
+        _db.Exec($"INSERT INTO PaymentsIn (ID, ID_Orders, Payment, ID_Patients, DateTimePayment, DateTimeChanged) VALUES (2, 1, 1200, 10, '2026-03-03 11:00', '{DateTime.Now.AddMinutes(1):yyyy-MM-dd HH:mm:ss}')");
+        await Step<object?>(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None);
+        lock (portal.Lock) Assert.Equal("3000", Deal()[paidField]!.ToString());
+    }
+
+    [Fact]
+    public async Task With_leads_for_primary_receptions_a_planned_primary_reception_becomes_a_lead()
+    {
+        await PrepareAsync("leads", PrimaryReceptionMode.LeadAndDeal);
+        _db.Exec($"UPDATE Receptions SET PlanStart = '{DateTime.Now.AddDays(5):yyyy-MM-dd HH:mm}', PlanEnd = NULL WHERE ID = 100");
+        var integration = await Settings.GetIntegrationAsync();
+        integration.LeadStageMapping = new Dictionary<int, string> { [(int)ReceptionRecord.Statuses.NEW] = "IN_PROCESS" };
+        await Settings.SaveUserSettingsAsync(integration);
+        var portal = Portal("leads");
+
+        await SyncReceptionsAsync();
+        lock (portal.Lock)
+        {
+            Assert.Empty(portal.Table("DEAL"));
+            var lead = portal.Table("LEAD").Values.Single();
+            Assert.Equal("IN_PROCESS", (string?)lead["STATUS_ID"]);
+            Assert.Contains("|IDENT-", (string?)lead["ORIGIN_ID"]);
+        }
+    }
+
+    [Fact]
+    public async Task Re_uploading_from_a_date_sends_the_receptions_and_an_unmapped_reception_is_sent_on_retry_once_mapped()
+    {
+        await PrepareAsync("reupload");
+        var portal = Portal("reupload");
+        await Settings.SaveReUploadReceptionsSettingsAsync(true, new DateTime(2026, 1, 1));
+        var (reUpload, from) = await Settings.GetReUploadReceptionsSettingsAsync();
+        Assert.True(reUpload);
+        await Step<object?>(Sync, "SyncReceptions", await Settings.GetIntegrationAsync(), DateTime.Now, from, CancellationToken.None, null);
+        lock (portal.Lock) Assert.Single(portal.Table("DEAL"));
+
+        // A cancelled reception has no stage mapped yet: it waits in the conflicts queue, and once
+        // its status is mapped, the retry sends it.
+        _db.Exec("""
+            INSERT INTO ReceptionCancelReasons (ID, Reason) VALUES (1, 'Заболел');
+            INSERT INTO Receptions (ID, ID_Patients, ID_Armchairs, ID_Staffs, DateTimeAdded, PlanStart, DateTimeChanged, ID_ReceptionCancelReasons) VALUES (101, 10, 1, 1, '2026-03-01 09:00', '2026-03-03 10:00', '2026-03-01 09:00', 1);
+            """);
+        await SyncReceptionsAsync();
+        var store = App.GetRequiredService<SyncConflictStore>();
+        Assert.Contains(await store.GetPageAsync("open", 100, 0), c => !c.IsContact && c.EntityId == 101);
+
+        var integration = await Settings.GetIntegrationAsync();
+        integration.ReceptionStatusMapping![(int)ReceptionRecord.Statuses.DELETED] = integration.ReceptionStatusMapping[(int)ReceptionRecord.Statuses.LOSE];
+        await Settings.SaveUserSettingsAsync(integration);
+        Assert.Null(await Sync.RetryReceptionAsync(101));
+        lock (portal.Lock) Assert.Contains(portal.Table("DEAL").Values, d => (string?)d["ORIGIN_ID"] == "|IDENT-REC-101|");
+        Assert.DoesNotContain(await store.GetPageAsync("open", 100, 0), c => !c.IsContact && c.EntityId == 101);
+    }
 }

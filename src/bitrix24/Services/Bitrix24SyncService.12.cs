@@ -572,7 +572,11 @@ namespace PriteNix.bitrix24.Services
         /// </summary>
         private async Task SyncReceptionPaidAmountsAsync(bitrix24.Models.Bitrix24Integration integration, DateTime startTime, CancellationToken cancellationToken)
         {
-            var fieldCode = integration.PaidAmountFieldCode;
+            // Сделки этого прогона уже получили сумму; набор очищается, чтобы следующий прогон начал с пустого.
+            var syncedThisRun = new HashSet<int>(_syncedDealIdsInCurrentRun);
+            _syncedDealIdsInCurrentRun.Clear();
+            // Сумма пишется в поле сделки «Фактически получено» (PAID), как и при выгрузке приёма.
+            var fieldCode = integration.DealUserFieldCodes != null && integration.DealUserFieldCodes.TryGetValue("PAID", out var paidCode) && DealFieldCatalog.IsWritableCode(paidCode) ? paidCode : null;
             if (string.IsNullOrWhiteSpace(fieldCode))
             {
                 _logger.DoLog("Bitrix24: поле «Фактически полученная сумма» не настроено - инкрементная синхронизация оплат пропущена.", Logger.Types.INFO);
@@ -650,7 +654,7 @@ namespace PriteNix.bitrix24.Services
                         }
                         // A deal already written earlier in this run is not written again here and
                         // is counted as skipped.
-                        if (_syncedDealIdsInCurrentRun.Contains(dealId.Value))
+                        if (syncedThisRun.Contains(dealId.Value))
                         {
                             skipped++;
                         }
