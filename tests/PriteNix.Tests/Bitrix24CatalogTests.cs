@@ -1,6 +1,9 @@
 extern alias cloud;
 using System.Text.Json.Nodes;
+using Bunit;
 using cloud::Cloud;
+using Microsoft.Extensions.DependencyInjection;
+using PriteNix.bitrix24.Services;
 
 namespace PriteNix.Tests;
 
@@ -45,5 +48,42 @@ public class Bitrix24CatalogTests : Bitrix24TestBase
             Assert.Single(portal.Table("catalog.service"));
             Assert.Equal("1700", PriceOf(productId)["price"]!.ToString());
         }
+    }
+
+    [Fact]
+    public async Task The_catalog_page_offers_the_portals_catalogs_sections_and_properties_and_saves_the_choice()
+    {
+        await ConnectAsync("catalogpage");
+        var portal = Portal("catalogpage");
+        int sectionId, propertyId;
+        lock (portal.Lock)
+        {
+            sectionId = portal.NextId++;
+            portal.Table("catalog.section")[sectionId] = new JsonObject { ["id"] = sectionId, ["iblockId"] = Bitrix24.CatalogIblockId, ["name"] = "Услуги клиники" };
+            propertyId = portal.NextId++;
+            portal.Table("catalog.property")[propertyId] = new JsonObject { ["id"] = propertyId, ["iblockId"] = Bitrix24.CatalogIblockId, ["name"] = "Код услуги", ["code"] = "SERVICE_CODE", ["propertyType"] = "S", ["multiple"] = "N" };
+        }
+
+        using var scope = App.CreateScope();
+        using var ctx = new BunitContext();
+        ctx.Services.AddSingleton(App.GetRequiredService<Logger>());
+        ctx.Services.AddSingleton(Settings);
+        ctx.Services.AddSingleton(scope.ServiceProvider.GetRequiredService<Bitrix24ApiService>());
+        var page = ctx.Render<PriteNix.Components.Pages.CatalogSync>();
+        page.WaitForState(() => page.RenderCount > 1);
+
+        page.Find("input[type=checkbox]").Change(true);
+        page.WaitForAssertion(() => Assert.Contains("Товарный каталог CRM", page.Markup));
+        page.Find("#catalogIblock").Change(Bitrix24.CatalogIblockId.ToString());
+        page.WaitForAssertion(() => Assert.Contains("Услуги клиники", page.Markup));
+        page.Find("#catalogSection").Change(sectionId.ToString());
+        page.WaitForAssertion(() => Assert.Contains("Код услуги", page.Markup));
+        page.Find("#catalogServiceCodeField").Change($"property{propertyId}");
+        page.FindAll("button").First(b => b.TextContent.Contains("Сохранить")).Click();
+
+        page.WaitForAssertion(() => Assert.Contains("Настройки сохранены успешно", page.Markup));
+        var saved = await Settings.GetIntegrationAsync();
+        Assert.Equal((true, Bitrix24.CatalogIblockId, sectionId, $"property{propertyId}"),
+            (saved.CatalogSyncEnabled, saved.CatalogIblockId, saved.CatalogSectionId, saved.CatalogServiceCodeFieldCode));
     }
 }

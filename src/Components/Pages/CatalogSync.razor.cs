@@ -107,6 +107,7 @@ public partial class CatalogSync : ComponentBase
             // to the root (0).
             Settings.CatalogSectionId = 0; // Сбрасываем раздел при смене инфоблока
             await LoadCatalogSections();
+            await LoadProductFields();
         }
         else
         {
