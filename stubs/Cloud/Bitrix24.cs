@@ -414,7 +414,12 @@ public static partial class Bitrix24
         switch (action)
         {
             case "list":
-                return new JsonArray(List(fields, args).Select(f => f!.DeepClone()).ToArray());
+            {
+                // LANG picks the language of the labels; it is no filter on the fields.
+                var listArgs = args.DeepClone().AsObject();
+                (listArgs["filter"] as JsonObject)?.Remove("LANG");
+                return new JsonArray(List(fields, listArgs).Select(f => f!.DeepClone()).ToArray());
+            }
             case "get":
                 return Find().DeepClone();
             case "add":

@@ -396,14 +396,14 @@ namespace PriteNix.Components.Pages
                 if (ok)
                 {
                     // Settings are stored only when the portal accepted the registration.
-                    // touchRegistered marks the registration time.
+                    // registered: true marks the registration time.
                     await BitrixSettingsService.SaveWidgetSettingsAsync(new BitrixWidgetSettings
                     {
                         DealTabEnabled = widgetDealTab,
                         ContactTabEnabled = widgetContactTab,
                         TabTitle = widgetTabTitle,
                         HandlerBaseUrl = widgetHandlerBaseUrl
-                    }, touchRegistered: true);
+                    }, registered: true);
                     // Reloads from storage so the stored registration time shows on the page.
                     await LoadBitrixFromStorage();
                 }
@@ -438,7 +438,7 @@ namespace PriteNix.Components.Pages
                         DealTabEnabled = false,
                         ContactTabEnabled = false,
                         TabTitle = widgetTabTitle
-                    }, touchRegistered: false);
+                    }, registered: false);
                     // Cleared locally here; storage is not reloaded after unregistering.
                     widgetRegisteredAt = null;
                 }

@@ -59,11 +59,13 @@ namespace PriteNix.Components.Pages
             if (selectedCrmType == CrmType.AmoCRM)
             {
                 await AmoSettingsService.SaveSyncSettings(!syncstate);
+                syncstate = !syncstate;
                 return;
             }
 
             // Bitrix24. При включении проверяем, что все поля созданы.
             await BitrixSettingsService.SaveSyncEnabledAsync(!syncstate);
+            syncstate = !syncstate;
             if (!syncstate)
                 return;
 
@@ -73,7 +75,7 @@ namespace PriteNix.Components.Pages
             {
                 // dryRun is off, so the service is allowed to act on the portal and not only
                 // report. FieldsReady false appends the warning that sync will not start.
-                var res = await BitrixSettingsService.EnsureFieldsAndGroupsAsync(Bitrix24ApiService, dryRun: false);
+                var res = await BitrixSettingsService.EnsureFieldsAndGroupsAsync(Bitrix24ApiService, force: true);
                 createFieldsOk = res.Success;
                 createFieldsStatus = res.FieldsReady
                     ? res.Message
@@ -135,7 +137,8 @@ namespace PriteNix.Components.Pages
                         ConnectionString = ConnectionString,
                         MinimalPrice = minimalPrice,
                         SelectedPipelineId = selectedPipelineId,
-                        SelectedStatusIds = selectedStatusIds.Select(x => int.Parse(x)).ToList(),
+                        // Стадии Bitrix24 - строковые STATUS_ID; в список номеров попадают только числовые.
+                        SelectedStatusIds = selectedStatusIds.Where(x => int.TryParse(x, out _)).Select(x => int.Parse(x)).ToList(),
                         Tag = tag,
                         Prefix = prefix,
                         CloudToken = bitrixCloudToken,
@@ -246,7 +249,7 @@ namespace PriteNix.Components.Pages
                 {
                     MinimalPrice = minimalPrice,
                     SelectedPipelineId = selectedPipelineId,
-                    SelectedStatusIds = selectedStatusIds.Select(x => int.Parse(x)).ToList(),
+                    SelectedStatusIds = selectedStatusIds.Where(x => int.TryParse(x, out _)).Select(x => int.Parse(x)).ToList(),
                     Tag = tag,
                     Prefix = prefix,
                     ExportTreatmentPlans = exportTreatmentPlans,
@@ -285,7 +288,15 @@ namespace PriteNix.Components.Pages
                     CancelTag = cancelTag,
                     TransferTag = transferTag,
                     TerminalStageIds = terminalStageIds,
-                    ReceptionTimelineActivity = receptionTimelineActivity
+                    ReceptionTimelineActivity = receptionTimelineActivity,
+                    // Остальные настройки сохраняются как есть - сохранение блока SQL их не сбрасывает.
+                    AgentFieldCode = agentFieldId,
+                    SMSReceiveFieldCode = SMSReceiveFieldCode,
+                    ExportManualTickets = exportManualTickets,
+                    LeadStatusId = leadStatusId,
+                    LeadSourceId = leadSourceId,
+                    TicketSelectedGroupIds = ticketSelectedGroupIds,
+                    LeadAssignedUserId = leadAssignedUserId
                 });
                 sqlSaveStatus = "✅ Сохранено";
                 // The list values are pushed after the settings save so the push uses the field

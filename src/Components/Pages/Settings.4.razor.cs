@@ -205,7 +205,7 @@ public partial class Settings : ComponentBase
         {
             (bool success, string message) = await BitrixSettingsService.EnsureLeadFieldsAsync(
                 Bitrix24ApiService,
-                forceRecreate: false);
+                force: false);
 
             leadFieldsHaveErrors = !success;
             leadFieldsMessage = message;
@@ -299,7 +299,7 @@ public partial class Settings : ComponentBase
         {
             (bool success, string message) = await BitrixSettingsService.EnsureReceptionLeadFieldsAsync(
                 Bitrix24ApiService,
-                forceRecreate: false);
+                force: false);
 
             receptionLeadFieldsHaveErrors = !success;
             receptionLeadFieldsMessage = message;

@@ -1,0 +1,213 @@
+extern alias cloud;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.RegularExpressions;
+using Bunit;
+using cloud::Cloud;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using PriteNix.amocrm.Services;
+using PriteNix.bitrix24.Services;
+using PriteNix.Components.Pages;
+using PriteNix.ident;
+using PriteNix.Models;
+using PriteNix.Services;
+
+namespace PriteNix.Tests;
+
+/// <summary>The /settings page rendered with the running program's services, stand-ins running.</summary>
+public class SettingsPageTests : Bitrix24TestBase
+{
+    public SettingsPageTests(StandIns standIns) : base(standIns) { }
+
+    /// <summary>Renders the page with the program's own services, as a signed-in user opens it.</summary>
+    private IRenderedComponent<Settings> Render(BunitContext ctx, IServiceScope scope)
+    {
+        var sp = scope.ServiceProvider;
+        ctx.Services.AddSingleton(sp.GetRequiredService<Database>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<Logger>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<AdministrationService>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<StaffUserMapService>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<B24PlacementService>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<Bitrix24ApiService>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<Bitrix24SettingsService>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<AmoCrmApiService>());
+        ctx.Services.AddSingleton(sp.GetRequiredService<AmoCrmSettingsService>());
+        var page = ctx.Render<Settings>();
+        page.WaitForState(() => page.Markup.Contains("<nav"), TimeSpan.FromSeconds(10));
+        return page;
+    }
+
+    /// <summary>
+    /// A user's action on the page; the page may still be re-rendering after an earlier step, so
+    /// the element is found afresh until its handler is the current one.
+    /// </summary>
+    private static void Act(Action action)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try { action(); return; }
+            catch (Exception e) when (e is Bunit.Rendering.UnknownEventHandlerIdException or ElementNotFoundException or InvalidOperationException && attempt < 50) { Thread.Sleep(100); }
+        }
+    }
+
+    private static void Tab(IRenderedComponent<Settings> page, string title) =>
+        Act(() => page.FindAll("nav button").First(b => b.TextContent == title).Click());
+
+    private static void Click(IRenderedComponent<Settings> page, string selector) => Act(() => page.Find(selector).Click());
+
+    private static void Change(IRenderedComponent<Settings> page, string selector, object value) => Act(() => page.Find(selector).Change(value));
+
+    [Fact]
+    public async Task The_sql_block_tests_the_ident_server_reports_a_wrong_password_and_saves_the_connection_string()
+    {
+        await App.GetRequiredService<AmoCrmSettingsService>().SaveSelectedCrmTypeAsync(CrmType.AmoCRM);
+        var builder = new Microsoft.Data.SqlClient.SqlConnectionStringBuilder(_db.ConnectionString);
+        var (host, port) = (builder.DataSource.Split(',')[0], builder.DataSource.Split(',')[1]);
+        using var scope = App.CreateScope();
+        using var ctx = new BunitContext();
+        var page = Render(ctx, scope);
+
+        Change(page, "#sql-server", host);
+        Change(page, "#sql-instance", "");
+        Change(page, "#sql-port", port);
+        Change(page, "#sql-database", builder.InitialCatalog);
+        Change(page, "#sql-user", builder.UserID);
+        Change(page, "#sql-password", "wrong");
+        Click(page, "#sql-test");
+        page.WaitForAssertion(() => Assert.Contains("Login failed", page.Find("#sql-status").TextContent), TimeSpan.FromSeconds(10));
+
+        Change(page, "#sql-password", builder.Password);
+        Click(page, "#sql-test");
+        page.WaitForAssertion(() => Assert.Equal("✅ OK", page.Find("#sql-status").TextContent), TimeSpan.FromSeconds(10));
+        Click(page, "#sql-save");
+        page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Find("#sql-save-status").TextContent), TimeSpan.FromSeconds(10));
+
+        string saved = await App.GetRequiredService<AdministrationService>().GetSqlConnectionStringAsync();
+        await using var connection = new Microsoft.Data.SqlClient.SqlConnection(saved);
+        await connection.OpenAsync();
+        Assert.Equal(builder.InitialCatalog, connection.Database);
+    }
+
+    [Fact]
+    public async Task New_admin_credentials_sign_in_and_the_old_ones_no_longer_do()
+    {
+        var admin = App.GetRequiredService<AdministrationService>();
+        var (oldUser, oldPassword) = await admin.GetAdminCredentialsAsync();
+        try
+        {
+            using var scope = App.CreateScope();
+            using var ctx = new BunitContext();
+            var page = Render(ctx, scope);
+            Change(page, "#admin-login", "doctor");
+            Change(page, "#admin-password", "s3cret");
+            Tab(page, "Общие");
+            Click(page, "#settings-save");
+            page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Find("#save-status").TextContent), TimeSpan.FromSeconds(10));
+
+            Assert.Equal("/", (await LoginAsync("doctor", "s3cret")).Headers.Location!.OriginalString);
+            Assert.Equal("/login?error=invalid", (await LoginAsync(oldUser, oldPassword)).Headers.Location!.OriginalString);
+        }
+        finally
+        {
+            await admin.SaveAdminCredentialsAsync(oldUser, oldPassword);
+        }
+    }
+
+    private async Task<HttpResponseMessage> LoginAsync(string user, string password)
+    {
+        var client = _standIns.App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        string form = await client.GetStringAsync("/login");
+        string token = Regex.Match(form, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
+        return await client.PostAsync("/api/Auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["__RequestVerificationToken"] = token, ["Username"] = user, ["Password"] = password, ["ReturnUrl"] = "/",
+        }));
+    }
+
+    [Fact]
+    public async Task A_valid_cloud_token_connects_and_loads_the_portals_pipelines_and_stages_and_an_invalid_one_shows_the_error()
+    {
+        int category = Portal("settings").AddCategory("Приёмы", ("NEW", "Записан"), ("WON", "Приём проведён"));
+        var relay = _standIns.CloudServices.GetRequiredService<RelayStore>();
+        lock (relay.Lock) relay.ConnectionTokens["CT-settings"] = "settings";
+        await App.GetRequiredService<AmoCrmSettingsService>().SaveSelectedCrmTypeAsync(CrmType.Bitrix24);
+        await App.GetRequiredService<AdministrationService>().SaveSqlConnectionStringAsync(_db.ConnectionString);
+        using var scope = App.CreateScope();
+        using var ctx = new BunitContext();
+        var page = Render(ctx, scope);
+
+        Change(page, "#bitrix-token", "CT-wrong");
+        Click(page, "#bitrix-test");
+        page.WaitForAssertion(() => Assert.Contains("Invalid or revoked connection token", page.Find("#bitrix-status").TextContent), TimeSpan.FromSeconds(10));
+
+        Change(page, "#bitrix-token", "CT-settings");
+        Click(page, "#bitrix-test");
+        page.WaitForAssertion(() => Assert.Contains(_standIns.CloudUrl + "/b24/settings/rest/", page.Markup), TimeSpan.FromSeconds(10));
+        Tab(page, "Синхронизация");
+        Change(page, "#reception-pipeline", category.ToString());
+        page.WaitForAssertion(() => Assert.Contains("Приём проведён", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.Contains("Общая", page.Find("#reception-pipeline").TextContent);
+    }
+
+    [Fact]
+    public async Task AmoCrm_pipelines_and_statuses_load_and_the_chosen_ones_are_saved_and_read_back()
+    {
+        var amo = App.GetRequiredService<AmoCrmSettingsService>();
+        var cloud = new HttpClient { BaseAddress = new Uri(_standIns.CloudUrl) };
+        var install = await cloud.PostAsJsonAsync("/amocrm/settingspage/oauth2/authorize", new { client_id = "cid-p", client_secret = "sec-p", redirect_uri = "" });
+        string code = (await install.Content.ReadFromJsonAsync<Dictionary<string, object>>())!["code"].ToString()!;
+        await amo.SaveIntegrationAsync("cid-p", "sec-p", "settingspage");
+        await amo.SaveTokenAsync(await App.GetRequiredService<AmoCrmApiService>().GetTokenAsync("settingspage", "cid-p", "sec-p", code, ""));
+
+        using (var scope = App.CreateScope())
+        using (var ctx = new BunitContext())
+        {
+            var page = Render(ctx, scope);
+            Assert.Equal("settingspage.amocrm.ru", page.Find("#amo-domain").TextContent);
+            Tab(page, "Синхронизация");
+            Change(page, "input[type=checkbox]", true);
+            Change(page, "#plan-pipeline", "1");
+            page.WaitForAssertion(() => Assert.Contains("Переговоры", page.Find("#plan-statuses").TextContent), TimeSpan.FromSeconds(10));
+            Change(page, "#plan-statuses", new[] { "12" });
+            Act(() => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
+            page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Markup), TimeSpan.FromSeconds(10));
+        }
+
+        var (_, pipelineId, statusIds, _, exportPlans, _, _, _, _, _) = await amo.GetUserSettingsAsync();
+        Assert.Equal((1, "12", true), (pipelineId, string.Join(",", statusIds), exportPlans));
+        using (var scope = App.CreateScope())
+        using (var ctx = new BunitContext())
+        {
+            var page = Render(ctx, scope);
+            Tab(page, "Синхронизация");
+            Assert.Equal("1", page.Find("#plan-pipeline").GetAttribute("value"));
+            Assert.True(page.Find("#plan-statuses option[value='12']").HasAttribute("selected"));
+        }
+    }
+
+    [Fact]
+    public async Task Start_stop_and_reset_change_the_stored_sync_switch_and_last_sync_mark()
+    {
+        await ConnectAsync("syncctl");
+        await App.GetRequiredService<AmoCrmSettingsService>().SaveSelectedCrmTypeAsync(CrmType.Bitrix24);
+        await Settings.SaveSyncEnabledAsync(false);
+        await Settings.SaveLastSyncTimeAsync(DateTime.Now);
+        using var scope = App.CreateScope();
+        using var ctx = new BunitContext();
+        var page = Render(ctx, scope);
+        Tab(page, "Общие");
+
+        Click(page, "#sync-toggle");
+        page.WaitForAssertion(() => Assert.Equal("включена", page.Find("#sync-state").TextContent), TimeSpan.FromSeconds(15));
+        Assert.True((await Settings.GetIntegrationAsync()).SyncEnabled);
+
+        Click(page, "#sync-toggle");
+        page.WaitForAssertion(() => Assert.Equal("выключена", page.Find("#sync-state").TextContent), TimeSpan.FromSeconds(10));
+        Assert.False((await Settings.GetIntegrationAsync()).SyncEnabled);
+
+        Click(page, "#sync-reset");
+        page.WaitForAssertion(() => Assert.Contains("Сброшено", page.Find("#reset-status").TextContent), TimeSpan.FromSeconds(10));
+        Assert.Null(await Settings.GetLastSyncTimeAsync());
+    }
+}
