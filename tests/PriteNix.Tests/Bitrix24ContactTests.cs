@@ -38,9 +38,11 @@ public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
         var (ok, message) = await Settings.ValidateCloudTokenAsync("CT-" + portal);
         Assert.True(ok, message);
         await App.GetRequiredService<AdministrationService>().SaveSqlConnectionStringAsync(_db.ConnectionString);
-        var integration = await Settings.GetIntegrationAsync();
-        integration.Prefix = "IDENT";
-        await Settings.SaveUserSettingsAsync(integration);
+        // Each test is an installation of its own: the settings start from their defaults (the
+        // settings file is shared by every test in the run).
+        await Settings.SaveUserSettingsAsync(new PriteNix.bitrix24.Models.Bitrix24Integration { Prefix = "IDENT" });
+        await Settings.SaveUserFieldMappingAsync(new Dictionary<string, string>());
+        await Settings.SaveDealUserFieldMappingAsync(new Dictionary<string, string>());
         await Settings.ResetSyncAsync();
         // A new portal has no catalog from us yet: the first catalog run exports everything.
         await Settings.SaveCatalogStructureVersionAsync(0);
@@ -53,6 +55,19 @@ public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
         var task = (Task)method.Invoke(target, args)!;
         await task;
         return (T)task.GetType().GetProperty("Result")!.GetValue(task)!;
+    }
+
+    /// <summary>
+    /// A user's action on the page; the page may still be re-rendering after an earlier step, so
+    /// the element is found afresh until its handler is the current one.
+    /// </summary>
+    protected static void Act(Action action)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            try { action(); return; }
+            catch (Exception e) when (e is Bunit.Rendering.UnknownEventHandlerIdException or ElementNotFoundException or InvalidOperationException && attempt < 50) { Thread.Sleep(100); }
+        }
     }
 
     /// <summary>The pass's field check and contact step, as the pass runs them.</summary>

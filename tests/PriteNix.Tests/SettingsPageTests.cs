@@ -1,5 +1,6 @@
 extern alias cloud;
 using System.Net;
+using System.Text.Json.Nodes;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using Bunit;
@@ -36,19 +37,6 @@ public class SettingsPageTests : Bitrix24TestBase
         var page = ctx.Render<Settings>();
         page.WaitForState(() => page.Markup.Contains("<nav"), TimeSpan.FromSeconds(10));
         return page;
-    }
-
-    /// <summary>
-    /// A user's action on the page; the page may still be re-rendering after an earlier step, so
-    /// the element is found afresh until its handler is the current one.
-    /// </summary>
-    private static void Act(Action action)
-    {
-        for (int attempt = 1; ; attempt++)
-        {
-            try { action(); return; }
-            catch (Exception e) when (e is Bunit.Rendering.UnknownEventHandlerIdException or ElementNotFoundException or InvalidOperationException && attempt < 50) { Thread.Sleep(100); }
-        }
     }
 
     private static void Tab(IRenderedComponent<Settings> page, string title) =>
@@ -144,6 +132,7 @@ public class SettingsPageTests : Bitrix24TestBase
         Change(page, "#bitrix-token", "CT-settings");
         Click(page, "#bitrix-test");
         page.WaitForAssertion(() => Assert.Contains(_standIns.CloudUrl + "/b24/settings/rest/", page.Markup), TimeSpan.FromSeconds(10));
+        page.WaitForState(() => !page.Markup.Contains("Загрузка с портала"), TimeSpan.FromSeconds(10));
         Tab(page, "Синхронизация");
         Change(page, "#reception-pipeline", category.ToString());
         page.WaitForAssertion(() => Assert.Contains("Приём проведён", page.Markup), TimeSpan.FromSeconds(10));
@@ -209,5 +198,123 @@ public class SettingsPageTests : Bitrix24TestBase
         Click(page, "#sync-reset");
         page.WaitForAssertion(() => Assert.Contains("Сброшено", page.Find("#reset-status").TextContent), TimeSpan.FromSeconds(10));
         Assert.Null(await Settings.GetLastSyncTimeAsync());
+    }
+
+    /// <summary>A connected Bitrix24 portal with its prefix, and the page open on it.</summary>
+    private async Task<IRenderedComponent<Settings>> OpenConnectedAsync(BunitContext ctx, IServiceScope scope, string portal)
+    {
+        await ConnectAsync(portal);
+        await App.GetRequiredService<AmoCrmSettingsService>().SaveSelectedCrmTypeAsync(CrmType.Bitrix24);
+        var page = Render(ctx, scope);
+        page.WaitForState(() => !page.Markup.Contains("Загрузка с портала"), TimeSpan.FromSeconds(10));
+        return page;
+    }
+
+    [Fact]
+    public async Task Missing_contact_fields_are_created_on_the_portal_and_the_saved_mapping_is_what_the_sync_writes()
+    {
+        _db.Exec("""
+            INSERT INTO Persons (ID, Surname, Name) VALUES (10, 'Иванова', 'Мария');
+            INSERT INTO Patients (ID_Persons, CardNumber, DateTimeChanged) VALUES (10, 'К-100', '2026-01-01');
+            """);
+        var portal = Portal("fields");
+        lock (portal.Lock)
+            portal.UserFields["CONTACT"] = new List<JsonObject> { new() { ["ID"] = "900", ["ENTITY_ID"] = "CRM_CONTACT", ["FIELD_NAME"] = "UF_CRM_MY_CARD", ["USER_TYPE_ID"] = "integer", ["MULTIPLE"] = "N", ["EDIT_FORM_LABEL"] = "Моя карта" } };
+        using var scope = App.CreateScope();
+        using var ctx = new BunitContext();
+        var page = await OpenConnectedAsync(ctx, scope, "fields");
+        Tab(page, "Поля");
+
+        Click(page, "#fields-create");
+        page.WaitForAssertion(() => Assert.Contains("Создано полей", page.Find("#fields-create-status").TextContent), TimeSpan.FromSeconds(10));
+        string expected = (await Settings.GetIntegrationAsync()).Prefix is var prefix ? $"UF_CRM_{prefix}_SNILS" : "";
+        lock (portal.Lock) Assert.Contains(portal.UserFields["CONTACT"], f => (string?)f["FIELD_NAME"] == expected);
+
+        Change(page, "#contact-mapping tr[data-key='CARD'] select", "UF_CRM_MY_CARD");
+        Click(page, "#mapping-save");
+        page.WaitForAssertion(() => Assert.Contains("сохранено", page.Markup), TimeSpan.FromSeconds(10));
+        Assert.Equal("UF_CRM_MY_CARD", (await Settings.GetIntegrationAsync()).UserFieldCodes["CARD"]);
+
+        await SyncContactsAsync();
+        lock (portal.Lock) Assert.Equal("100", portal.Table("CONTACT").Values.Single()["UF_CRM_MY_CARD"]!.ToString());
+    }
+
+    [Fact]
+    public async Task Doctors_are_matched_to_portal_users_a_choice_survives_a_reload_and_clearing_removes_it()
+    {
+        _db.Exec("""
+            INSERT INTO Persons (ID, Surname, Name, Patronymic) VALUES (1, 'Врачев', 'Олег', 'Ильич');
+            INSERT INTO Staffs (ID, ID_Persons) VALUES (1, 1);
+            """);
+        var portal = Portal("staff");
+        lock (portal.Lock)
+            portal.Users.Add(new JsonObject { ["ID"] = "2", ["ACTIVE"] = true, ["NAME"] = "Олег", ["LAST_NAME"] = "Врачев", ["SECOND_NAME"] = "Ильич", ["USER_TYPE"] = "employee" });
+        using var scope = App.CreateScope();
+        using (var ctx = new BunitContext())
+        {
+            var page = await OpenConnectedAsync(ctx, scope, "staff");
+            Tab(page, "Сотрудники");
+            Click(page, "#staff-load");
+            page.WaitForAssertion(() => Assert.Contains("Загружено пользователей портала", page.Find("#staff-status").TextContent), TimeSpan.FromSeconds(10));
+            Act(() => page.Find("#staff-mapping tr[data-staff='1'] button").Click());
+            page.WaitForAssertion(() => Assert.Contains("Сохранено по подсказке", page.Find("#staff-status").TextContent), TimeSpan.FromSeconds(10));
+        }
+
+        using (var ctx = new BunitContext())
+        {
+            var page = Render(ctx, scope);
+            Tab(page, "Сотрудники");
+            page.WaitForAssertion(() => Assert.Equal("2", page.Find("#staff-mapping tr[data-staff='1'] select").GetAttribute("value")), TimeSpan.FromSeconds(10));
+            Act(() => page.FindAll("#staff-mapping tr[data-staff='1'] button").First(b => b.TextContent == "Снять").Click());
+            page.WaitForAssertion(() => Assert.Contains("Сопоставление снято", page.Find("#staff-status").TextContent), TimeSpan.FromSeconds(10));
+        }
+        Assert.DoesNotContain(await scope.ServiceProvider.GetRequiredService<StaffUserMapService>().BuildRowsAsync(), r => r.StaffId == 1 && r.UserId > 0);
+    }
+
+    [Fact]
+    public async Task The_chosen_ticket_groups_are_saved_and_the_lead_fields_created_on_the_portal()
+    {
+        _db.Exec("INSERT INTO CommunicationContactGroups (ID, Name) VALUES (1, 'Новые'), (2, 'Прочие')");
+        using var scope = App.CreateScope();
+        using var ctx = new BunitContext();
+        var page = await OpenConnectedAsync(ctx, scope, "ticketpage");
+        Tab(page, "Обращения");
+        Act(() => page.FindAll("#tab-tickets label").First(l => l.TextContent.Contains("Прочие")).QuerySelector("input")!.Change(true));
+        Act(() => page.FindAll("button").First(b => b.TextContent == "Создать поля лида").Click());
+        page.WaitForAssertion(() => Assert.Contains("есть на портале", page.Markup), TimeSpan.FromSeconds(10));
+        Act(() => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
+        page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Markup), TimeSpan.FromSeconds(10));
+
+        Assert.Equal(new[] { 2 }, (await Settings.GetIntegrationAsync()).TicketSelectedGroupIds);
+        var portal = Portal("ticketpage");
+        lock (portal.Lock) Assert.NotEmpty(portal.UserFields["LEAD"]);
+    }
+
+    [Fact]
+    public async Task The_card_tab_is_bound_to_the_https_handler_refused_for_http_and_unbound_again()
+    {
+        using var scope = App.CreateScope();
+        using var ctx = new BunitContext();
+        var page = await OpenConnectedAsync(ctx, scope, "widgettab");
+        var portal = Portal("widgettab");
+        Tab(page, "Виджет");
+
+        Change(page, "#widget-base", "http://clinic.example");
+        Click(page, "#widget-register");
+        page.WaitForAssertion(() => Assert.Contains("HTTPS", page.Find("#widget-status").TextContent), TimeSpan.FromSeconds(10));
+        lock (portal.Lock) Assert.Empty(portal.Table("PLACEMENT"));
+
+        Change(page, "#widget-base", "https://clinic.example/");
+        Click(page, "#widget-register");
+        page.WaitForAssertion(() => Assert.Contains("доступна в карточках", page.Find("#widget-status").TextContent), TimeSpan.FromSeconds(10));
+        lock (portal.Lock)
+            Assert.Equal(new[] { "CRM_CONTACT_DETAIL_TAB", "CRM_DEAL_DETAIL_TAB" },
+                portal.Table("PLACEMENT").Values.Where(p => (string?)p["handler"] == "https://clinic.example/b24/widget").Select(p => (string)p["placement"]!).OrderBy(p => p));
+        Assert.NotNull((await Settings.GetIntegrationAsync()).Widget?.RegisteredAt);
+        Assert.NotEqual("нет", page.Find("#widget-registered").TextContent);
+
+        Click(page, "#widget-unregister");
+        page.WaitForAssertion(() => Assert.Equal("нет", page.Find("#widget-registered").TextContent), TimeSpan.FromSeconds(10));
+        lock (portal.Lock) Assert.Empty(portal.Table("PLACEMENT"));
     }
 }
