@@ -8,6 +8,8 @@ using PriteNix.amocrm.Services;
 using PriteNix.ident;
 
 var builder = WebApplication.CreateBuilder(args);
+// Файлы Blazor (_framework/…) отдаются и при запуске из сборки, без публикации.
+builder.WebHost.UseStaticWebAssets();
 GlobalConfig.configuration = builder.Configuration;
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();

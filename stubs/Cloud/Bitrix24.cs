@@ -137,7 +137,7 @@ public static partial class Bitrix24
                 if (!p.Users.Any(u => (string?)u["ID"] == user.ToString())) return Results.NotFound();
                 var authId = Guid.NewGuid().ToString("N");
                 p.AuthIds[authId] = user;
-                return Results.Json(new { AUTH_ID = authId, DOMAIN = $"{app.Urls.FirstOrDefault()}/b24/{portal}" });
+                return Results.Json(new JsonObject { ["AUTH_ID"] = authId, ["DOMAIN"] = $"{app.Urls.FirstOrDefault()}/b24/{portal}" });
             }
         });
 
