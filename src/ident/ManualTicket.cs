@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using PriteNix.ident.Models;
 using System.Data;
+using System.Data.SqlTypes;
 using System.Globalization;
 using System.Text;
 
@@ -23,8 +24,6 @@ namespace PriteNix.ident
             "LEFT JOIN CommunicationTopics ct ON ct.ID = t.ID_CommunicationTopics " +
             "LEFT JOIN CommunicationContactGroups cg ON cg.ID = t.ID_CommunicationContactGroups ";
 
-        private static readonly DateTime SqlDateTimeMin = new DateTime(1753, 1, 1);
-
         private readonly Database _db;
         private readonly Logger _log;
 
@@ -46,7 +45,7 @@ namespace PriteNix.ident
             var qparams = new List<SqlParameter>();
             var where = new StringBuilder(" WHERE t.ID_CommunicationContactGroups IN (" +
                 string.Join(",", groups.Select(i => i.ToString(CultureInfo.InvariantCulture))) + ")");
-            if (from.HasValue && from.Value > SqlDateTimeMin) { where.Append(" AND t.DateTimeAdded >= @from"); qparams.Add(new SqlParameter("@from", from.Value)); }
+            if (from.HasValue && from.Value > SqlDateTime.MinValue.Value) { where.Append(" AND t.DateTimeAdded >= @from"); qparams.Add(new SqlParameter("@from", from.Value)); }
             if (FilialID > 0) { where.Append(" AND t.ID_OwnCompanies = @filialId"); qparams.Add(new SqlParameter("@filialId", FilialID)); }
 
             try

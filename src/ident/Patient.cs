@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using PriteNix.ident.Models;
 using System.Data;
+using System.Data.SqlTypes;
 using System.Globalization;
 using System.Text;
 
@@ -43,7 +44,7 @@ namespace PriteNix.ident
         {
             var qparams = new List<SqlParameter>();
             var whereBuilder = new StringBuilder();
-            if (from.HasValue && from.Value > SqlDateTimeMin) { whereBuilder.Append(" AND pt.DateTimeChanged >= @from "); qparams.Add(new SqlParameter("@from", from.Value)); }
+            if (from.HasValue && from.Value > SqlDateTime.MinValue.Value) { whereBuilder.Append(" AND pt.DateTimeChanged >= @from "); qparams.Add(new SqlParameter("@from", from.Value)); }
             if (FilialID > 0) { whereBuilder.Append(" AND pt.ID_OwnCompanies = @filialId "); qparams.Add(new SqlParameter("@filialId", FilialID)); }
             if (id > 0) { whereBuilder.Append(" AND p.ID = @patientId "); qparams.Add(new SqlParameter("@patientId", id)); }
             var whereSql = whereBuilder.Length > 0 ? " WHERE " + whereBuilder.ToString().Substring(5) : string.Empty;
@@ -163,7 +164,7 @@ namespace PriteNix.ident
             var patient = GetById(patientId);
             if (patient.Id <= 0) return new PatientCardProfileRecord();
 
-            var dt = _db.Query("SELECT Profession, JobPlace, Inn, Snils FROM Patients WHERE ID_Persons = @patientId",
+            var dt = _db.Query("SELECT Profession, JobPlace FROM Patients WHERE ID_Persons = @patientId",
                 new SqlParameter("@patientId", patientId));
             var extra = dt.Rows[0];
             var stats = GetContactStats(patientId);
@@ -188,16 +189,14 @@ namespace PriteNix.ident
                 JobPlace = extra.Field<string?>("JobPlace") ?? string.Empty,
                 Payments = stats.PaymentsTotal,
                 Balance = stats.Balance,
-                INN = extra.Field<string?>("Inn") ?? string.Empty,
-                SNILS = extra.Field<string?>("Snils") ?? string.Empty,
+                INN = stats.Inn,
+                SNILS = stats.Snils,
                 InfoSource = patient.InfoSource,
                 Comment = patient.Comment,
                 AdditionalComment = patient.AdditionalComment,
                 SupervisorName = patient.SupervisorName,
             };
         }
-
-        private static readonly DateTime SqlDateTimeMin = new DateTime(1753, 1, 1);
 
         private static int Age(DateTime born, DateTime today)
         {

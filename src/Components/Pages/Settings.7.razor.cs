@@ -75,7 +75,7 @@ public partial class Settings : ComponentBase
             UserTypeId = def.UserTypeId,
             Multiple = def.Multiple,
             ExpectedCode = DealFieldCatalog.BuildFieldName(prefix, def),
-            SelectedCode = dealFieldSelections.TryGetValue(def.Key, out var code) && !string.IsNullOrWhiteSpace(code) ? code : ContactFieldCatalog.AutoMarker,
+            SelectedCode = dealFieldSelections.TryGetValue(def.Key, out var code) && !string.IsNullOrWhiteSpace(code) ? code : DealFieldCatalog.AutoMarker,
         }).ToList();
     }
 
@@ -156,7 +156,7 @@ public partial class Settings : ComponentBase
 
     private void OnDealFieldSelectionChanged(DealFieldRow row, ChangeEventArgs e)
     {
-        row.SelectedCode = e.Value?.ToString() ?? ContactFieldCatalog.AutoMarker;
+        row.SelectedCode = e.Value?.ToString() ?? DealFieldCatalog.AutoMarker;
         dealFieldSelections[row.Key] = row.SelectedCode;
     }
 

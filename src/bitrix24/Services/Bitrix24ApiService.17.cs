@@ -87,13 +87,12 @@ namespace PriteNix.bitrix24.Services
         public async Task EnsureTimelineBrandAsync(string accessToken)
         {
             var portal = await GetWebhookUrlAsync();
-            if (_brandChecked && _brandCheckedPerPortal.ContainsKey(portal)) return;
+            if (_brandCheckedPerPortal.ContainsKey(portal)) return;
 
-            var baseUrl = portal;
             async Task<HashSet<string>> CodesAsync(string method) =>
                 await ExecuteWithTokenRefreshAsync(async token =>
                 {
-                    var response = await _httpClient.PostAsJsonAsync($"{baseUrl}{method}?auth={token}", new { });
+                    var response = await _httpClient.PostAsJsonAsync($"{portal}{method}?auth={token}", new { });
                     var json = ParseResponse(await response.Content.ReadAsStringAsync(), method);
                     return (json["result"] as JArray ?? new JArray())
                         .Select(item => item["code"]?.ToString() ?? string.Empty)

@@ -381,9 +381,8 @@ namespace PriteNix.bitrix24.Services
                         // settings.
                         integration.AccessToken = newAccessToken;
                         integration.PortalDomain = portalDomain;
-                        // The new token's expiry was stored by GetValidAccessTokenAsync.
+                        // GetValidAccessTokenAsync has stored the token with its expiry; the copy takes that expiry.
                         integration.AccessTokenExpiresAt = (await settingsService.GetIntegrationAsync()).AccessTokenExpiresAt;
-                        await settingsService.SaveAccessTokenAsync(newAccessToken, integration.AccessTokenExpiresAt, portalDomain);
                         _logger.DoLog("Bitrix24: AccessToken получен (portal: " + portalDomain + ")", Logger.Types.INFO);
                         return true;
                     }
