@@ -304,25 +304,32 @@ public static partial class Bitrix24
         foreach (var (key, value) in fields)
         {
             string name = key.ToUpperInvariant().StartsWith("UF_") || key == key.ToUpperInvariant() ? key.ToUpperInvariant() : key;
-            if (MultiFields.Contains(name) && value is JsonArray items)
-            {
-                var current = entity[name] as JsonArray ?? new JsonArray();
-                foreach (var item in items.OfType<JsonObject>())
-                {
-                    var existing = item["ID"] != null ? current.OfType<JsonObject>().FirstOrDefault(c => (string?)c["ID"] == item["ID"]!.ToString()) : null;
-                    if (existing != null && (string?)item["DELETE"] == "Y") current.Remove(existing);
-                    else if (existing != null) foreach (var (k, v) in item) existing[k] = v?.DeepClone();
-                    else
-                    {
-                        var added = item.DeepClone().AsObject();
-                        added["ID"] = (p != null ? p.NextId++ : current.Count + 1).ToString();
-                        current.Add(added);
-                    }
-                }
-                entity[name] = current;
-            }
+            if (MultiFields.Contains(name) && value is JsonArray)
+                entity[name] = MergeById(entity[name], value, "DELETE", (added, current) => added["ID"] = (p != null ? p.NextId++ : current.Count + 1).ToString());
             else entity[name] = value?.DeepClone();
         }
+    }
+
+    /// <summary>
+    /// Changes a list of values by ID: an item with a known ID changes that value, or removes it
+    /// when deleteKey is "Y"; any other item is added, after onAdd gives it its ID.
+    /// </summary>
+    private static JsonArray MergeById(JsonNode? list, JsonNode? items, string deleteKey, Action<JsonObject, JsonArray> onAdd)
+    {
+        var current = list as JsonArray ?? new JsonArray();
+        foreach (var item in Arr(items).OfType<JsonObject>())
+        {
+            var existing = item["ID"] != null ? current.OfType<JsonObject>().FirstOrDefault(c => (string?)c["ID"] == item["ID"]!.ToString()) : null;
+            if (existing != null && (string?)item[deleteKey] == "Y") current.Remove(existing);
+            else if (existing != null) foreach (var (k, v) in item) existing[k] = v?.DeepClone();
+            else
+            {
+                var added = item.DeepClone().AsObject();
+                onAdd(added, current);
+                current.Add(added);
+            }
+        }
+        return current;
     }
 
     /// <summary>The rows that pass a Bitrix24 filter, in the requested order.</summary>
@@ -456,22 +463,12 @@ public static partial class Bitrix24
         foreach (var (key, value) in input)
         {
             if (key.ToUpperInvariant() != "LIST") { field[key.ToUpperInvariant()] = value?.DeepClone(); continue; }
-            var current = field["LIST"] as JsonArray ?? new JsonArray();
-            foreach (var item in Arr(value).OfType<JsonObject>())
+            field["LIST"] = MergeById(field["LIST"], value, "DEL", (added, current) =>
             {
-                var existing = item["ID"] != null ? current.OfType<JsonObject>().FirstOrDefault(c => (string?)c["ID"] == item["ID"]!.ToString()) : null;
-                if (existing != null && (string?)item["DEL"] == "Y") current.Remove(existing);
-                else if (existing != null) foreach (var (k, v) in item) existing[k] = v?.DeepClone();
-                else
-                {
-                    var added = item.DeepClone().AsObject();
-                    added["ID"] = (p.NextId++).ToString();
-                    added["SORT"] ??= ((current.Count + 1) * 10).ToString();
-                    added["DEF"] ??= "N";
-                    current.Add(added);
-                }
-            }
-            field["LIST"] = current;
+                added["ID"] = (p.NextId++).ToString();
+                added["SORT"] ??= ((current.Count + 1) * 10).ToString();
+                added["DEF"] ??= "N";
+            });
         }
     }
 

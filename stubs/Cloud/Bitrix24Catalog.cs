@@ -27,6 +27,7 @@ public static partial class Bitrix24
         if (CatalogKinds.TryGetValue(kind, out var k))
         {
             var table = p.Table(k.Table);
+            JsonObject Find() => table.TryGetValue(Int(args["id"]), out var found) ? found : throw new B24Error("ERROR_NOT_FOUND", $"Entity with id {Int(args["id"])} does not exist");
             switch (action)
             {
                 case "add":
@@ -40,17 +41,12 @@ public static partial class Bitrix24
                 }
                 case "update":
                 {
-                    int id = Int(args["id"]);
-                    if (!table.TryGetValue(id, out var item)) throw new B24Error("ERROR_NOT_FOUND", $"Entity with id {id} does not exist");
+                    var item = Find();
                     foreach (var (key, value) in Obj(args["fields"])) item[key] = value?.DeepClone();
                     return (new JsonObject { [k.One] = item.DeepClone() }, null, null);
                 }
                 case "get":
-                {
-                    int id = Int(args["id"]);
-                    if (!table.TryGetValue(id, out var item)) throw new B24Error("ERROR_NOT_FOUND", $"Entity with id {id} does not exist");
-                    return (new JsonObject { [k.One] = item.DeepClone() }, null, null);
-                }
+                    return (new JsonObject { [k.One] = Find().DeepClone() }, null, null);
                 case "delete":
                     return (table.Remove(Int(args["id"])), null, null);
                 case "list":
@@ -149,7 +145,7 @@ public static partial class Bitrix24
         foreach (var condition in Arr(filter).OfType<JsonArray>())
         {
             string op = (string?)condition[1] ?? "=";
-            result[(op == "=" ? "=" : op) + (string?)condition[0]] = condition[2]?.DeepClone();
+            result[op + (string?)condition[0]] = condition[2]?.DeepClone();
         }
         return result;
     }
