@@ -14,5 +14,7 @@ internal static class FreshSettings
     {
         foreach (var file in new[] { "oigw.enc", "internal.db" })
             File.Delete(Path.Combine(AppContext.BaseDirectory, file));
+        // The pages wait on the stand-ins over HTTP; a loaded CI machine needs more than bUnit's one second.
+        Bunit.BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
     }
 }

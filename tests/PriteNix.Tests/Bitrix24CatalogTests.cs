@@ -72,14 +72,14 @@ public class Bitrix24CatalogTests : Bitrix24TestBase
         var page = ctx.Render<PriteNix.Components.Pages.CatalogSync>();
         page.WaitForState(() => page.RenderCount > 1);
 
-        Act(() => page.Find("input[type=checkbox]").Change(true));
+        Act(page, () => page.Find("input[type=checkbox]").Change(true));
         page.WaitForAssertion(() => Assert.Contains("Товарный каталог CRM", page.Markup));
-        Act(() => page.Find("#catalogIblock").Change(Bitrix24.CatalogIblockId.ToString()));
+        Act(page, () => page.Find("#catalogIblock").Change(Bitrix24.CatalogIblockId.ToString()));
         page.WaitForAssertion(() => Assert.Contains("Услуги клиники", page.Markup));
-        Act(() => page.Find("#catalogSection").Change(sectionId.ToString()));
+        Act(page, () => page.Find("#catalogSection").Change(sectionId.ToString()));
         page.WaitForAssertion(() => Assert.Contains("Код услуги", page.Markup));
-        Act(() => page.Find("#catalogServiceCodeField").Change($"property{propertyId}"));
-        Act(() => page.FindAll("button").First(b => b.TextContent.Contains("Сохранить")).Click());
+        Act(page, () => page.Find("#catalogServiceCodeField").Change($"property{propertyId}"));
+        Act(page, () => page.FindAll("button").First(b => b.TextContent.Contains("Сохранить")).Click());
 
         page.WaitForAssertion(() => Assert.Contains("Настройки сохранены успешно", page.Markup));
         var saved = await Settings.GetIntegrationAsync();

@@ -58,14 +58,14 @@ public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
     }
 
     /// <summary>
-    /// A user's action on the page; the page may still be re-rendering after an earlier step, so
-    /// the element is found afresh until its handler is the current one.
+    /// A user's action on the page: the element is found and its event raised on the page's
+    /// dispatcher, so no re-render comes between; found afresh until it is there.
     /// </summary>
-    protected static void Act(Action action)
+    protected static void Act<TComponent>(IRenderedComponent<TComponent> page, Action action) where TComponent : Microsoft.AspNetCore.Components.IComponent
     {
         for (int attempt = 1; ; attempt++)
         {
-            try { action(); return; }
+            try { page.InvokeAsync(action).GetAwaiter().GetResult(); return; }
             catch (Exception e) when (e is Bunit.Rendering.UnknownEventHandlerIdException or ElementNotFoundException or InvalidOperationException && attempt < 50) { Thread.Sleep(100); }
         }
     }

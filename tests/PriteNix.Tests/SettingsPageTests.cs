@@ -40,11 +40,11 @@ public class SettingsPageTests : Bitrix24TestBase
     }
 
     private static void Tab(IRenderedComponent<Settings> page, string title) =>
-        Act(() => page.FindAll("nav button").First(b => b.TextContent == title).Click());
+        Act(page, () => page.FindAll("nav button").First(b => b.TextContent == title).Click());
 
-    private static void Click(IRenderedComponent<Settings> page, string selector) => Act(() => page.Find(selector).Click());
+    private static void Click(IRenderedComponent<Settings> page, string selector) => Act(page, () => page.Find(selector).Click());
 
-    private static void Change(IRenderedComponent<Settings> page, string selector, object value) => Act(() => page.Find(selector).Change(value));
+    private static void Change(IRenderedComponent<Settings> page, string selector, object value) => Act(page, () => page.Find(selector).Change(value));
 
     [Fact]
     public async Task The_sql_block_tests_the_ident_server_reports_a_wrong_password_and_saves_the_connection_string()
@@ -159,7 +159,7 @@ public class SettingsPageTests : Bitrix24TestBase
             Change(page, "#plan-pipeline", "1");
             page.WaitForAssertion(() => Assert.Contains("Переговоры", page.Find("#plan-statuses").TextContent), TimeSpan.FromSeconds(10));
             Change(page, "#plan-statuses", new[] { "12" });
-            Act(() => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
+            Act(page, () => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
             page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Markup), TimeSpan.FromSeconds(10));
         }
 
@@ -256,7 +256,7 @@ public class SettingsPageTests : Bitrix24TestBase
             Tab(page, "Сотрудники");
             Click(page, "#staff-load");
             page.WaitForAssertion(() => Assert.Contains("Загружено пользователей портала", page.Find("#staff-status").TextContent), TimeSpan.FromSeconds(10));
-            Act(() => page.Find("#staff-mapping tr[data-staff='1'] button").Click());
+            Act(page, () => page.Find("#staff-mapping tr[data-staff='1'] button").Click());
             page.WaitForAssertion(() => Assert.Contains("Сохранено по подсказке", page.Find("#staff-status").TextContent), TimeSpan.FromSeconds(10));
         }
 
@@ -265,7 +265,7 @@ public class SettingsPageTests : Bitrix24TestBase
             var page = Render(ctx, scope);
             Tab(page, "Сотрудники");
             page.WaitForAssertion(() => Assert.Equal("2", page.Find("#staff-mapping tr[data-staff='1'] select").GetAttribute("value")), TimeSpan.FromSeconds(10));
-            Act(() => page.FindAll("#staff-mapping tr[data-staff='1'] button").First(b => b.TextContent == "Снять").Click());
+            Act(page, () => page.FindAll("#staff-mapping tr[data-staff='1'] button").First(b => b.TextContent == "Снять").Click());
             page.WaitForAssertion(() => Assert.Contains("Сопоставление снято", page.Find("#staff-status").TextContent), TimeSpan.FromSeconds(10));
         }
         Assert.DoesNotContain(await scope.ServiceProvider.GetRequiredService<StaffUserMapService>().BuildRowsAsync(), r => r.StaffId == 1 && r.UserId > 0);
@@ -279,10 +279,10 @@ public class SettingsPageTests : Bitrix24TestBase
         using var ctx = new BunitContext();
         var page = await OpenConnectedAsync(ctx, scope, "ticketpage");
         Tab(page, "Обращения");
-        Act(() => page.FindAll("#tab-tickets label").First(l => l.TextContent.Contains("Прочие")).QuerySelector("input")!.Change(true));
-        Act(() => page.FindAll("button").First(b => b.TextContent == "Создать поля лида").Click());
+        Act(page, () => page.FindAll("#tab-tickets label").First(l => l.TextContent.Contains("Прочие")).QuerySelector("input")!.Change(true));
+        Act(page, () => page.FindAll("button").First(b => b.TextContent == "Создать поля лида").Click());
         page.WaitForAssertion(() => Assert.Contains("есть на портале", page.Markup), TimeSpan.FromSeconds(10));
-        Act(() => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
+        Act(page, () => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
         page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Markup), TimeSpan.FromSeconds(10));
 
         Assert.Equal(new[] { 2 }, (await Settings.GetIntegrationAsync()).TicketSelectedGroupIds);
