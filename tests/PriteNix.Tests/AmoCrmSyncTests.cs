@@ -42,7 +42,7 @@ public class AmoCrmSyncTests : IClassFixture<StandIns>, IDisposable
         await settings.SaveTokenAsync(token);
         await settings.ResetSyncAsync();
         var mapping = App.GetRequiredService<AmoCrmMappingService>();
-        foreach (var id in new[] { 10, 11 }) await mapping.DeleteMappingAsync(id);
+        foreach (var id in new[] { 2, 10, 11, 20 }) await mapping.DeleteMappingAsync(id);
         await mapping.DeleteReceptionMappingAsync(100);
         return token.access_token;
     }
@@ -125,5 +125,32 @@ public class AmoCrmSyncTests : IClassFixture<StandIns>, IDisposable
             Assert.Equal((1, 142), ((int)receptionLead["pipeline_id"]!, (int)receptionLead["status_id"]!));
             Assert.Contains(Account.Notes, n => n.LeadId == (int)receptionLead["id"]! && n.Text.Contains("Имплант"));
         }
+    }
+
+    [Fact]
+    public async Task Patients_whose_ids_share_a_prefix_each_keep_their_own_plan_lead()
+    {
+        _db.Exec("""
+            INSERT INTO Persons (ID, Surname, Name) VALUES (20, 'Орлова', 'Анна'), (2, 'Лебедев', 'Артём');
+            INSERT INTO Patients (ID_Persons, DateTimeChanged) VALUES (20, '2026-01-01'), (2, '2026-01-02');
+            INSERT INTO ServiceItems (ID, Name) VALUES (1, 'Имплант');
+            INSERT INTO ServiceItemPrices (ID, ID_ServiceItems, Price) VALUES (1, 1, 45000);
+            INSERT INTO ServiceItemContents (ID, ID_ServiceItems, Code, ID_ServiceGroups) VALUES (1, 1, 'I01', 1);
+            INSERT INTO TreatmentPlans (ID, Name, DateTimeCreated, ID_Patients, DateTimeChanged) VALUES (1, 'План', '2026-02-01', 20, '2026-02-01'), (2, 'План', '2026-02-02', 2, '2026-02-02');
+            INSERT INTO TreatmentPlanElementRelations (ID, ID_TreatmentPlans, ID_ServicePrices, ID_ServiceCodes, DateTimeAdded) VALUES (1, 1, 1, 1, '2026-02-01'), (2, 2, 1, 1, '2026-02-02');
+            """);
+        string token = await ConnectAsync("prefix");
+        await Step(Sync, "SyncContacts");
+
+        var scope = App.CreateScope();
+        var database = scope.ServiceProvider.GetRequiredService<Database>();
+        var plans = new TreatementPlan(database, _db.Logger);
+        foreach (var patient in new[] { 20, 2, 20 })
+            await Step(Sync, "CreateOrUpdatePatientTreatmentPlanLead", scope.ServiceProvider.GetRequiredService<AmoCrmApiService>(), _sub, token,
+                plans.GetList(null, null).TreatementPlans.Where(p => p.PatientID == patient).ToList(), plans,
+                scope.ServiceProvider.GetRequiredService<AmoCrmMappingService>(), _db.Logger, 1, new List<int> { 11 }, "IDENT", database);
+
+        lock (Account.Lock)
+            Assert.Equal(new[] { "Лебедев Артём | IDENT-2", "Орлова Анна | IDENT-20" }, Account.Leads.Values.Select(l => (string)l["name"]!).OrderBy(n => n));
     }
 }

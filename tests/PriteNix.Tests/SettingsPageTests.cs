@@ -140,7 +140,7 @@ public class SettingsPageTests : Bitrix24TestBase
     }
 
     [Fact]
-    public async Task AmoCrm_pipelines_and_statuses_load_and_the_chosen_ones_are_saved_and_read_back()
+    public async Task AmoCrm_pipelines_stages_and_start_dates_are_saved_and_read_back()
     {
         var amo = App.GetRequiredService<AmoCrmSettingsService>();
         var cloud = new HttpClient { BaseAddress = new Uri(_standIns.CloudUrl) };
@@ -159,12 +159,21 @@ public class SettingsPageTests : Bitrix24TestBase
             Change(page, "#plan-pipeline", "1");
             page.WaitForAssertion(() => Assert.Contains("Переговоры", page.Find("#plan-statuses").TextContent), TimeSpan.FromSeconds(10));
             Change(page, "#plan-statuses", new[] { "12" });
+            Act(page, () => page.FindAll("input[type=date]")[0].Change("2026-01-15"));
+            Act(page, () => page.FindAll("input[type=date]")[1].Change("2026-02-20"));
+            Change(page, "#reception-pipeline", "1");
+            page.WaitForAssertion(() => Assert.Contains("Успешно реализовано", page.Find("tr[data-status='3']").TextContent), TimeSpan.FromSeconds(10));
+            foreach (var (status, stage) in new[] { (1, "11"), (2, "12"), (3, "142"), (4, "143") })
+                Change(page, $"tr[data-status='{status}'] select", stage);
             Act(page, () => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
             page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Markup), TimeSpan.FromSeconds(10));
         }
 
-        var (_, pipelineId, statusIds, _, exportPlans, _, _, _, _, _) = await amo.GetUserSettingsAsync();
+        var (_, pipelineId, statusIds, _, exportPlans, _, plansFrom, receptionsFrom, _, _) = await amo.GetUserSettingsAsync();
         Assert.Equal((1, "12", true), (pipelineId, string.Join(",", statusIds), exportPlans));
+        Assert.Equal((new DateTime(2026, 1, 15), new DateTime(2026, 2, 20)), (plansFrom, receptionsFrom));
+        var (receptionPipelineId, stages) = await amo.GetReceptionSettingsAsync();
+        Assert.Equal((1, "1:11,2:12,3:142,4:143"), (receptionPipelineId, string.Join(",", stages.OrderBy(x => x.Key).Select(x => $"{x.Key}:{x.Value}"))));
         using (var scope = App.CreateScope())
         using (var ctx = new BunitContext())
         {
@@ -172,6 +181,9 @@ public class SettingsPageTests : Bitrix24TestBase
             Tab(page, "Синхронизация");
             Assert.Equal("1", page.Find("#plan-pipeline").GetAttribute("value"));
             Assert.True(page.Find("#plan-statuses option[value='12']").HasAttribute("selected"));
+            Assert.Equal(new[] { "2026-01-15", "2026-02-20" }, page.FindAll("input[type=date]").Select(i => i.GetAttribute("value")));
+            Assert.Equal("1", page.Find("#reception-pipeline").GetAttribute("value"));
+            page.WaitForAssertion(() => Assert.Equal("142", page.Find("tr[data-status='3'] select").GetAttribute("value")), TimeSpan.FromSeconds(10));
         }
     }
 

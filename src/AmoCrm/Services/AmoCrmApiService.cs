@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PriteNix.amocrm.Dto;
@@ -71,7 +72,10 @@ namespace PriteNix.amocrm.Services
         new[] { new { note_type = "common", @params = new { text = note } } }, "Lead not found");
     }
 
-    /// <summary>Сделки воронки, найденные по тексту (название и поля).</summary>
+    /// <summary>
+    /// Сделки воронки, в названии которых есть query целиком: поиск amoCRM текстовый, поэтому
+    /// «IDENT-2» находит и «IDENT-20»; такие (query, за которым идёт цифра) отбрасываются.
+    /// </summary>
     public async Task<List<AmoLead>> SearchLeadsByNameAsync(string subdomain, string accessToken, string query, int pipelineId)
     {
       var leads = new List<AmoLead>();
@@ -91,7 +95,8 @@ namespace PriteNix.amocrm.Services
         }));
         if (json?["_links"]?["next"] == null) break;
       }
-      return leads;
+      var key = new Regex(Regex.Escape(query) + @"(?!\d)");
+      return leads.Where(l => key.IsMatch(l.Name)).ToList();
     }
 
     /// <summary>Пользовательские поля сущности (contacts, leads, …) со значениями списков.</summary>

@@ -124,6 +124,10 @@ namespace PriteNix.Components.Pages
                 TreatmentPlansSyncStart = treatSync;
                 ReceptionSyncStart = receptSync;
 
+                var (receptPipelineId, receptMapping) = await AmoSettingsService.GetReceptionSettingsAsync();
+                receptionPipelineId = receptPipelineId;
+                receptionStatusMapping = receptMapping.ToDictionary(x => x.Key, x => x.Value.ToString());
+
                 syncstate = await AmoSettingsService.GetSyncSettings();
             }
             else

@@ -129,8 +129,13 @@ namespace PriteNix.Components.Pages
                 await AdministrationService.SaveAdminCredentialsAsync(adminlogin, adminpassword);
 
                 if (selectedCrmType == CrmType.AmoCRM)
+                {
                     await AmoSettingsService.SaveUserSettingsAsync(minimalPrice, selectedPipelineId, selectedStatusIds.Select(x => int.Parse(x)).ToList(), tag,
-                        exportTreatmentPlans, exportReceptions, TreatmentPlansSyncStart, ReceptionSyncStart, adminlogin, adminpassword);
+                        exportTreatmentPlans, exportReceptions, ReceptionSyncStart, TreatmentPlansSyncStart, adminlogin, adminpassword);
+                    // "не выгружать" (0) and unset stages are left out of the stored mapping.
+                    await AmoSettingsService.SaveReceptionSettingsAsync(receptionPipelineId, receptionStatusMapping
+                        .Where(x => int.TryParse(x.Value, out var id) && id > 0).ToDictionary(x => x.Key, x => int.Parse(x.Value)));
+                }
                 else
                     await BitrixSettingsService.SaveUserSettingsAsync(new Bitrix24Integration
                     {
