@@ -44,6 +44,7 @@ public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
         await Settings.SaveUserFieldMappingAsync(new Dictionary<string, string>());
         await Settings.SaveDealUserFieldMappingAsync(new Dictionary<string, string>());
         await Settings.ResetSyncAsync();
+        await Settings.SaveLastPaidAmountSyncAsync(null);
         // A new portal has no catalog from us yet: the first catalog run exports everything.
         await Settings.SaveCatalogStructureVersionAsync(0);
     }

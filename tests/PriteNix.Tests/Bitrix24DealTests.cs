@@ -28,12 +28,12 @@ public class Bitrix24DealTests : Bitrix24TestBase
         INSERT INTO OrderServiceRelation (ID, ID_Orders, ID_ServicePrices, ID_ServiceCodes, CountService) VALUES (1, 1, 1, 1, 1);
         """;
 
-    /// <summary>Connects, syncs contacts and points receptions at a pipeline of the portal.</summary>
-    private async Task<int> PrepareAsync(string portalName, PrimaryReceptionMode mode = PrimaryReceptionMode.DealOnly)
+    /// <summary>Connects, syncs contacts and points receptions at a new pipeline of the portal, or at the general one (0).</summary>
+    private async Task PrepareAsync(string portalName, PrimaryReceptionMode mode = PrimaryReceptionMode.DealOnly, bool generalPipeline = false)
     {
         _db.Exec(Clinic);
         var portal = Portal(portalName);
-        int category = portal.AddCategory("Приёмы", ("NEW", "Записан"), ("WON", "Приём проведён"), ("LOSE", "Не пришёл"));
+        int category = generalPipeline ? 0 : portal.AddCategory("Приёмы", ("NEW", "Записан"), ("WON", "Приём проведён"), ("LOSE", "Не пришёл"));
         await ConnectAsync(portalName);
         await SyncContactsAsync();
 
@@ -44,16 +44,17 @@ public class Bitrix24DealTests : Bitrix24TestBase
         integration.PrimaryReceptionMode = mode;
         integration.ReceptionStatusMapping = new Dictionary<int, string>
         {
-            [(int)ReceptionRecord.Statuses.NEW] = $"C{category}:NEW",
-            [(int)ReceptionRecord.Statuses.LOSE] = $"C{category}:LOSE",
-            [(int)ReceptionRecord.Statuses.WIN] = $"C{category}:WON",
+            [(int)ReceptionRecord.Statuses.NEW] = Stage(category, "NEW"),
+            [(int)ReceptionRecord.Statuses.LOSE] = Stage(category, "LOSE"),
+            [(int)ReceptionRecord.Statuses.WIN] = Stage(category, "WON"),
         };
         await Settings.SaveUserSettingsAsync(integration);
         using var scope = App.CreateScope();
         var (ready, details) = await Settings.EnsureDealFieldsAsync(scope.ServiceProvider.GetRequiredService<Bitrix24ApiService>(), false);
         Assert.True(ready, details);
-        return category;
     }
+
+    private static string Stage(int category, string stage) => category == 0 ? stage : $"C{category}:{stage}";
 
     // Receptions changed since the start of the year (the settings file is shared by every test,
     // so the saved last-sync mark can't be relied on).
@@ -61,9 +62,9 @@ public class Bitrix24DealTests : Bitrix24TestBase
         await Step<object?>(Sync, "SyncReceptions", await Settings.GetIntegrationAsync(), DateTime.Now, new DateTime(2026, 1, 1), CancellationToken.None, null);
 
     [Fact]
-    public async Task Receptions_become_deals_in_the_mapped_stage_and_move_when_the_status_changes()
+    public async Task Receptions_become_deals_in_the_mapped_stage_of_the_general_pipeline_and_move_when_the_status_changes()
     {
-        int category = await PrepareAsync("deals");
+        await PrepareAsync("deals", generalPipeline: true);
         var portal = Portal("deals");
 
         await SyncReceptionsAsync();
@@ -71,7 +72,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
         lock (portal.Lock)
         {
             var deal = Deal();
-            Assert.Equal((category.ToString(), $"C{category}:LOSE"), (deal["CATEGORY_ID"]?.ToString(), (string?)deal["STAGE_ID"]));
+            Assert.Equal(("0", "LOSE"), (deal["CATEGORY_ID"]?.ToString() ?? "0", (string?)deal["STAGE_ID"]));
             var contact = portal.Table("CONTACT").Values.Single(c => ((string?)c["ORIGIN_ID"])!.Contains("|IDENT-10|"));
             Assert.Equal(contact["ID"]!.ToString(), deal["CONTACT_ID"]?.ToString());
         }
@@ -81,7 +82,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
         lock (portal.Lock)
         {
             Assert.Single(portal.Table("DEAL"));
-            Assert.Equal($"C{category}:WON", (string?)Deal()["STAGE_ID"]);
+            Assert.Equal("WON", (string?)Deal()["STAGE_ID"]);
         }
     }
 
@@ -94,10 +95,11 @@ public class Bitrix24DealTests : Bitrix24TestBase
         await Settings.SaveCatalogSettingsAsync(true, Bitrix24.CatalogIblockId, 0, "");
         await Sync.SyncCatalogAsync(await Settings.GetIntegrationAsync());
         string paidField = (await Settings.GetIntegrationAsync()).DealUserFieldCodes!["PAID"];
-        await Settings.SaveLastPaidAmountSyncAsync(DateTime.Now);
 
+        // A new installation: no paid-amount mark yet; the pass's start comes before its steps.
+        DateTime firstRun = DateTime.Now;
         await SyncReceptionsAsync();
-        await Step<object?>(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None);
+        await Step<object?>(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), firstRun, CancellationToken.None);
         JsonObject Deal() => portal.Table("DEAL").Values.Single();
         lock (portal.Lock)
         {
@@ -107,7 +109,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
             Assert.Equal("1800", Deal()[paidField]!.ToString());
         }
 
-        _db.Exec($"INSERT INTO PaymentsIn (ID, ID_Orders, Payment, ID_Patients, DateTimePayment, DateTimeChanged) VALUES (2, 1, 1200, 10, '2026-03-03 11:00', '{DateTime.Now.AddMinutes(1):yyyy-MM-dd HH:mm:ss}')");
+        _db.Exec($"INSERT INTO PaymentsIn (ID, ID_Orders, Payment, ID_Patients, DateTimePayment, DateTimeChanged) VALUES (2, 1, 1200, 10, '2026-03-03 11:00', '{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}')");
         await Step<object?>(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None);
         lock (portal.Lock) Assert.Equal("3000", Deal()[paidField]!.ToString());
     }

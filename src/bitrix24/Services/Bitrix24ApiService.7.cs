@@ -162,9 +162,8 @@ namespace PriteNix.bitrix24.Services
 
                 var first = (json["result"] as JArray)?.FirstOrDefault() as JObject;
                 var category = first?["CATEGORY_ID"]?.ToObject<int>() ?? 0;
-                // Category 0 or a missing deal both return null, so a deal in category 0 gets no
-                // info.
-                if (category <= 0)
+                // Only a missing deal returns null: category 0 is the general pipeline.
+                if (first?["ID"] == null)
                     return ((int DealId, int CategoryId)?)null;
 
                 return ((int DealId, int CategoryId)?)(first!["ID"]!.ToObject<int>(), category);
@@ -202,8 +201,8 @@ namespace PriteNix.bitrix24.Services
 
                 var dealId = first["ID"]!.ToObject<int>();
                 var categoryId = first["CATEGORY_ID"]?.ToObject<int>() ?? 0;
-                // A deal in category 0 is reported as not found, the same as a missing deal.
-                if (dealId <= 0 || categoryId <= 0)
+                // Category 0 is the general pipeline, so only a missing deal is reported as not found.
+                if (dealId <= 0)
                     return ((int DealId, int CategoryId)?)null;
 
                 return ((int DealId, int CategoryId)?)(dealId, categoryId);

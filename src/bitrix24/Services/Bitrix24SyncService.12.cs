@@ -605,11 +605,12 @@ namespace PriteNix.bitrix24.Services
                     patientIds.Add(patientId.Value);
                 }
             }
-            // With no changed payments the method returns without saving the mark, and the next
-            // run queries from the same point.
+            // With no changed payments the mark is saved as at the end, so a new installation
+            // (no mark, queried from now) gets one and the next run starts from it.
             if (patientIds.Count == 0)
             {
                 _logger.DoLog("Инкрементная синхронизация оплат: изменений нет.", Logger.Types.INFO);
+                await settingsService.SaveLastPaidAmountSyncAsync(startTime);
                 return;
             }
 
@@ -674,7 +675,7 @@ namespace PriteNix.bitrix24.Services
 
             // The mark saved is the run's start time, not its end, so payments changed while this
             // run was going are selected again next time. It is saved only when the loop finishes
-            // without an exception; the early returns above leave the old mark in place.
+            // without an exception; the return for an empty token leaves the old mark in place.
             await settingsService.SaveLastPaidAmountSyncAsync(startTime);
             _logger.DoLog(
                 $"Инкрементная синхронизация оплат: обновлено {updated} сделок, пропущено {skipped} (уже синхронизированы в этом синке), пациентов {patientIds.Count}.",
