@@ -153,10 +153,12 @@ public class Bitrix24ContactTests : Bitrix24TestBase
     }
 
     [Fact]
-    public async Task A_failed_contact_is_sent_again_from_the_conflicts_page_and_its_conflict_resolved()
+    public async Task A_failed_contact_is_sent_again_from_the_conflicts_page_and_its_conflict_resolved_and_a_ticket_is_not_retried_as_a_reception()
     {
         await ConnectAsync("retry");
         var store = App.GetRequiredService<SyncConflictStore>();
+        // A ticket that failed as the ticket step records it.
+        await store.RecordAsync(SyncConflictStore.EntityLead, 2, "Ошибка выгрузки лида: тест");
 
         // The first attempt fails: the patient isn't in IDENT yet, and the failure is queued.
         Assert.NotNull(await Sync.RetryContactAsync(20));
@@ -169,6 +171,9 @@ public class Bitrix24ContactTests : Bitrix24TestBase
         ctx.Services.AddSingleton(Sync);
         ctx.Services.AddSingleton(store);
         var page = ctx.Render<PriteNix.Components.Pages.SyncConflicts>();
+        var ticket = page.FindAll("tr").Single(r => r.QuerySelectorAll("td").Skip(1).FirstOrDefault()?.TextContent == "2");
+        Assert.Equal("Обращение", ticket.QuerySelector("td .badge")!.TextContent);
+        Assert.DoesNotContain(ticket.QuerySelectorAll("button"), b => b.TextContent.Contains("Повторить"));
         var row = page.FindAll("tr").Single(r => r.QuerySelectorAll("td").Skip(1).FirstOrDefault()?.TextContent == "20");
         row.QuerySelectorAll("button").First(b => b.TextContent.Contains("Повторить")).Click();
 
