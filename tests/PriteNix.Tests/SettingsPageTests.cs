@@ -284,7 +284,7 @@ public class SettingsPageTests : Bitrix24TestBase
     }
 
     [Fact]
-    public async Task The_chosen_ticket_groups_are_saved_and_the_lead_fields_created_on_the_portal()
+    public async Task The_chosen_ticket_groups_and_start_date_are_saved_and_the_lead_fields_created_on_the_portal()
     {
         _db.Exec("INSERT INTO CommunicationContactGroups (ID, Name) VALUES (1, 'Новые'), (2, 'Прочие')");
         using var scope = App.CreateScope();
@@ -292,12 +292,18 @@ public class SettingsPageTests : Bitrix24TestBase
         var page = await OpenConnectedAsync(ctx, scope, "ticketpage");
         Tab(page, "Обращения");
         Act(page, () => page.FindAll("#tab-tickets label").First(l => l.TextContent.Contains("Прочие")).QuerySelector("input")!.Change(true));
+        Change(page, "#tab-tickets input[type=date]", "2026-04-01");
         Act(page, () => page.FindAll("button").First(b => b.TextContent == "Создать поля лида").Click());
         page.WaitForAssertion(() => Assert.Contains("есть на портале", page.Markup), TimeSpan.FromSeconds(10));
         Act(page, () => page.FindAll("button").First(b => b.TextContent == "Сохранить").Click());
         page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Markup), TimeSpan.FromSeconds(10));
 
         Assert.Equal(new[] { 2 }, (await Settings.GetIntegrationAsync()).TicketSelectedGroupIds);
+        Assert.Equal(new DateTime(2026, 4, 1), (await Settings.GetIntegrationAsync()).LeadStartSync);
+        using var reloaded = new BunitContext();
+        var again = Render(reloaded, scope);
+        Tab(again, "Обращения");
+        again.WaitForAssertion(() => Assert.Equal("2026-04-01", again.Find("#tab-tickets input[type=date]").GetAttribute("value")), TimeSpan.FromSeconds(10));
         var portal = Portal("ticketpage");
         lock (portal.Lock) Assert.NotEmpty(portal.UserFields["LEAD"]);
     }

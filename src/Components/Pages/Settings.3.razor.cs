@@ -188,6 +188,7 @@ namespace PriteNix.Components.Pages
                         LeadSourceId = leadSourceId,
                         ReceptionLeadSourceId = receptionLeadSourceId,
                         TicketSelectedGroupIds = ticketSelectedGroupIds,
+                        LeadStartSync = LeadSyncStart,
                         LeadAssignedUserId = leadAssignedUserId,
                         ReUploadReceptions = reUploadReceptions,
                         ReUploadReceptionsFrom = ReUploadReceptionsFrom
@@ -301,6 +302,7 @@ namespace PriteNix.Components.Pages
                     LeadStatusId = leadStatusId,
                     LeadSourceId = leadSourceId,
                     TicketSelectedGroupIds = ticketSelectedGroupIds,
+                    LeadStartSync = LeadSyncStart,
                     LeadAssignedUserId = leadAssignedUserId
                 });
                 sqlSaveStatus = "✅ Сохранено";

@@ -195,6 +195,7 @@ namespace PriteNix.bitrix24.Services
             settings.Bitrix.ExportManualTickets = model.ExportManualTickets;
             settings.Bitrix.LeadStatusId = model.LeadStatusId;
             settings.Bitrix.TicketSelectedGroupIds = model.TicketSelectedGroupIds;
+            settings.Bitrix.LeadStartSync = model.LeadStartSync;
             settings.Bitrix.LeadAssignedUserId = model.LeadAssignedUserId;
             settings.Bitrix.LeadSourceId = model.LeadSourceId;
             settings.Bitrix.ReceptionLeadSourceId = model.ReceptionLeadSourceId;
