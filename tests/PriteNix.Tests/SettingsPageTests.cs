@@ -309,7 +309,7 @@ public class SettingsPageTests : Bitrix24TestBase
     }
 
     [Fact]
-    public async Task The_card_tab_is_bound_to_the_https_handler_refused_for_http_and_unbound_again()
+    public async Task The_card_tab_is_bound_to_the_https_handler_again_on_a_second_registration_refused_for_http_and_unbound_again()
     {
         using var scope = App.CreateScope();
         using var ctx = new BunitContext();
@@ -322,9 +322,14 @@ public class SettingsPageTests : Bitrix24TestBase
         page.WaitForAssertion(() => Assert.Contains("HTTPS", page.Find("#widget-status").TextContent), TimeSpan.FromSeconds(10));
         lock (portal.Lock) Assert.Empty(portal.Table("PLACEMENT"));
 
+        // The deal tab first; then the contact tab too, which registers the deal tab again.
         Change(page, "#widget-base", "https://clinic.example/");
+        Act(page, () => page.FindAll("#tab-widget input[type=checkbox]")[1].Change(false));
         Click(page, "#widget-register");
-        page.WaitForAssertion(() => Assert.Contains("доступна в карточках", page.Find("#widget-status").TextContent), TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(() => Assert.Contains("доступна в карточках сделках", page.Find("#widget-status").TextContent), TimeSpan.FromSeconds(10));
+        Act(page, () => page.FindAll("#tab-widget input[type=checkbox]")[1].Change(true));
+        Click(page, "#widget-register");
+        page.WaitForAssertion(() => Assert.Contains("доступна в карточках сделках и контактах", page.Find("#widget-status").TextContent), TimeSpan.FromSeconds(10));
         lock (portal.Lock)
             Assert.Equal(new[] { "CRM_CONTACT_DETAIL_TAB", "CRM_DEAL_DETAIL_TAB" },
                 portal.Table("PLACEMENT").Values.Where(p => (string?)p["handler"] == "https://clinic.example/b24/widget").Select(p => (string)p["placement"]!).OrderBy(p => p));

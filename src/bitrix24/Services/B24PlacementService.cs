@@ -66,9 +66,11 @@ public class B24PlacementService
         string tabTitle = string.IsNullOrWhiteSpace(title) ? "Пациент IDENT" : title.Trim();
 
         // Every call binds or unbinds each placement, so the portal ends up matching the two
-        // flags. An unchecked tab is removed.
+        // flags. An unchecked tab is removed; a checked one is unbound first, since the portal
+        // refuses to bind a placement to a handler it is already bound to.
         if (dealTab)
         {
+            await _api.UnbindPlacementAsync(integration.AccessToken, B24PatientCardService.PlacementDealTab);
             await _api.BindPlacementAsync(integration.AccessToken, B24PatientCardService.PlacementDealTab, handlerUrl, tabTitle);
         }
         else
@@ -78,6 +80,7 @@ public class B24PlacementService
 
         if (contactTab)
         {
+            await _api.UnbindPlacementAsync(integration.AccessToken, B24PatientCardService.PlacementContactTab);
             await _api.BindPlacementAsync(integration.AccessToken, B24PatientCardService.PlacementContactTab, handlerUrl, tabTitle);
         }
         else
