@@ -14,7 +14,9 @@ GlobalConfig.configuration = builder.Configuration;
 
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 // [ValidateAntiForgeryToken] у AuthController работает только с фильтрами представлений.
-builder.Services.AddControllersWithViews();
+// Отсутствующий параметр (например, ticket) приходит как null в действие, которое отвечает само,
+// а не как 400 от [ApiController] при <Nullable>enable</Nullable>.
+builder.Services.AddControllersWithViews(o => o.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(o => o.LoginPath = "/login");
 builder.Services.AddAuthorization();

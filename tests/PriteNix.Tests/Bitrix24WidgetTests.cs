@@ -90,7 +90,7 @@ public class Bitrix24WidgetTests : Bitrix24TestBase
     }
 
     [Fact]
-    public async Task Foreign_origins_bad_auth_ids_and_foreign_or_unknown_tickets_are_refused()
+    public async Task Foreign_origins_bad_auth_ids_and_foreign_unknown_or_missing_tickets_are_refused()
     {
         var (contactId, _) = await PrepareAsync("refuse");
         var client = Client("Portal/1.0");
@@ -102,6 +102,9 @@ public class Bitrix24WidgetTests : Bitrix24TestBase
         Assert.Contains("AUTH_ID не прошёл проверку", await badAuth.Content.ReadAsStringAsync());
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/b24/card?ticket=unknown")).StatusCode);
+        var missing = await client.GetAsync("/api/b24/card");
+        Assert.Equal(HttpStatusCode.Unauthorized, missing.StatusCode);
+        Assert.Contains("Тикет недействителен или истёк", await missing.Content.ReadAsStringAsync());
 
         var tab = await OpenTabAsync(client, _standIns.CloudUrl, "CRM_CONTACT_DETAIL_TAB", contactId, PortalUrl("refuse"), authId);
         string ticket = tab.Headers.Location!.OriginalString.Split("ticket=")[1];

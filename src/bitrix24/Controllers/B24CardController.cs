@@ -166,7 +166,7 @@ namespace PriteNix.bitrix24.Controllers
             if (entity == B24PatientCardService.CardEntity.Unknown)
             {
                 return Content(RenderMessage("Вкладка не поддерживается",
-                    $"Обработчик вызван с PLACEMENT={placement}. Ожидается CRM_CONTACT_DETAIL_TAB или CRM_DEAL_DETAIL_TAB."));
+                    $"Обработчик вызван с PLACEMENT={placement}. Ожидается CRM_CONTACT_DETAIL_TAB или CRM_DEAL_DETAIL_TAB."), "text/html; charset=utf-8");
             }
 
             // TryParse fails on non-numeric or out-of-range text, and zero or negative IDs are
@@ -174,7 +174,7 @@ namespace PriteNix.bitrix24.Controllers
             if (!int.TryParse(ParsePlacementId(optionsRaw), out var entityId) || entityId <= 0)
             {
                 return Content(RenderMessage("Не удалось определить элемент CRM",
-                    "В запросе нет PLACEMENT_OPTIONS.ID. Обновите вкладку или обратитесь в поддержку."));
+                    "В запросе нет PLACEMENT_OPTIONS.ID. Обновите вкладку или обратитесь в поддержку."), "text/html; charset=utf-8");
             }
 
             // Проверка AUTH_ID в портале обязательна для показа данных пациента.
