@@ -43,8 +43,7 @@ namespace PriteNix.ident
             if (groups.Count == 0) return new ManualTicketList(0, Enumerable.Empty<ManualTicketRecord>());
 
             var qparams = new List<SqlParameter>();
-            var where = new StringBuilder(" WHERE t.ID_CommunicationContactGroups IN (" +
-                string.Join(",", groups.Select(i => i.ToString(CultureInfo.InvariantCulture))) + ")");
+            var where = new StringBuilder(" WHERE t.ID_CommunicationContactGroups IN (" + InList("group", groups, qparams) + ")");
             if (from.HasValue && from.Value > SqlDateTime.MinValue.Value) { where.Append(" AND t.DateTimeAdded >= @from"); qparams.Add(new SqlParameter("@from", from.Value)); }
             if (FilialID > 0) { where.Append(" AND t.ID_OwnCompanies = @filialId"); qparams.Add(new SqlParameter("@filialId", FilialID)); }
 
@@ -52,7 +51,11 @@ namespace PriteNix.ident
             {
                 var total = _db.GetCount("SELECT COUNT(*) FROM ManualTickets t" + where, qparams.ToArray());
                 var sql = TicketSelect + where + " ORDER BY t.ID ASC";
-                if (limit > 0) sql += $" OFFSET {offset} ROWS FETCH NEXT {limit} ROWS ONLY";
+                if (limit > 0)
+                {
+                    sql += " OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY";
+                    qparams.AddRange(new[] { new SqlParameter("@offset", offset), new SqlParameter("@limit", limit) });
+                }
                 var dt = _db.Query(sql, qparams.ToArray());
 
                 var branches = new Branch(_db, _log).GetBranches().Branches.ToDictionary(b => b.ID, b => b.Name);
@@ -87,6 +90,14 @@ namespace PriteNix.ident
             }
         }
 
+        /// <summary>"@name0,@name1,…" для списка IN: каждое значение - свой параметр в parameters.</summary>
+        private static string InList(string name, IEnumerable<int> ids, List<SqlParameter> parameters) =>
+            string.Join(",", ids.Select((id, i) =>
+            {
+                parameters.Add(new SqlParameter($"@{name}{i}", id));
+                return $"@{name}{i}";
+            }));
+
         /// <summary>Число записей на приём у каждого из пациентов (пациенты без записей - 0).</summary>
         public Dictionary<int, int> GetReceptionCounts(IEnumerable<int> patientIds)
         {
@@ -94,8 +105,9 @@ namespace PriteNix.ident
             var result = ids.ToDictionary(id => id, _ => 0);
             if (ids.Count == 0) return result;
 
+            var qparams = new List<SqlParameter>();
             var dt = _db.Query("SELECT ID_Patients, COUNT(*) AS Cnt FROM Receptions WHERE ID_Patients IN (" +
-                string.Join(",", ids.Select(i => i.ToString(CultureInfo.InvariantCulture))) + ") GROUP BY ID_Patients");
+                InList("patient", ids, qparams) + ") GROUP BY ID_Patients", qparams.ToArray());
             foreach (DataRow row in dt.Rows) result[row.Field<int>("ID_Patients")] = row.Field<int>("Cnt");
             return result;
         }
@@ -139,8 +151,8 @@ namespace PriteNix.ident
         public IEnumerable<int> GetTicketIdsByPatientId(int patientId, int limit)
         {
             if (patientId <= 0 || limit <= 0) return Enumerable.Empty<int>();
-            var dt = _db.Query($"SELECT TOP {limit} ID FROM ManualTickets WHERE ID_CommunicationPatients = @patientId ORDER BY DateTimeAdded DESC, ID DESC",
-                new SqlParameter("@patientId", patientId));
+            var dt = _db.Query("SELECT TOP (@limit) ID FROM ManualTickets WHERE ID_CommunicationPatients = @patientId ORDER BY DateTimeAdded DESC, ID DESC",
+                new SqlParameter("@limit", limit), new SqlParameter("@patientId", patientId));
             return dt.AsEnumerable().Select(row => row.Field<int>("ID")).ToList();
         }
 
@@ -160,9 +172,10 @@ namespace PriteNix.ident
             var patientIds = receptions.Select(r => r.PatientID).Where(id => id > 0).Distinct().ToList();
             if (patientIds.Count == 0) return;
 
+            var qparams = new List<SqlParameter>();
             var dt = _db.Query("SELECT t.ID, t.ID_CommunicationPatients, t.DateTimeAdded, ct.Name AS TopicName FROM ManualTickets t " +
                 "LEFT JOIN CommunicationTopics ct ON ct.ID = t.ID_CommunicationTopics WHERE t.ID_CommunicationPatients IN (" +
-                string.Join(",", patientIds.Select(i => i.ToString(CultureInfo.InvariantCulture))) + ") ORDER BY t.DateTimeAdded, t.ID");
+                InList("patient", patientIds, qparams) + ") ORDER BY t.DateTimeAdded, t.ID", qparams.ToArray());
             var byPatient = dt.AsEnumerable().ToLookup(row => row.Field<int>("ID_CommunicationPatients"));
             foreach (var reception in receptions)
             {

@@ -54,7 +54,11 @@ namespace PriteNix.ident
                 var total = _db.GetCount("SELECT COUNT(*) " + PatientFrom + whereSql, qparams.ToArray());
 
                 var sql = PatientSelect + PatientFrom + whereSql + " ORDER BY p.ID ASC";
-                if (limit > 0) sql += $" OFFSET {offset} ROWS FETCH NEXT {limit} ROWS ONLY";
+                if (limit > 0)
+                {
+                    sql += " OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY";
+                    qparams.AddRange(new[] { new SqlParameter("@offset", offset), new SqlParameter("@limit", limit) });
+                }
                 var dt = _db.Query(sql, qparams.ToArray());
 
                 var branches = new Branch(_db, _log).GetBranches().Branches.ToDictionary(b => b.ID, b => b.Name);
