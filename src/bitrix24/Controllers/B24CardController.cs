@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json.Linq;
 using PriteNix.bitrix24.Services;
+using Helpers = PriteNix;
 
 namespace PriteNix.bitrix24.Controllers
 {
@@ -26,7 +27,7 @@ namespace PriteNix.bitrix24.Controllers
         private readonly B24WidgetAuthService _authService;
         private readonly Bitrix24SettingsService _settingsService;
         private readonly B24CardTicketStore _tickets;
-        private readonly Logger _logger;
+        private readonly Helpers.Logger _logger;
 
         /// <summary>
         /// Конструктор.
@@ -36,7 +37,7 @@ namespace PriteNix.bitrix24.Controllers
             B24WidgetAuthService authService,
             Bitrix24SettingsService settingsService,
             B24CardTicketStore tickets,
-            Logger logger)
+            Helpers.Logger logger)
         {
             _cardService = cardService;
             _authService = authService;
@@ -148,7 +149,7 @@ namespace PriteNix.bitrix24.Controllers
 
             if (!isFromBitrix24)
             {
-                _logger.DoLog($"Карточка пациента: запрос отклонён - Origin/Referer не из Bitrix24: origin={origin}, referer={referer}", Logger.Types.INFO);
+                _logger.DoLog($"Карточка пациента: запрос отклонён - Origin/Referer не из Bitrix24: origin={origin}, referer={referer}", Helpers.Logger.Types.INFO);
                 return Content(RenderMessage("Доступ отклонён", "Запрос должен прийти из портала Bitrix24."), "text/html; charset=utf-8");
             }
 
@@ -157,7 +158,7 @@ namespace PriteNix.bitrix24.Controllers
             var authId = ReadForm("AUTH_ID");
             var domain = ReadForm("DOMAIN");
 
-            _logger.DoLog($"Карточка пациента: вызов вкладки {placement}, домен {domain}", Logger.Types.INFO);
+            _logger.DoLog($"Карточка пациента: вызов вкладки {placement}, домен {domain}", Helpers.Logger.Types.INFO);
 
             // Cheap checks come first, so unsupported tabs and missing IDs are answered without
             // calling the portal. ValidateAsync runs before BuildAsync, so no patient data is read
@@ -181,7 +182,7 @@ namespace PriteNix.bitrix24.Controllers
             var (authorized, authError, _) = await _authService.ValidateAsync(domain, authId);
             if (!authorized)
             {
-                _logger.DoLog($"Карточка пациента: запрос отклонён - {authError}", Logger.Types.INFO);
+                _logger.DoLog($"Карточка пациента: запрос отклонён - {authError}", Helpers.Logger.Types.INFO);
                 return Content(RenderMessage("Доступ отклонён", authError!), "text/html; charset=utf-8");
             }
 
@@ -259,7 +260,7 @@ namespace PriteNix.bitrix24.Controllers
             {
                 // The full exception goes only to the log. The caller gets a fixed message with
                 // status 500.
-                _logger.DoLog($"Карточка пациента: ошибка выдачи данных по тикету: {ex}", Logger.Types.INFO);
+                _logger.DoLog($"Карточка пациента: ошибка выдачи данных по тикету: {ex}", Helpers.Logger.Types.INFO);
                 return StatusCode(StatusCodes.Status500InternalServerError,
                     new { status = "error", message = "Не удалось получить данные пациента" });
             }
