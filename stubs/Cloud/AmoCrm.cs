@@ -51,51 +51,39 @@ public static class AmoCrm
     {
         var amo = app.MapGroup("/amocrm/{sub}");
 
-        amo.MapPost("/oauth2/authorize", async (string sub, HttpRequest request, AmoCrmStore store) =>
+        amo.MapPost("/oauth2/authorize", (string sub, HttpRequest request, AmoCrmStore store) => OAuth(sub, request, store, (account, body, clientId) =>
         {
-            var body = await Body(request);
-            var account = store.Account(sub);
-            string clientId = (string?)body["client_id"] ?? "";
-            lock (account.Lock)
-            {
-                account.Clients[clientId] = ((string?)body["client_secret"] ?? "", (string?)body["redirect_uri"] ?? "");
-                var code = Guid.NewGuid().ToString("N");
-                account.Codes[code] = clientId;
-                return Results.Json(new { code, client_id = clientId, referer = $"{sub}.amocrm.ru" });
-            }
-        });
+            account.Clients[clientId] = ((string?)body["client_secret"] ?? "", (string?)body["redirect_uri"] ?? "");
+            var code = Guid.NewGuid().ToString("N");
+            account.Codes[code] = clientId;
+            return Results.Json(new { code, client_id = clientId, referer = $"{sub}.amocrm.ru" });
+        }));
 
-        amo.MapPost("/oauth2/access_token", async (string sub, HttpRequest request, AmoCrmStore store) =>
+        amo.MapPost("/oauth2/access_token", (string sub, HttpRequest request, AmoCrmStore store) => OAuth(sub, request, store, (account, body, clientId) =>
         {
-            var body = await Body(request);
-            var account = store.Account(sub);
-            string clientId = (string?)body["client_id"] ?? "";
-            lock (account.Lock)
+            if (!account.Clients.TryGetValue(clientId, out var client) || client.Secret != (string?)body["client_secret"])
+                return Results.Json(new { hint = "Client authentication failed", status = 401 }, statusCode: 401);
+            string grant = (string?)body["grant_type"] ?? "";
+            if (grant == "authorization_code")
             {
-                if (!account.Clients.TryGetValue(clientId, out var client) || client.Secret != (string?)body["client_secret"])
-                    return Results.Json(new { hint = "Client authentication failed", status = 401 }, statusCode: 401);
-                string grant = (string?)body["grant_type"] ?? "";
-                if (grant == "authorization_code")
-                {
-                    string code = (string?)body["code"] ?? "";
-                    if (!account.Codes.Remove(code, out var owner) || owner != clientId)
-                        return Results.Json(new { hint = "Authorization code has been revoked", status = 400 }, statusCode: 400);
-                    if (client.RedirectUri.Length > 0 && client.RedirectUri != (string?)body["redirect_uri"])
-                        return Results.Json(new { hint = "redirect_uri mismatch", status = 400 }, statusCode: 400);
-                }
-                else if (grant == "refresh_token")
-                {
-                    if (!account.RefreshTokens.Remove((string?)body["refresh_token"] ?? "", out var owner) || owner != clientId)
-                        return Results.Json(new { hint = "Token has been revoked", status = 400 }, statusCode: 400);
-                }
-                else return Results.Json(new { hint = "Unsupported grant type", status = 400 }, statusCode: 400);
-
-                string access = "amo-" + Guid.NewGuid().ToString("N"), refresh = "amor-" + Guid.NewGuid().ToString("N");
-                account.AccessTokens.Add(access);
-                account.RefreshTokens[refresh] = clientId;
-                return Results.Json(new { token_type = "Bearer", expires_in = 86400, access_token = access, refresh_token = refresh });
+                string code = (string?)body["code"] ?? "";
+                if (!account.Codes.Remove(code, out var owner) || owner != clientId)
+                    return Results.Json(new { hint = "Authorization code has been revoked", status = 400 }, statusCode: 400);
+                if (client.RedirectUri.Length > 0 && client.RedirectUri != (string?)body["redirect_uri"])
+                    return Results.Json(new { hint = "redirect_uri mismatch", status = 400 }, statusCode: 400);
             }
-        });
+            else if (grant == "refresh_token")
+            {
+                if (!account.RefreshTokens.Remove((string?)body["refresh_token"] ?? "", out var owner) || owner != clientId)
+                    return Results.Json(new { hint = "Token has been revoked", status = 400 }, statusCode: 400);
+            }
+            else return Results.Json(new { hint = "Unsupported grant type", status = 400 }, statusCode: 400);
+
+            string access = "amo-" + Guid.NewGuid().ToString("N"), refresh = "amor-" + Guid.NewGuid().ToString("N");
+            account.AccessTokens.Add(access);
+            account.RefreshTokens[refresh] = clientId;
+            return Results.Json(new { token_type = "Bearer", expires_in = 86400, access_token = access, refresh_token = refresh });
+        }));
 
         var api = amo.MapGroup("/api/v4").AddEndpointFilter(async (context, next) =>
         {
@@ -136,53 +124,21 @@ public static class AmoCrm
             var account = store.Account(sub);
             string query = request.Query["query"].ToString();
             var pipelines = request.Query["filter[pipeline_id][]"].Select(v => int.Parse(v!)).ToHashSet();
-            int limit = int.TryParse(request.Query["limit"], out var l) ? Math.Clamp(l, 1, 250) : 50;
-            int page = int.TryParse(request.Query["page"], out var p) ? Math.Max(p, 1) : 1;
             lock (account.Lock)
             {
                 var found = account.Leads.Values
                     .Where(lead => query.Length == 0 || lead.ToJsonString().Contains(query, StringComparison.OrdinalIgnoreCase))
                     .Where(lead => pipelines.Count == 0 || pipelines.Contains((int?)lead["pipeline_id"] ?? 0))
                     .OrderBy(lead => (int)lead["id"]!).ToList();
-                var slice = found.Skip((page - 1) * limit).Take(limit).Select(lead => (JsonNode)lead.DeepClone()).ToArray();
-                if (slice.Length == 0) return Results.NoContent();
-                return Results.Json(Page("leads", slice, found.Count > page * limit));
+                return Page(request, "leads", found);
             }
         });
 
         api.MapGet("/{entity}/custom_fields", (string sub, string entity, HttpRequest request, AmoCrmStore store) =>
         {
             var account = store.Account(sub);
-            int limit = int.TryParse(request.Query["limit"], out var l) ? Math.Clamp(l, 1, 250) : 50;
-            int page = int.TryParse(request.Query["page"], out var p) ? Math.Max(p, 1) : 1;
             lock (account.Lock)
-            {
-                var fields = account.CustomFields.GetValueOrDefault(entity) ?? new List<JsonObject>();
-                var slice = fields.Skip((page - 1) * limit).Take(limit).Select(f => (JsonNode)f.DeepClone()).ToArray();
-                if (slice.Length == 0) return Results.NoContent();
-                return Results.Json(Page("custom_fields", slice, fields.Count > page * limit));
-            }
-        });
-
-        api.MapPost("/{entity}/custom_fields", async (string sub, string entity, HttpRequest request, AmoCrmStore store) =>
-        {
-            var fields = (await Body(request)).AsArray();
-            var account = store.Account(sub);
-            lock (account.Lock)
-            {
-                var list = account.CustomFields.TryGetValue(entity, out var existing) ? existing : account.CustomFields[entity] = new List<JsonObject>();
-                var created = new JsonArray();
-                foreach (var node in fields)
-                {
-                    var field = node!.AsObject().DeepClone().AsObject();
-                    field["id"] = account.NextId++;
-                    if (field["enums"] is JsonArray enums)
-                        foreach (var e in enums) e!["id"] = account.NextId++;
-                    list.Add(field);
-                    created.Add(field.DeepClone());
-                }
-                return Results.Json(new JsonObject { ["_embedded"] = new JsonObject { ["custom_fields"] = created } });
-            }
+                return Page(request, "custom_fields", account.CustomFields.GetValueOrDefault(entity) ?? new List<JsonObject>());
         });
 
         api.MapGet("/leads/pipelines", (string sub, AmoCrmStore store) =>
@@ -239,11 +195,29 @@ public static class AmoCrm
         }
     }
 
-    private static JsonObject Page(string name, JsonNode[] items, bool more)
+    /// <summary>
+    /// An OAuth call: the posted body and its client_id, answered under the account's lock.
+    /// </summary>
+    private static async Task<IResult> OAuth(string sub, HttpRequest request, AmoCrmStore store, Func<AmoAccount, JsonNode, string, IResult> answer)
     {
-        var page = new JsonObject { ["_embedded"] = new JsonObject { [name] = new JsonArray(items) } };
-        if (more) page["_links"] = new JsonObject { ["next"] = new JsonObject { ["href"] = "next" } };
-        return page;
+        var body = await Body(request);
+        var account = store.Account(sub);
+        lock (account.Lock) return answer(account, body, (string?)body["client_id"] ?? "");
+    }
+
+    /// <summary>
+    /// One page of a list as amoCRM answers it: limit (at most 250) and page from the query,
+    /// a next link while more follow, 204 past the end.
+    /// </summary>
+    private static IResult Page(HttpRequest request, string name, List<JsonObject> items)
+    {
+        int limit = int.TryParse(request.Query["limit"], out var l) ? Math.Clamp(l, 1, 250) : 50;
+        int page = int.TryParse(request.Query["page"], out var p) ? Math.Max(p, 1) : 1;
+        var slice = items.Skip((page - 1) * limit).Take(limit).Select(item => (JsonNode)item.DeepClone()).ToArray();
+        if (slice.Length == 0) return Results.NoContent();
+        var answer = new JsonObject { ["_embedded"] = new JsonObject { [name] = new JsonArray(slice) } };
+        if (items.Count > page * limit) answer["_links"] = new JsonObject { ["next"] = new JsonObject { ["href"] = "next" } };
+        return Results.Json(answer);
     }
 
     private static async Task<JsonNode> Body(HttpRequest request) =>

@@ -99,13 +99,6 @@ public sealed class Bitrix24Store
         }
     }
 
-    /// <summary>Makes an issued token expire now (the portal then answers expired_token).</summary>
-    public void Expire(string token)
-    {
-        lock (_tokens)
-            if (_tokens.TryGetValue(token, out var t)) _tokens[token] = (t.Portal, DateTime.Now.AddSeconds(-1));
-    }
-
     /// <summary>The user the token stands for on the portal.</summary>
     public int Authorize(string portalName, string? token)
     {
@@ -281,9 +274,6 @@ public static partial class Bitrix24
             }
             case "get":
                 return (Get(p, table, Int(args["id"] ?? args["ID"])).DeepClone(), null, null);
-            case "delete":
-                if (!p.Table(table).Remove(Int(args["id"] ?? args["ID"]))) throw new B24Error("NOT_FOUND", "Not found");
-                return (true, null, null);
             case "list":
             {
                 var rows = List(p.Table(table).Values, args);
@@ -480,7 +470,6 @@ public static partial class Bitrix24
             p.CardConfigurations[key] = args["data"]?.DeepClone() ?? new JsonArray();
             return true;
         }
-        if (action == "reset") { p.CardConfigurations.Remove(key); return true; }
         return p.CardConfigurations.TryGetValue(key, out var stored)
             ? stored.DeepClone()
             : new JsonArray(new JsonObject { ["name"] = "main", ["title"] = "О контакте", ["type"] = "section", ["elements"] = new JsonArray(new JsonObject { ["name"] = "NAME" }, new JsonObject { ["name"] = "LAST_NAME" }, new JsonObject { ["name"] = "PHONE" }) });

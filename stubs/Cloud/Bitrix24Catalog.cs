@@ -45,10 +45,6 @@ public static partial class Bitrix24
                     foreach (var (key, value) in Obj(args["fields"])) item[key] = value?.DeepClone();
                     return (new JsonObject { [k.One] = item.DeepClone() }, null, null);
                 }
-                case "get":
-                    return (new JsonObject { [k.One] = Find().DeepClone() }, null, null);
-                case "delete":
-                    return (table.Remove(Int(args["id"])), null, null);
                 case "list":
                 {
                     var listArgs = new JsonObject { ["filter"] = CatalogFilter(args["filter"]), ["order"] = args["order"]?.DeepClone() };
@@ -131,8 +127,6 @@ public static partial class Bitrix24
                 foreach (var id in gone) placements.Remove(id);
                 return (new JsonObject { ["count"] = gone.Count }, null, null);
             }
-            case "placement.get":
-                return (new JsonArray(p.Table("PLACEMENT").Values.Select(x => (JsonNode)x.DeepClone()).ToArray()), null, null);
         }
         return null;
     }

@@ -33,44 +33,39 @@ public static class Relay
             return Results.Json(new { access_token = token, expires_at = expires, portal = $"{request.Scheme}://{request.Host}/b24/{portal}" });
         });
 
-        app.MapGet("/lock/status", (HttpRequest request, RelayStore relay) =>
+        app.MapGet("/lock/status", (HttpRequest request, RelayStore relay) => Locked(request, relay, portal =>
         {
-            if (Portal(request, relay) is not string portal) return Unauthorized();
-            lock (relay.Lock)
-            {
-                var held = Held(relay, portal);
-                return Results.Json(new { locked = held != null, instance_id = held?.InstanceId, timestamp = held?.Since ?? DateTime.Now });
-            }
-        });
+            var held = Held(relay, portal);
+            return Results.Json(new { locked = held != null, instance_id = held?.InstanceId, timestamp = held?.Since ?? DateTime.Now });
+        }));
 
-        app.MapPost("/lock/acquire", (HttpRequest request, RelayStore relay) =>
+        app.MapPost("/lock/acquire", (HttpRequest request, RelayStore relay) => Locked(request, relay, portal =>
         {
-            if (Portal(request, relay) is not string portal) return Unauthorized();
-            lock (relay.Lock)
+            var held = Held(relay, portal);
+            if (held != null)
             {
-                var held = Held(relay, portal);
-                if (held != null)
-                {
-                    // The owner's heartbeat keeps asking while it works: the lock stays alive.
-                    relay.Locks[portal] = (held.Value.InstanceId, held.Value.Since, DateTime.Now + relay.LockLifetime);
-                    return Results.Json(new { status = "locked", extended = false, instance_id = held.Value.InstanceId, timestamp = held.Value.Since }, statusCode: 409);
-                }
-                var now = DateTime.Now;
-                var instance = Guid.NewGuid().ToString("N");
-                relay.Locks[portal] = (instance, now, now + relay.LockLifetime);
-                return Results.Json(new { status = "acquired", extended = false, instance_id = instance, timestamp = now });
+                // The owner's heartbeat keeps asking while it works: the lock stays alive.
+                relay.Locks[portal] = (held.Value.InstanceId, held.Value.Since, DateTime.Now + relay.LockLifetime);
+                return Results.Json(new { status = "locked", extended = false, instance_id = held.Value.InstanceId, timestamp = held.Value.Since }, statusCode: 409);
             }
-        });
+            var now = DateTime.Now;
+            var instance = Guid.NewGuid().ToString("N");
+            relay.Locks[portal] = (instance, now, now + relay.LockLifetime);
+            return Results.Json(new { status = "acquired", extended = false, instance_id = instance, timestamp = now });
+        }));
 
-        app.MapPost("/lock/release", (HttpRequest request, RelayStore relay) =>
+        app.MapPost("/lock/release", (HttpRequest request, RelayStore relay) => Locked(request, relay, portal =>
         {
-            if (Portal(request, relay) is not string portal) return Unauthorized();
-            lock (relay.Lock)
-            {
-                relay.Locks.Remove(portal);
-                return Results.Json(new { status = "released", locked = false, timestamp = DateTime.Now });
-            }
-        });
+            relay.Locks.Remove(portal);
+            return Results.Json(new { status = "released", locked = false, timestamp = DateTime.Now });
+        }));
+    }
+
+    /// <summary>A lock call: the portal of the connection token, answered under the relay's lock.</summary>
+    private static IResult Locked(HttpRequest request, RelayStore relay, Func<string, IResult> answer)
+    {
+        if (Portal(request, relay) is not string portal) return Unauthorized();
+        lock (relay.Lock) return answer(portal);
     }
 
     private static (string InstanceId, DateTime Since, DateTime Until)? Held(RelayStore relay, string portal) =>
