@@ -10,13 +10,8 @@ public class Logger
 {
     public enum Types { INFO, WARNING, ERROR }
 
-    public readonly string _logDirectoryPath;
+    public readonly string _logDirectoryPath = Path.Combine(AppContext.BaseDirectory, "logs");
     private readonly object _lock = new();
-
-    public Logger(string? logDirectoryPath = null)
-    {
-        _logDirectoryPath = logDirectoryPath ?? Path.Combine(AppContext.BaseDirectory, "logs");
-    }
 
     public void DoLog(string msg, Types type = Types.INFO)
     {

@@ -18,7 +18,7 @@ public sealed class IdentDb : IDisposable
     private readonly TdsServer _server;
     public string PgConnectionString { get; }
     public string ConnectionString { get; }
-    public Logger Logger { get; } = new(Path.Combine(Path.GetTempPath(), "pritenix-test-logs"));
+    public Logger Logger { get; } = new();
 
     public IdentDb()
     {
