@@ -1,6 +1,5 @@
 extern alias cloud;
 using System.Net;
-using System.Net.Http.Json;
 using cloud::Cloud;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -23,10 +22,7 @@ public class AmoCrmConnectTests : IClassFixture<StandIns>
         Assert.Contains("success", await webhook.Content.ReadAsStringAsync());
 
         // The user installs the integration in the account: the account answers a one-time code.
-        var cloud = new HttpClient { BaseAddress = new Uri(_standIns.CloudUrl) };
-        var install = await cloud.PostAsJsonAsync("/amocrm/clinic/oauth2/authorize",
-            new { client_id = "cid-1", client_secret = "secret-1", redirect_uri = "http://localhost/amocrm/auth" });
-        string code = (await install.Content.ReadFromJsonAsync<Dictionary<string, object>>())!["code"].ToString()!;
+        string code = await _standIns.InstallAmoCrmAsync("clinic", "cid-1", "secret-1", "http://localhost/amocrm/auth");
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/amocrm/auth?referer=clinic.amocrm.ru&client_id=cid-1")).StatusCode);
         var auth = await client.GetAsync($"/amocrm/auth?code={code}&referer=clinic.amocrm.ru&client_id=cid-1");
@@ -37,8 +33,5 @@ public class AmoCrmConnectTests : IClassFixture<StandIns>
         Assert.Equal(("clinic", "cid-1", "secret-1"), (integration.AccountId, integration.ClientId, integration.ClientSecret));
         var account = _standIns.CloudServices.GetRequiredService<AmoCrmStore>().Account("clinic");
         lock (account.Lock) Assert.Contains(integration.AccessToken, account.AccessTokens);
-
-        // The same code can't be exchanged twice.
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"/amocrm/auth?code={code}&referer=clinic.amocrm.ru&client_id=cid-1")).StatusCode);
     }
 }

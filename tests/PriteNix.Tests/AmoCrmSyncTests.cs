@@ -1,6 +1,4 @@
 extern alias cloud;
-using System.Net.Http.Json;
-using System.Reflection;
 using cloud::Cloud;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -16,16 +14,10 @@ namespace PriteNix.Tests;
 /// The AmoCRM sync pass, begun behind its licence checks (the licence stand-in refuses every key):
 /// the pass's own steps are called on the running program's AmoCrmSyncService.
 /// </summary>
-public class AmoCrmSyncTests : IClassFixture<StandIns>, IDisposable
+public class AmoCrmSyncTests : ProgramTests
 {
-    private readonly StandIns _standIns;
-    private readonly IdentDb _db = new();
+    public AmoCrmSyncTests(StandIns standIns) : base(standIns) { }
 
-    public AmoCrmSyncTests(StandIns standIns) => _standIns = standIns;
-
-    public void Dispose() => _db.Dispose();
-
-    private IServiceProvider App => _standIns.App.Services;
     private string _sub = "";
     private AmoAccount Account => _standIns.CloudServices.GetRequiredService<AmoCrmStore>().Account(_sub);
 
@@ -33,24 +25,12 @@ public class AmoCrmSyncTests : IClassFixture<StandIns>, IDisposable
     {
         _sub = sub;
         await App.GetRequiredService<AdministrationService>().SaveSqlConnectionStringAsync(_db.ConnectionString);
-        var settings = App.GetRequiredService<AmoCrmSettingsService>();
-        var cloud = new HttpClient { BaseAddress = new Uri(_standIns.CloudUrl) };
-        var install = await cloud.PostAsJsonAsync($"/amocrm/{sub}/oauth2/authorize", new { client_id = "cid-s", client_secret = "sec-s", redirect_uri = "" });
-        string code = (await install.Content.ReadFromJsonAsync<Dictionary<string, object>>())!["code"].ToString()!;
-        var token = await App.GetRequiredService<AmoCrmApiService>().GetTokenAsync(sub, "cid-s", "sec-s", code, "");
-        await settings.SaveIntegrationAsync("cid-s", "sec-s", sub);
-        await settings.SaveTokenAsync(token);
-        await settings.ResetSyncAsync();
+        string token = await _standIns.ConnectAmoCrmAsync(sub);
+        await App.GetRequiredService<AmoCrmSettingsService>().ResetSyncAsync();
         var mapping = App.GetRequiredService<AmoCrmMappingService>();
         foreach (var id in new[] { 2, 10, 11, 20 }) await mapping.DeleteMappingAsync(id);
         await mapping.DeleteReceptionMappingAsync(100);
-        return token.access_token;
-    }
-
-    private static async Task Step(object target, string name, params object?[] args)
-    {
-        var method = target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
-        await (Task)method.Invoke(target, args)!;
+        return token;
     }
 
     private AmoCrmSyncService Sync => App.GetServices<IHostedService>().OfType<AmoCrmSyncService>().Single();
@@ -83,11 +63,8 @@ public class AmoCrmSyncTests : IClassFixture<StandIns>, IDisposable
     [Fact]
     public async Task Treatment_plans_and_receptions_become_leads_with_notes_in_the_chosen_pipeline_and_status()
     {
-        _db.Exec("""
-            INSERT INTO OwnCompanies (ID, BranchName) VALUES (1, 'Центр');
-            INSERT INTO Armchairs (ID, ID_OwnCompanies, Name) VALUES (1, 1, 'Кресло 1');
-            INSERT INTO Persons (ID, Surname, Name) VALUES (1, 'Врачев', 'Олег'), (10, 'Иванова', 'Мария');
-            INSERT INTO Staffs (ID, ID_Persons) VALUES (1, 1);
+        _db.Exec(Clinic + """
+            INSERT INTO Persons (ID, Surname, Name) VALUES (10, 'Иванова', 'Мария');
             INSERT INTO Patients (ID_Persons, DateTimeChanged) VALUES (10, '2026-01-01');
             INSERT INTO ServiceItems (ID, Name) VALUES (1, 'Имплант');
             INSERT INTO ServiceItemPrices (ID, ID_ServiceItems, Price) VALUES (1, 1, 45000);

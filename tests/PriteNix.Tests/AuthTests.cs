@@ -13,7 +13,8 @@ public class AuthTests : IClassFixture<WebApplicationFactory<Program>>
     private HttpClient NewClient() =>
         _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-    private static async Task<HttpResponseMessage> LoginAsync(HttpClient client, string user, string password, string returnUrl)
+    /// <summary>The login form posted as a browser posts it, antiforgery token included.</summary>
+    internal static async Task<HttpResponseMessage> LoginAsync(HttpClient client, string user, string password, string returnUrl)
     {
         string page = await client.GetStringAsync("/login");
         string token = Regex.Match(page, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;

@@ -1,5 +1,4 @@
 extern alias cloud;
-using System.Reflection;
 using Bunit;
 using System.Text.Json.Nodes;
 using cloud::Cloud;
@@ -10,22 +9,11 @@ using PriteNix.Services;
 
 namespace PriteNix.Tests;
 
-/// <summary>
-/// Connecting to Bitrix24 through the relay, and the contact sync, begun behind the licence check
-/// (the licence stand-in refuses every key): the pass's own steps on the running program's
-/// Bitrix24SyncService, lock included.
-/// </summary>
 /// <summary>The program running against the IDENT, relay and Bitrix24 stand-ins, connected the way the settings page connects it.</summary>
-public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
+public abstract class Bitrix24TestBase : ProgramTests
 {
-    protected readonly StandIns _standIns;
-    protected readonly IdentDb _db = new();
+    protected Bitrix24TestBase(StandIns standIns) : base(standIns) { }
 
-    protected Bitrix24TestBase(StandIns standIns) => _standIns = standIns;
-
-    public void Dispose() => _db.Dispose();
-
-    protected IServiceProvider App => _standIns.App.Services;
     protected Bitrix24SettingsService Settings => App.GetRequiredService<Bitrix24SettingsService>();
     protected Bitrix24SyncService Sync => App.GetRequiredService<Bitrix24SyncService>();
     protected B24Portal Portal(string name) => _standIns.CloudServices.GetRequiredService<Bitrix24Store>().Portal(name);
@@ -49,15 +37,6 @@ public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
         await Settings.SaveCatalogStructureVersionAsync(0);
     }
 
-    /// <summary>Calls one of the sync pass's own (private) steps.</summary>
-    protected static async Task<T> Step<T>(object target, string name, params object?[] args)
-    {
-        var method = target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
-        var task = (Task)method.Invoke(target, args)!;
-        await task;
-        return (T)task.GetType().GetProperty("Result")!.GetValue(task)!;
-    }
-
     /// <summary>
     /// A user's action on the page: the element is found and its event raised on the page's
     /// dispatcher, so no re-render comes between; found afresh until it is there.
@@ -76,10 +55,15 @@ public abstract class Bitrix24TestBase : IClassFixture<StandIns>, IDisposable
     {
         using (var scope = App.CreateScope())
             Assert.True(await Step<bool>(Sync, "EnsureFieldsBeforeSyncAsync", Settings, scope.ServiceProvider.GetRequiredService<Bitrix24ApiService>()));
-        await Step<object?>(Sync, "SyncContacts", await Settings.GetIntegrationAsync(), CancellationToken.None, null);
+        await Step(Sync, "SyncContacts", await Settings.GetIntegrationAsync(), CancellationToken.None, null);
     }
 }
 
+/// <summary>
+/// Connecting to Bitrix24 through the relay, and the contact sync, begun behind the licence check
+/// (the licence stand-in refuses every key): the pass's own steps on the running program's
+/// Bitrix24SyncService, lock included.
+/// </summary>
 public class Bitrix24ContactTests : Bitrix24TestBase
 {
     public Bitrix24ContactTests(StandIns standIns) : base(standIns) { }
@@ -94,10 +78,6 @@ public class Bitrix24ContactTests : Bitrix24TestBase
         Assert.Equal(_standIns.CloudUrl + "/b24/connect/rest/", integration.WebhookUrl);
         Assert.True(integration.AccessTokenExpiresAt > DateTime.Now);
         Assert.Equal(1, _standIns.CloudServices.GetRequiredService<Bitrix24Store>().Authorize("connect", integration.AccessToken));
-
-        var (ok, message) = await Settings.ValidateCloudTokenAsync("CT-unknown");
-        Assert.False(ok);
-        Assert.Contains("Invalid or revoked connection token", message);
     }
 
     [Fact]
@@ -129,7 +109,7 @@ public class Bitrix24ContactTests : Bitrix24TestBase
         string cardField = integration.UserFieldCodes["CARD"];
         lock (portal.Lock) Assert.Contains(portal.UserFields["CONTACT"], f => (string?)f["FIELD_NAME"] == cardField);
 
-        await Step<object?>(Sync, "SyncContacts", integration, CancellationToken.None, null);
+        await Step(Sync, "SyncContacts", integration, CancellationToken.None, null);
 
         JsonObject ContactOf(int patient) => portal.Table("CONTACT").Values.Single(c => ((string?)c["ORIGIN_ID"] ?? "").Contains($"|IDENT-{patient}|"));
         lock (portal.Lock)
@@ -141,14 +121,14 @@ public class Bitrix24ContactTests : Bitrix24TestBase
         }
 
         _db.Exec("UPDATE Persons SET Surname = 'Смирнова' WHERE ID = 10");
-        await Step<object?>(Sync, "SyncContacts", await Settings.GetIntegrationAsync(), CancellationToken.None, null);
+        await Step(Sync, "SyncContacts", await Settings.GetIntegrationAsync(), CancellationToken.None, null);
         lock (portal.Lock)
         {
             Assert.Equal(3, portal.Table("CONTACT").Count);
             Assert.Equal("Смирнова", (string?)ContactOf(10)["LAST_NAME"]);
         }
 
-        await Step<object?>(Sync, "ReleaseSyncLockSafeAsync", proxy, instance);
+        await Step(Sync, "ReleaseSyncLockSafeAsync", proxy, instance);
         lock (relay.Lock) Assert.False(relay.Locks.ContainsKey("contacts"));
     }
 

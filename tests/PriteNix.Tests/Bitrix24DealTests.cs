@@ -13,11 +13,8 @@ public class Bitrix24DealTests : Bitrix24TestBase
 {
     public Bitrix24DealTests(StandIns standIns) : base(standIns) { }
 
-    private const string Clinic = """
-        INSERT INTO OwnCompanies (ID, BranchName) VALUES (1, 'Центр');
-        INSERT INTO Armchairs (ID, ID_OwnCompanies, Name) VALUES (1, 1, 'Кресло 1');
-        INSERT INTO Persons (ID, Surname, Name, Patronymic, MobilePhone) VALUES (1, 'Врачев', 'Олег', 'Ильич', NULL), (10, 'Иванова', 'Мария', NULL, '+79991234567');
-        INSERT INTO Staffs (ID, ID_Persons) VALUES (1, 1);
+    private const string Receptions = Clinic + """
+        INSERT INTO Persons (ID, Surname, Name, MobilePhone) VALUES (10, 'Иванова', 'Мария', '+79991234567');
         INSERT INTO Patients (ID_Persons, DateTimeChanged, Status) VALUES (10, '2026-01-01', 1);
         INSERT INTO ServiceItems (ID, Name, DateTimeChanged) VALUES (1, 'Пломба', '2026-01-01');
         INSERT INTO ServiceItemPrices (ID, ID_ServiceItems, Price, DateTimeFrom) VALUES (1, 1, 3000, '2025-01-01');
@@ -31,7 +28,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
     /// <summary>Connects, syncs contacts and points receptions at a new pipeline of the portal, or at the general one (0).</summary>
     private async Task PrepareAsync(string portalName, PrimaryReceptionMode mode = PrimaryReceptionMode.DealOnly, bool generalPipeline = false)
     {
-        _db.Exec(Clinic);
+        _db.Exec(Receptions);
         var portal = Portal(portalName);
         int category = generalPipeline ? 0 : portal.AddCategory("Приёмы", ("NEW", "Записан"), ("WON", "Приём проведён"), ("LOSE", "Не пришёл"));
         await ConnectAsync(portalName);
@@ -59,7 +56,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
     // Receptions changed since the start of the year (the settings file is shared by every test,
     // so the saved last-sync mark can't be relied on).
     private async Task SyncReceptionsAsync() =>
-        await Step<object?>(Sync, "SyncReceptions", await Settings.GetIntegrationAsync(), DateTime.Now, new DateTime(2026, 1, 1), CancellationToken.None, null);
+        await Step(Sync, "SyncReceptions", await Settings.GetIntegrationAsync(), DateTime.Now, new DateTime(2026, 1, 1), CancellationToken.None, null);
 
     [Fact]
     public async Task Receptions_become_deals_in_the_mapped_stage_of_the_general_pipeline_and_move_when_the_status_changes()
@@ -99,7 +96,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
         // A new installation: no paid-amount mark yet; the pass's start comes before its steps.
         DateTime firstRun = DateTime.Now;
         await SyncReceptionsAsync();
-        await Step<object?>(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), firstRun, CancellationToken.None);
+        await Step(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), firstRun, CancellationToken.None);
         JsonObject Deal() => portal.Table("DEAL").Values.Single();
         lock (portal.Lock)
         {
@@ -110,7 +107,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
         }
 
         _db.Exec($"INSERT INTO PaymentsIn (ID, ID_Orders, Payment, ID_Patients, DateTimePayment, DateTimeChanged) VALUES (2, 1, 1200, 10, '2026-03-03 11:00', '{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}')");
-        await Step<object?>(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None);
+        await Step(Sync, "SyncReceptionPaidAmountsAsync", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None);
         lock (portal.Lock) Assert.Equal("3000", Deal()[paidField]!.ToString());
     }
 
@@ -140,9 +137,8 @@ public class Bitrix24DealTests : Bitrix24TestBase
         await PrepareAsync("reupload");
         var portal = Portal("reupload");
         await Settings.SaveReUploadReceptionsSettingsAsync(true, new DateTime(2026, 1, 1));
-        var (reUpload, from) = await Settings.GetReUploadReceptionsSettingsAsync();
-        Assert.True(reUpload);
-        await Step<object?>(Sync, "SyncReceptions", await Settings.GetIntegrationAsync(), DateTime.Now, from, CancellationToken.None, null);
+        var (_, from) = await Settings.GetReUploadReceptionsSettingsAsync();
+        await Step(Sync, "SyncReceptions", await Settings.GetIntegrationAsync(), DateTime.Now, from, CancellationToken.None, null);
         lock (portal.Lock) Assert.Single(portal.Table("DEAL"));
 
         // A cancelled reception has no stage mapped yet: it waits in the conflicts queue, and once

@@ -32,7 +32,7 @@ public class Bitrix24TicketTests : Bitrix24TestBase
         }
         var portal = Portal("tickets");
 
-        await Step<object?>(Sync, "SyncManualTickets", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None, null);
+        await Step(Sync, "SyncManualTickets", await Settings.GetIntegrationAsync(), DateTime.Now, CancellationToken.None, null);
         lock (portal.Lock)
         {
             var lead = Assert.Single(portal.Table("LEAD").Values);

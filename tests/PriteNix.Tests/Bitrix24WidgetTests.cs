@@ -14,11 +14,8 @@ public class Bitrix24WidgetTests : Bitrix24TestBase
 
     private async Task<(int ContactId, int DealId)> PrepareAsync(string portalName)
     {
-        _db.Exec("""
-            INSERT INTO OwnCompanies (ID, BranchName) VALUES (1, 'Центр');
-            INSERT INTO Armchairs (ID, ID_OwnCompanies, Name) VALUES (1, 1, 'Кресло 1');
-            INSERT INTO Persons (ID, Surname, Name) VALUES (1, 'Врачев', 'Олег'), (10, 'Иванова', 'Мария');
-            INSERT INTO Staffs (ID, ID_Persons) VALUES (1, 1);
+        _db.Exec(Clinic + """
+            INSERT INTO Persons (ID, Surname, Name) VALUES (10, 'Иванова', 'Мария');
             INSERT INTO Patients (ID_Persons, CardNumber, DateTimeChanged) VALUES (10, 'К-100', '2026-01-01');
             INSERT INTO Receptions (ID, ID_Patients, ID_Armchairs, ID_Staffs, DateTimeAdded, PlanStart, ReceptionEnded, DateTimeChanged) VALUES
                 (100, 10, 1, 1, '2026-03-01 09:00', '2026-03-02 10:00', '2026-03-02 10:40', '2026-03-02 10:41');

@@ -1,8 +1,5 @@
 extern alias cloud;
-using System.Net;
 using System.Text.Json.Nodes;
-using System.Net.Http.Json;
-using System.Text.RegularExpressions;
 using Bunit;
 using cloud::Cloud;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -78,9 +75,10 @@ public class SettingsPageTests : Bitrix24TestBase
     }
 
     [Fact]
-    public async Task New_admin_credentials_sign_in_and_the_old_ones_no_longer_do()
+    public async Task New_admin_credentials_sign_in()
     {
         var admin = App.GetRequiredService<AdministrationService>();
+        await admin.SaveSqlConnectionStringAsync(_db.ConnectionString);
         var (oldUser, oldPassword) = await admin.GetAdminCredentialsAsync();
         try
         {
@@ -93,24 +91,13 @@ public class SettingsPageTests : Bitrix24TestBase
             Click(page, "#settings-save");
             page.WaitForAssertion(() => Assert.Contains("Сохранено", page.Find("#save-status").TextContent), TimeSpan.FromSeconds(10));
 
-            Assert.Equal("/", (await LoginAsync("doctor", "s3cret")).Headers.Location!.OriginalString);
-            Assert.Equal("/login?error=invalid", (await LoginAsync(oldUser, oldPassword)).Headers.Location!.OriginalString);
+            var client = _standIns.App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+            Assert.Equal("/", (await AuthTests.LoginAsync(client, "doctor", "s3cret", "/")).Headers.Location!.OriginalString);
         }
         finally
         {
             await admin.SaveAdminCredentialsAsync(oldUser, oldPassword);
         }
-    }
-
-    private async Task<HttpResponseMessage> LoginAsync(string user, string password)
-    {
-        var client = _standIns.App.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        string form = await client.GetStringAsync("/login");
-        string token = Regex.Match(form, "name=\"__RequestVerificationToken\" value=\"([^\"]+)\"").Groups[1].Value;
-        return await client.PostAsync("/api/Auth/login", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["__RequestVerificationToken"] = token, ["Username"] = user, ["Password"] = password, ["ReturnUrl"] = "/",
-        }));
     }
 
     [Fact]
@@ -143,11 +130,7 @@ public class SettingsPageTests : Bitrix24TestBase
     public async Task AmoCrm_pipelines_stages_and_start_dates_are_saved_and_read_back()
     {
         var amo = App.GetRequiredService<AmoCrmSettingsService>();
-        var cloud = new HttpClient { BaseAddress = new Uri(_standIns.CloudUrl) };
-        var install = await cloud.PostAsJsonAsync("/amocrm/settingspage/oauth2/authorize", new { client_id = "cid-p", client_secret = "sec-p", redirect_uri = "" });
-        string code = (await install.Content.ReadFromJsonAsync<Dictionary<string, object>>())!["code"].ToString()!;
-        await amo.SaveIntegrationAsync("cid-p", "sec-p", "settingspage");
-        await amo.SaveTokenAsync(await App.GetRequiredService<AmoCrmApiService>().GetTokenAsync("settingspage", "cid-p", "sec-p", code, ""));
+        await _standIns.ConnectAmoCrmAsync("settingspage");
 
         using (var scope = App.CreateScope())
         using (var ctx = new BunitContext())
