@@ -59,7 +59,7 @@ public class Bitrix24DealTests : Bitrix24TestBase
         await Step(Sync, "SyncReceptions", await Settings.GetIntegrationAsync(), DateTime.Now, new DateTime(2026, 1, 1), CancellationToken.None, null);
 
     [Fact]
-    public async Task Receptions_become_deals_in_the_mapped_stage_of_the_general_pipeline_and_move_when_the_status_changes()
+    public async Task Receptions_become_deals_in_the_mapped_stage_of_the_general_pipeline_and_move_and_update_their_services_comment_when_changed()
     {
         await PrepareAsync("deals", generalPipeline: true);
         var portal = Portal("deals");
@@ -73,13 +73,22 @@ public class Bitrix24DealTests : Bitrix24TestBase
             var contact = portal.Table("CONTACT").Values.Single(c => ((string?)c["ORIGIN_ID"])!.Contains("|IDENT-10|"));
             Assert.Equal(contact["ID"]!.ToString(), deal["CONTACT_ID"]?.ToString());
         }
+        JsonObject Comment() => portal.Table("COMMENT").Values.Single(c => c["ENTITY_ID"]?.ToString() == Deal()["ID"]!.ToString());
+        string commentId;
+        lock (portal.Lock) commentId = (string)Comment()["ID"]!;
 
-        _db.Exec("UPDATE Receptions SET ReceptionEnded = '2026-03-02 10:40', DateTimeChanged = '2026-03-02 10:41' WHERE ID = 100");
+        // The status and the services change: the deal moves and its services comment is updated in place.
+        _db.Exec("""
+            UPDATE Receptions SET ReceptionEnded = '2026-03-02 10:40', DateTimeChanged = '2026-03-02 10:41' WHERE ID = 100;
+            UPDATE OrderServiceRelation SET CountService = 2 WHERE ID = 1;
+            """);
         await SyncReceptionsAsync();
         lock (portal.Lock)
         {
             Assert.Single(portal.Table("DEAL"));
             Assert.Equal("WON", (string?)Deal()["STAGE_ID"]);
+            Assert.Equal(commentId, (string)Comment()["ID"]!);
+            Assert.Contains("ИТОГО: 6000", (string?)Comment()["COMMENT"]);
         }
     }
 

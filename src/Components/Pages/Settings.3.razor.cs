@@ -455,7 +455,7 @@ namespace PriteNix.Components.Pages
         private async Task OnExportReceptionsChanged(ChangeEventArgs e)
         {
             exportReceptions = (bool)e.Value;
-            if (exportReceptions && receptionPipelineId >= 0)
+            if (exportReceptions && (selectedCrmType == CrmType.AmoCRM ? receptionPipelineId > 0 : receptionPipelineId >= 0))
             {
                 // Нужны статусы и для AmoCRM, и для Bitrix24.
                 if (selectedCrmType == CrmType.AmoCRM)

@@ -449,11 +449,9 @@ namespace PriteNix.bitrix24.Services
 
             var payload = new JObject
             {
+                ["id"] = commentId,
                 ["fields"] = new JObject
                 {
-                    ["ID"] = commentId,
-                    ["ENTITY_ID"] = commentId,
-                    ["ENTITY_TYPE"] = "deal",
                     ["COMMENT"] = note.Replace("\r\n", "\n")
                 }
             }.ToString(Formatting.None);
