@@ -1,5 +1,6 @@
 extern alias cloud;
 using System.Net;
+using System.Text.RegularExpressions;
 using cloud::Cloud;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,8 +25,11 @@ public class AmoCrmConnectTests : IClassFixture<StandIns>
         // The user installs the integration in the account: the account answers a one-time code.
         string code = await _standIns.InstallAmoCrmAsync("clinic", "cid-1", "secret-1", "http://localhost/amocrm/auth");
 
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/amocrm/auth?referer=clinic.amocrm.ru&client_id=cid-1")).StatusCode);
-        var auth = await client.GetAsync($"/amocrm/auth?code={code}&referer=clinic.amocrm.ru&client_id=cid-1");
+        // The setup page's button carries the state that amoCRM hands back once to the callback.
+        async Task<string> SetupStateAsync() => Regex.Match(await client.GetStringAsync("/amosetup.html"), "data-state=\"(\\w+)\"").Groups[1].Value;
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"/amocrm/auth?referer=clinic.amocrm.ru&client_id=cid-1&state={await SetupStateAsync()}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync($"/amocrm/auth?code={code}&referer=clinic.amocrm.ru&client_id=cid-1")).StatusCode);
+        var auth = await client.GetAsync($"/amocrm/auth?code={code}&referer=clinic.amocrm.ru&client_id=cid-1&state={await SetupStateAsync()}");
         Assert.Equal(HttpStatusCode.OK, auth.StatusCode);
 
         var settings = _standIns.App.Services.GetRequiredService<AmoCrmSettingsService>();

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Mvc;
 using PriteNix.amocrm.Services;
 using PriteNix.amocrm.Models;
@@ -30,6 +31,8 @@ namespace PriteNix.amocrm.Controllers
       var redirectUri = $"{baseUrl}/amocrm/auth";
       var webhookUri = $"{baseUrl}/amocrm/webhook";
       var logo = "https://logo-host.example/logo-512.png";
+      var oauthState = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+      Response.Cookies.Append("amocrm_oauth_state", oauthState, new CookieOptions { HttpOnly = true, Secure = Request.IsHttps, SameSite = SameSiteMode.Lax, Path = "/amocrm/auth" });
 
       var html = $@"<!DOCTYPE html>
 <html>
@@ -61,6 +64,7 @@ namespace PriteNix.amocrm.Controllers
             data-redirect_uri=""{redirectUri}""
             data-secrets_uri=""{webhookUri}""
             data-logo=""{logo}""
+            data-state=""{oauthState}""
             data-scopes=""crm,notifications""
             data-title=""Интеграция IDENT""
             data-compact=""false""
@@ -93,6 +97,14 @@ namespace PriteNix.amocrm.Controllers
         var state = Request.Query["state"].FirstOrDefault();
 
         _logger.DoLog($"Parsed - Code: {code}, Referer: {referer}, Platform: {platform}, AccountId: {accountId}, State: {state}", Logger.Types.INFO);
+
+        var expectedState = Request.Cookies["amocrm_oauth_state"];
+        if (string.IsNullOrEmpty(state) || string.IsNullOrEmpty(expectedState) || !string.Equals(state, expectedState, StringComparison.Ordinal))
+        {
+          _logger.DoLog("Invalid state", Logger.Types.INFO);
+          return BadRequest(new { error = "Invalid state" });
+        }
+        Response.Cookies.Delete("amocrm_oauth_state", new CookieOptions { Path = "/amocrm/auth" });
 
         // Если code отсутствует - возвращаем ошибку
         if (string.IsNullOrEmpty(code))
