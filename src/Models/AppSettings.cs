@@ -78,10 +78,10 @@ public class AdministrationSettings
 public class SecuritySettings
 {
     /// <summary>
-    /// There is no Replace handling here, unlike BitrixSyncSettings.SelectedStatusIds. Under
-    /// Newtonsoft's default, addresses read from the file are added after these two loopback
-    /// entries.
+    /// Replace makes a loaded list take the place of these two loopback entries instead of being
+    /// added after them.
     /// </summary>
+    [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
     public List<string> AllowedIPs { get; set; } = new() { "127.0.0.1", "::1" };
     /// <summary>
     /// Kept as text, not as a number.
