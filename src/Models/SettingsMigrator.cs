@@ -158,6 +158,9 @@ public static class SettingsMigrator
         if (token == null || token.Type is JTokenType.Null)
             return true;
 
+        if (token is JValue { Value: DateTime dt } && dt == DateTime.MinValue)
+            return true;
+
         var s = token.ToString();
         if (string.IsNullOrWhiteSpace(s))
             return true;
