@@ -69,7 +69,9 @@ public class B24WidgetAuthService
             return (true, string.Empty, cached.UserId);
         }
 
-        string userId = await ResolveUserIdAsync(domain, authId);
+        // AUTH_ID goes to the configured portal address, never to the scheme, port or path of the
+        // request domain.
+        string userId = await ResolveUserIdAsync((await _settings.GetIntegrationAsync())!.PortalDomain, authId);
         if (string.IsNullOrEmpty(userId))
         {
             // Failures are not cached, so each retry with a bad AUTH_ID calls the portal again.
@@ -165,8 +167,8 @@ public class B24WidgetAuthService
 
     private static string NormalizeBaseUrl(string domain)
     {
-        // Unlike NormalizeHost, this keeps the port and path from the request domain; it only
-        // trims and adds the scheme.
+        // Unlike NormalizeHost, this keeps the port and path of the address; it only trims and
+        // adds the scheme.
         string trimmed = domain.Trim().TrimEnd('/');
         return trimmed.Contains("://", StringComparison.Ordinal) ? trimmed : "https://" + trimmed;
     }
