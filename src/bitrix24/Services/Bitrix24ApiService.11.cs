@@ -579,7 +579,7 @@ namespace PriteNix.bitrix24.Services
                 return;
             }
 
-            List<EnumListItem> existing = await GetEnumerationItemsAsync(fieldCode);
+            List<EnumListItem> existing = await GetLeadEnumerationItemsAsync(fieldCode);
             // Options with an empty value are ignored when matching but still counted for the SORT
             // start below.
             List<EnumListItem> existingItems = existing.Where(e => !string.IsNullOrEmpty(e.Value)).ToList();
@@ -634,7 +634,10 @@ namespace PriteNix.bitrix24.Services
             });
 
             // The cached option list is dropped so the next read fetches the options just added.
-            _leadEnumCache.Remove(fieldCode);
+            lock (_leadEnumCache)
+            {
+                _leadEnumCache.Remove(fieldCode);
+            }
             _logger.DoLog($"Bitrix24: в поле лида '{fieldCode}' долито значений: {toAdd.Count}", Logger.Types.INFO);
         }
 
