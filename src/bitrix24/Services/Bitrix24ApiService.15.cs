@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -458,7 +459,7 @@ public partial class Bitrix24ApiService : ICrmService
                      .ThenBy(f => f.Id)
                      .GroupBy(f => f.ParentId))
         {
-            var flatAttribute = flatAttributeGroup.Key;
+            var flatAttribute = flatAttributes.FirstOrDefault(f => f.Id == flatAttributeGroup.Key);
             if (flatAttribute?.Integration is not IWithIntegrationUnique<object> integrationWithUniquePrice)
             {
                 continue;
@@ -509,7 +510,8 @@ public partial class Bitrix24ApiService : ICrmService
                         new
                         {
                             select = new[] { "id", "name", "iblockId", "xmlId", "iblockSectionId" },
-                            filter = new { iblockId }
+                            filter = new { iblockId },
+                            start
                         });
 
                     var content = await response.Content.ReadAsStringAsync();
@@ -546,13 +548,9 @@ public partial class Bitrix24ApiService : ICrmService
                         && int.TryParse(xmlIdRaw.Split('~')[0], out var flatAttributeId)
                         && flatAttributeId > 0)
                     {
-                        // Keys written here are the local product ids whose links contain that
-                        // flat attribute. When several offers match, the smallest offer id is
-                        // kept.
-                        var attributeIds = attributeIdsByProduct
-                            .Where(kvp => kvp.Value.Contains(flatAttributeId))
-                            .Select(kvp => kvp.Key)
-                            .ToHashSet();
+                        // Keys written here are flat attribute ids. When several offers match,
+                        // the smallest offer id is kept.
+                        var attributeIds = new HashSet<int> { flatAttributeId };
                         foreach (var attributeId in attributeIds)
                         {
                             var previous = productIdByFlatAttributeId.TryGetValue(attributeId, out var existingId)
@@ -602,7 +600,7 @@ public partial class Bitrix24ApiService : ICrmService
         }
 
         // Products are paired with their attribute lists. A match on the name-plus-attributes
-        // signature is written under category.Id, so each later match replaces the earlier one.
+        // signature is written under each of the product's flat attribute ids that has no offer yet.
         var productAttributeSignature = attributeIdsByProduct
             .Select(kvp => (AttributeIds: kvp.Value, Product: products.FirstOrDefault(p => p.Id == kvp.Key))).ToList();
         foreach (var (attributeIds, product) in productAttributeSignature)
@@ -616,7 +614,8 @@ public partial class Bitrix24ApiService : ICrmService
 
             if (existingByAttributeSignature.TryGetValue(productSignature, out var productId))
             {
-                productIdByFlatAttributeId[category.Id] = productId;
+                foreach (var attributeId in attributeIds)
+                    productIdByFlatAttributeId.TryAdd(attributeId, productId);
             }
         }
 
@@ -635,11 +634,11 @@ public partial class Bitrix24ApiService : ICrmService
 
             var rawUniquePrice = await parentIntegration.ResolveUniqueValueAsync();
             // A non-decimal value is parsed from text with commas turned into dots, e.g. "12,50"
-            // becomes "12.50"; the parse then follows the current culture. A null value gives 0,
+            // becomes "12.50"; the parse then uses the invariant culture. A null value gives 0,
             // and non-numeric text throws FormatException.
             var uniquePrice = rawUniquePrice is decimal parsedUniquePrice
                 ? parsedUniquePrice
-                : Convert.ToDecimal(rawUniquePrice?.ToString()?.Replace(",", ".") ?? "0");
+                : Convert.ToDecimal(rawUniquePrice?.ToString()?.Replace(",", ".") ?? "0", CultureInfo.InvariantCulture);
 
             foreach (var childFlatAttribute in parent.ChildFlatAttributes)
             {
@@ -654,7 +653,7 @@ public partial class Bitrix24ApiService : ICrmService
 
                 var uniquePriceChild = rawUniquePriceChild is decimal parsedUniquePriceChild
                     ? parsedUniquePriceChild
-                    : Convert.ToDecimal(rawUniquePriceChild?.ToString()?.Replace(",", ".") ?? "0");
+                    : Convert.ToDecimal(rawUniquePriceChild?.ToString()?.Replace(",", ".") ?? "0", CultureInfo.InvariantCulture);
                 
                 // "propertyValueIds" holds a JSON array of ints. The default "[]" gives an empty
                 // list, and invalid JSON throws.
@@ -743,7 +742,7 @@ public partial class Bitrix24ApiService : ICrmService
                         $"{baseUrl}catalog.product.service.list?auth={token}",
                         new
                         {
-                            select = new[] { "id", "iblockId", "xmlId" },
+                            select = new[] { "id", "name", "iblockId", "xmlId" },
                             filter = new Dictionary<string, object> { ["iblockId"] = iblockId },
                             start
                         });
@@ -762,8 +761,8 @@ public partial class Bitrix24ApiService : ICrmService
                 var getId = item["id"]!;
                 var id = (int)getId;
                 var signature = new CatalogProductSignature(
-                    id,
                     item["iblockId"]!.ToObject<int>(),
+                    item["name"]?.ToString() ?? string.Empty,
                     item["xmlId"]?.ToString() ?? string.Empty);
 
                 // Ids are registered as not yet seen. The offer pass in SyncCatalogProductsAsync
@@ -957,7 +956,7 @@ public partial class Bitrix24ApiService : ICrmService
 
             productValue = uniquePrice is decimal parsedUniquePrice
                 ? parsedUniquePrice
-                : Convert.ToDecimal(uniquePrice?.ToString()?.Replace(",", ".") ?? "0");
+                : Convert.ToDecimal(uniquePrice?.ToString()?.Replace(",", ".") ?? "0", CultureInfo.InvariantCulture);
         }
 
         flatCommands.Add((
