@@ -314,7 +314,7 @@ public partial class Bitrix24ApiService : ICrmService
             if (batch.Count < BatchMaxSize || (total > 0 && seen >= total)) break;
 
             // Без общего количества (total) обход ограничен 200 страницами.
-            if (seen / BatchMaxSize >= 200)
+            if (total <= 0 && seen / BatchMaxSize >= 200)
             {
                 _logger.DoLog($"Bitrix24: catalog.product.service.list: достигнут лимит "
                             + $"{200} страниц ({seen} записей) - остановлено", Logger.Types.WARNING);
