@@ -23,6 +23,8 @@ namespace PriteNix.bitrix24.Services
                     id = leadId,
                     fields = leadData
                 });
+                var content = await response.Content.ReadAsStringAsync();
+                ParseResponse(content, "crm.lead.update");
 
                 return true;
             });
@@ -43,6 +45,8 @@ namespace PriteNix.bitrix24.Services
                         COMMENT = note
                     }
                 });
+                var content = await response.Content.ReadAsStringAsync();
+                ParseResponse(content, "crm.timeline.comment.add");
 
                 return true;
             });
