@@ -187,7 +187,7 @@ namespace PriteNix.bitrix24.Services
 
                 // A missing item or observers field gives an empty list. Non-numeric and
                 // non-positive ids are dropped.
-                if (json["item"]?["observers"] is JArray arr)
+                if (json["result"]?["item"]?["observers"] is JArray arr)
                     foreach (var o in arr)
                         if (int.TryParse(o.ToString(), out var uid) && uid > 0) observers.Add(uid);
 
@@ -264,7 +264,7 @@ namespace PriteNix.bitrix24.Services
 
                 // This returns an empty string when the item or stageId is absent. Request and
                 // parse errors are not caught here and reach the caller.
-                return json["item"]?["stageId"]?.ToString() ?? string.Empty;
+                return json["result"]?["item"]?["stageId"]?.ToString() ?? string.Empty;
             });
 
             return result;
@@ -289,7 +289,7 @@ namespace PriteNix.bitrix24.Services
                 var content = await response.Content.ReadAsStringAsync();
                 var json = ParseResponse(content, "crm.item.get");
 
-                if (json["item"]?["tags"] is JArray arr)
+                if (json["result"]?["item"]?["tags"] is JArray arr)
                     foreach (var t in arr)
                     {
                         var code = t.ToString();
