@@ -200,12 +200,14 @@ public class Bitrix24MappingService
         await connection.OpenAsync();
 
         var command = connection.CreateCommand();
-        // INSERT OR REPLACE deletes the old row and inserts a new one. Any CommentId saved for
-        // this IdentId is therefore dropped, and GetReceptionCommentIdAsync returns null
-        // afterwards. CreatedAt also resets to now.
+        // The upsert changes only ActivityId and UpdatedAt, so an existing CommentId and CreatedAt
+        // survive.
         command.CommandText = @"
-                INSERT OR REPLACE INTO BitrixReceptionActivities (IdentId, ActivityId, UpdatedAt)
-                VALUES (@identId, @activityId, CURRENT_TIMESTAMP)";
+                INSERT INTO BitrixReceptionActivities (IdentId, ActivityId, UpdatedAt)
+                VALUES (@identId, @activityId, CURRENT_TIMESTAMP)
+                ON CONFLICT(IdentId) DO UPDATE SET
+                    ActivityId = @activityId,
+                    UpdatedAt = CURRENT_TIMESTAMP";
         command.Parameters.AddWithValue("@identId", identId);
         command.Parameters.AddWithValue("@activityId", activityId);
 
