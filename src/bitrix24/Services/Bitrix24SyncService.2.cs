@@ -605,9 +605,8 @@ namespace PriteNix.bitrix24.Services
                 await mappingService.SaveProductMappingsAsync(mapUpdates);
                 }
 
-                // The sync time is saved when nothing failed, or when at least one product was
-                // created or updated despite failures.
-                if (failed == 0 || created + updated > 0)
+                // The sync time is saved only when nothing failed.
+                if (failed == 0)
                 {
                     await settingsService.SaveCatalogLastSyncTimeAsync(runStartedAt);
                     if (fullExport)
