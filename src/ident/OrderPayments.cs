@@ -312,7 +312,7 @@ namespace PriteNix.ident
             foreach (var (order, direction) in debtDirs)
             {
                 var dir = order.DebtByDirection[direction];
-                decimal part = a * dir.Debt / b;
+                decimal part = amount * dir.Debt / b;
                 // Rounding the running total and taking differences makes the cents add up to the
                 // rounded amount. For the example: 3.33, then 6.67 − 3.33 = 3.34, then 10.00 −
                 // 6.67 = 3.33, totalling 10.00. Rounding each part alone would give 9.99.

@@ -126,6 +126,17 @@ public class IdentReaderTests : IClassFixture<IdentReaderTests.Clinic>
 
         Assert.Equal(2500m, paid[1]);
         Assert.Equal(3000m, paid[2]);
+
+        // A payment short of the debt is shared by the order's directions in proportion to their debt.
+        using var db = new IdentDb();
+        db.Exec("""
+            INSERT INTO ServiceItemPrices (ID, ID_ServiceItems, Price, DateTimeFrom) VALUES (1, 1, 3000, '2025-01-01'), (2, 2, 1000, '2025-01-01');
+            INSERT INTO ServiceItemContents (ID, ID_ServiceItems, Code, ID_ServiceGroups) VALUES (1, 1, 'A01', 1), (2, 2, 'B01', 2);
+            INSERT INTO Orders (ID, ID_Patients, ID_Staffs, DateTimeOrder) VALUES (1, 10, 1, '2026-02-01');
+            INSERT INTO OrderServiceRelation (ID, ID_Orders, ID_ServicePrices, ID_ServiceCodes, CountService) VALUES (1, 1, 1, 1, 1), (2, 1, 2, 2, 1);
+            INSERT INTO PaymentsIn (ID, ID_Orders, Payment, ID_Patients, DateTimePayment) VALUES (1, 1, 2000, 10, '2026-02-02');
+            """);
+        Assert.Equal(2000m, new OrderPayments(db.Database, db.Logger).GetPaidByOrder(10)[1]);
     }
 
     [Fact]
