@@ -32,10 +32,6 @@ public static class TeethDecoder
         // Zero and negative masks yield no teeth.
         if (mask <= 0) return result;
 
-        // 0xFFFFFFFF and 0xFFFF yield no tooth list
-        if (mask == 0xFFFFFFFF || mask == 0xFFFF)
-            return result;
-
         // Only bits 0–51 map to teeth; higher bits are ignored.
         for (int i = 0; i < ToothNumbers.Length; i++)
         {
