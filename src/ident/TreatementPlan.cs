@@ -97,7 +97,7 @@ namespace PriteNix.ident
                                  LEFT JOIN TreatmentPlanElements e ON e.ID = tpe.ID_TreatmentPlanElements
                                  {whereClause}
                                  GROUP BY tp.ID, tp.Name, tp.ID_Patients, tp.DateTimeChanged, tp.ID_staffs, tp.DateTimeCreated, tp.ActualFrom
-                                 ORDER BY tp.ID_Patients ASC{paginationClause}";
+                                 ORDER BY tp.ID_Patients ASC, tp.ID ASC{paginationClause}";
 
                 var dt = _db.Query(query, parameters.ToArray());
 
