@@ -286,25 +286,25 @@ namespace PriteNix.ident
         private static decimal RatioSpendMoney(
             List<(OrderDebt Order, int Direction)> debtDirs, decimal amount)
         {
-            decimal a = amount;
-            decimal b = 0m;
+            decimal rest = amount;
+            decimal totalDebt = 0m;
             foreach (var (order, direction) in debtDirs)
             {
-                b += order.DebtByDirection[direction].Debt;
+                totalDebt += order.DebtByDirection[direction].Debt;
             }
             // With no positive total debt, nothing is spent and the full amount is returned.
-            if (b <= 0m) return a;
+            if (totalDebt <= 0m) return rest;
 
             // Если сумма платежа >= суммы всех долгов, просто закрываем долги целиком.
-            if (a >= b)
+            if (rest >= totalDebt)
             {
                 foreach (var (order, direction) in debtDirs)
                 {
                     var dir = order.DebtByDirection[direction];
-                    a -= dir.Debt;
+                    rest -= dir.Debt;
                     dir.Paid += dir.Debt;
                 }
-                return a;
+                return rest;
             }
 
             // Worked example: 10.00 over three debts of 5.00 gives each part as 3.333…
@@ -312,7 +312,7 @@ namespace PriteNix.ident
             foreach (var (order, direction) in debtDirs)
             {
                 var dir = order.DebtByDirection[direction];
-                decimal part = amount * dir.Debt / b;
+                decimal part = amount * dir.Debt / totalDebt;
                 // Rounding the running total and taking differences makes the cents add up to the
                 // rounded amount. For the example: 3.33, then 6.67 − 3.33 = 3.34, then 10.00 −
                 // 6.67 = 3.33, totalling 10.00. Rounding each part alone would give 9.99.
@@ -320,14 +320,14 @@ namespace PriteNix.ident
                 executed += part; // внутренний накопитель НЕ округляем
                 // The share is capped by the direction's debt and by what is left, so Paid never
                 // exceeds ToPay and the returned remainder never goes below zero.
-                decimal applied = Math.Min(subtract, Math.Min(dir.Debt, a));
+                decimal applied = Math.Min(subtract, Math.Min(dir.Debt, rest));
                 if (applied > 0m)
                 {
                     dir.Paid += applied;
-                    a -= applied;
+                    rest -= applied;
                 }
             }
-            return a;
+            return rest;
         }
 
         private static decimal SqlRoundToCents(decimal value)

@@ -276,7 +276,7 @@ public partial class Bitrix24ApiService : ICrmService
     {
         string baseUrl = await GetWebhookUrlAsync();
 
-        var result2 = new List<CatalogProductPropertyInfo>();
+        var properties = new List<CatalogProductPropertyInfo>();
         int start = 0;
         int seen = 0;
         int prevFirstId = 0;
@@ -317,7 +317,7 @@ public partial class Bitrix24ApiService : ICrmService
                 // Items without a positive id are skipped, but they still count toward seen and
                 // the total.
                 if (id <= 0) continue;
-                result2.Add(new CatalogProductPropertyInfo
+                properties.Add(new CatalogProductPropertyInfo
                 {
                     Id = id,
                     Name = SectionStr(it, "name", "NAME"),
@@ -344,7 +344,7 @@ public partial class Bitrix24ApiService : ICrmService
             // because the loop has already stopped on any shorter page.
             start += BatchMaxSize;
         }
-        return result2;
+        return properties;
     }
 
     /// <summary>
@@ -422,12 +422,12 @@ public partial class Bitrix24ApiService : ICrmService
         {
             var item = await ExecuteWithTokenRefreshAsync(async token =>
             {
-                var body2 = new Dictionary<string, object> { ["entityTypeId"] = entityTypeId, ["id"] = itemId };
+                var body = new Dictionary<string, object> { ["entityTypeId"] = entityTypeId, ["id"] = itemId };
                 // An empty select is left out of the request, so the API returns its default field
                 // set.
                 if (select is { Length: > 0 })
-                    body2["select"] = select;
-                var response = await _httpClient.PostAsJsonAsync($"{baseUrl}crm.item.get?auth={token}", body2);
+                    body["select"] = select;
+                var response = await _httpClient.PostAsJsonAsync($"{baseUrl}crm.item.get?auth={token}", body);
                 string responseStr = await response.Content.ReadAsStringAsync();
                 var result = ParseResponse(responseStr, "crm.item.get");
                 return result["result"]?["item"] as JObject;
