@@ -12,8 +12,7 @@ namespace PriteNix.bitrix24.Services
         {
             // baseUrl is joined directly to the method name, so the webhook URL must end with a
             // slash.
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl!;
+            var baseUrl = await GetWebhookUrlAsync();
 
             return await ExecuteWithTokenRefreshAsync(async (token) =>
             {
@@ -78,26 +77,25 @@ namespace PriteNix.bitrix24.Services
             });
         }
 
-        public async Task<int> CheckContactAsync(string accessToken, string UF, string contactID)
+        public async Task<int> CheckContactAsync(string accessToken, string fieldCode, string originId)
         {
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl!;
+            var baseUrl = await GetWebhookUrlAsync();
 
             return await ExecuteWithTokenRefreshAsync(async (token) =>
             {
                 // The "%" key prefix makes the filter a substring match. The pipes around the id
                 // stop a search for 12 from matching a stored "|123|".
-                var value = $"%{UF}";
-                var value_id = $"|{contactID}|";
+                var filterKey = $"%{fieldCode}";
+                var filterValue = $"|{originId}|";
                 var filter = new Dictionary<string, object>
                 {
-                    { value,  value_id}
+                    { filterKey,  filterValue}
                 };
 
 
                 var request = new
                 {
-                    select = new string[] { "ID", "NAME", "LAST_NAME", UF },
+                    select = new string[] { "ID", "NAME", "LAST_NAME", fieldCode },
                     filter = filter
                 };
 
@@ -120,8 +118,7 @@ namespace PriteNix.bitrix24.Services
 
         public async Task<int> CreateContactAsync(string accessToken, object contactData)
         {
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl!;
+            var baseUrl = await GetWebhookUrlAsync();
 
             return await ExecuteWithTokenRefreshAsync(async (token) =>
             {
@@ -154,8 +151,7 @@ namespace PriteNix.bitrix24.Services
 
             var itemField = ToCrmItemFieldName(fieldCode);
 
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl!;
+            var baseUrl = await GetWebhookUrlAsync();
 
             await ExecuteWithTokenRefreshAsync(async (token) =>
             {
@@ -196,8 +192,7 @@ namespace PriteNix.bitrix24.Services
 
         public async Task UpdateContactAsync(string accessToken, int contactId, object contactData)
         {
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl!;
+            var baseUrl = await GetWebhookUrlAsync();
 
             await ExecuteWithTokenRefreshAsync(async (token) =>
             {
@@ -210,8 +205,7 @@ namespace PriteNix.bitrix24.Services
 
         public async Task<int> CreateLeadAsync(string accessToken, object leadData)
         {
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl!;
+            var baseUrl = await GetWebhookUrlAsync();
 
             return await ExecuteWithTokenRefreshAsync(async (token) =>
             {

@@ -11,8 +11,7 @@ namespace PriteNix.bitrix24.Services
         private async Task<List<dynamic>> GetDealUserFieldsWithListsAsync()
         {
             var result = new List<dynamic>();
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl;
+            var baseUrl = await GetWebhookUrlAsync();
 
             result = await ExecuteWithTokenRefreshAsync(async token =>
             {
@@ -51,8 +50,7 @@ namespace PriteNix.bitrix24.Services
         private async Task<List<dynamic>> GetLeadUserFieldsWithListsAsync()
         {
             var result = new List<dynamic>();
-            var webhookUrl = await GetWebhookUrlAsync();
-            var baseUrl = webhookUrl;
+            var baseUrl = await GetWebhookUrlAsync();
 
             result = await ExecuteWithTokenRefreshAsync(async token =>
             {
