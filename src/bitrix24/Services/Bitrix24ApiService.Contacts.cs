@@ -157,7 +157,7 @@ namespace PriteNix.bitrix24.Services
             {
                 var payload = new
                 {
-                    entityTypeId = 3, // CRM_CONTACT
+                    entityTypeId = EntityTypeContact,
                     id = contactId,
                     fields = new Dictionary<string, object> { [itemField] = value }
                 };

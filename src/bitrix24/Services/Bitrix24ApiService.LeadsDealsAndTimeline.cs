@@ -490,7 +490,7 @@ namespace PriteNix.bitrix24.Services
         /// </summary>
         async Task<List<CardSection>> GetDealCardSectionsCheckedAsync(string? dealCategoryId = null)
         {
-            var raw = await GetItemCardSectionsAsync("2", "C", dealCategoryId);
+            var raw = await GetItemCardSectionsAsync(DealEntityTypeId, "C", dealCategoryId);
             return raw;
         }
 

@@ -178,7 +178,7 @@ namespace PriteNix.bitrix24.Services
             {
                 var response = await _httpClient.PostAsJsonAsync($"{baseUrl}crm.item.get?auth={token}", new
                 {
-                    entityTypeId = 2,
+                    entityTypeId = EntityTypeDeal,
                     id = dealId,
                     useOriginalUfNames = "Y"
                 });
@@ -224,7 +224,7 @@ namespace PriteNix.bitrix24.Services
                 {
                     var response = await _httpClient.PostAsJsonAsync($"{baseUrl}crm.item.update?auth={token}", new
                     {
-                        entityTypeId = 2,
+                        entityTypeId = EntityTypeDeal,
                         id = dealId,
                         fields = new Dictionary<string, object> { { "observers", merged } }
                     });
@@ -256,7 +256,7 @@ namespace PriteNix.bitrix24.Services
             {
                 var response = await _httpClient.PostAsJsonAsync($"{baseUrl}crm.item.get?auth={token}", new
                 {
-                    entityTypeId = 2,
+                    entityTypeId = EntityTypeDeal,
                     id = dealId
                 });
                 var content = await response.Content.ReadAsStringAsync();
@@ -283,7 +283,7 @@ namespace PriteNix.bitrix24.Services
             {
                 var response = await _httpClient.PostAsJsonAsync($"{baseUrl}crm.item.get?auth={token}", new
                 {
-                    entityTypeId = 2,
+                    entityTypeId = EntityTypeDeal,
                     id = dealId
                 });
                 var content = await response.Content.ReadAsStringAsync();

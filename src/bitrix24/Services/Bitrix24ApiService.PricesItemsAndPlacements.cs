@@ -395,7 +395,7 @@ public partial class Bitrix24ApiService : ICrmService
     {
         if (contactId <= 0)
             return null;
-        var contact = await GetItemAsync(accessToken, 3, contactId, select);
+        var contact = await GetItemAsync(accessToken, EntityTypeContact, contactId, select);
         return contact;
     }
 
@@ -404,7 +404,7 @@ public partial class Bitrix24ApiService : ICrmService
     {
         if (dealId <= 0)
             return null;
-        var deal = await GetItemAsync(accessToken, 2, dealId, select);
+        var deal = await GetItemAsync(accessToken, EntityTypeDeal, dealId, select);
         return deal;
     }
 
@@ -553,7 +553,7 @@ public partial class Bitrix24ApiService : ICrmService
         // Both an empty stageId and "0" mean "no stage", so only categoryId is sent in that case.
         if (!string.IsNullOrEmpty(stageId) && stageId != "0")
             fields["stageId"] = stageId;
-        const int entityTypeId = 2; // тип 2 = сделка
+        const int entityTypeId = EntityTypeDeal;
         string baseUrl = await GetWebhookUrlAsync();
         // The argument checks run before the webhook lookup, so an invalid deal or category
         // returns without an exception even when no webhook is configured.
