@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using PriteNix.amocrm.Services;
 using PriteNix.amocrm.Models;
@@ -11,6 +12,8 @@ namespace PriteNix.amocrm.Controllers
     private readonly AmoCrmApiService _amoCrmService;
     private readonly AmoCrmSettingsService _settingsService;
     private readonly Logger _logger;
+    // The state of the last setup page served: amoCRM posts it back with the integration's secrets.
+    private static string? _issuedState;
 
     public AmoCrmController(
       IConfiguration configuration,
@@ -24,6 +27,7 @@ namespace PriteNix.amocrm.Controllers
       _logger = logger;
     }
 
+    [Authorize]
     [Route("amosetup.html")]
     public IActionResult Setup()
     {
@@ -32,6 +36,7 @@ namespace PriteNix.amocrm.Controllers
       var webhookUri = $"{baseUrl}/amocrm/webhook";
       var logo = "https://logo-host.example/logo-512.png";
       var oauthState = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+      _issuedState = oauthState;
       Response.Cookies.Append("amocrm_oauth_state", oauthState, new CookieOptions { HttpOnly = true, Secure = Request.IsHttps, SameSite = SameSiteMode.Lax, Path = "/amocrm/auth" });
 
       var html = $@"<!DOCTYPE html>
@@ -200,6 +205,13 @@ namespace PriteNix.amocrm.Controllers
           _logger.DoLog("Missing client credentials in webhook", Logger.Types.INFO);
           return BadRequest(new { error = "Missing client credentials" });
         }
+
+        if (string.IsNullOrEmpty(state) || !string.Equals(state, _issuedState, StringComparison.Ordinal))
+        {
+          _logger.DoLog("Invalid state", Logger.Types.INFO);
+          return BadRequest(new { error = "Invalid state" });
+        }
+        _issuedState = null;
 
         await _settingsService.SaveIntegrationAsync(clientId, clientSecret, clientId);
         await _settingsService.RestartSyncServiceAsync();
