@@ -142,10 +142,9 @@ public class SyncStatusService
                 };
             }
 
-            using SqlConnection quickConn = new SqlConnection(sqlServer);
-
             try
             {
+                using SqlConnection quickConn = new SqlConnection(sqlServer);
                 using (var connection = new SqlConnection(sqlServer))
                 {
                     await connection.OpenAsync();

@@ -78,6 +78,14 @@ public class Bitrix24ContactTests : Bitrix24TestBase
         Assert.Equal(_standIns.CloudUrl + "/b24/connect/rest/", integration.WebhookUrl);
         Assert.True(integration.AccessTokenExpiresAt > DateTime.Now);
         Assert.Equal(1, _standIns.CloudServices.GetRequiredService<Bitrix24Store>().Authorize("connect", integration.AccessToken));
+
+        // The pass checks IDENT first: a malformed connection string reads as no connection.
+        using var scope = App.CreateScope();
+        var status = scope.ServiceProvider.GetRequiredService<SyncStatusService>();
+        Assert.True((await status.GetDBSyncStatusAsync()).IsConnected);
+        await App.GetRequiredService<AdministrationService>().SaveSqlConnectionStringAsync("Data Source");
+        Assert.False((await status.GetDBSyncStatusAsync()).IsConnected);
+        await App.GetRequiredService<AdministrationService>().SaveSqlConnectionStringAsync(_db.ConnectionString);
     }
 
     [Fact]
